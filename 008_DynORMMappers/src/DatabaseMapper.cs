@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using DynORM.DAL;
+using DynORM.DAL.Interfaces;
+using DynORM.Enums;
+using DynORM.Interfaces;
+
+namespace DynORM.Mappers
+{
+    /// <summary>
+    /// Entry point that maps a whole in-memory database description to a SQL Server or PostgreSQL
+    /// database and back.
+    /// </summary>
+    public static class DatabaseMapper
+    {
+        /// <summary>
+        /// Any kind other than MSSQL or POSTGRESQL throws, so every public operation fails before
+        /// touching a server for an unsupported type.
+        /// </summary>
+        public static IDAL ChooseDAL(DBMSTypes rdbmsKind)
+        {
+            IDAL DAL = null;
+
+            if (rdbmsKind == DBMSTypes.MSSQL)
+                DAL = new DAL_MSSQL();
+
+            else if (rdbmsKind == DBMSTypes.POSTGRESQL)
+                DAL = new DAL_PostgreSQL();
+
+            else
+                throw new Exception("RDBMS type is not supported.");
+
+            return DAL;
+        }
+
+        private static string ChangeDBInConnectionString(string connectionString, DBMSTypes rdbmsKind, string databaseName)
+        {
+            var dal = ChooseDAL(rdbmsKind);
+            return dal.ChangeDBInConnectionString(connectionString, databaseName);
+        }
+
+        public static void CreateDatabase(string connectionString, DBMSTypes rdbmsType, IORMDatabase db)
+        {
+            CreateDatabase(connectionString, rdbmsType, db, true, true);
+        }
+
+        public static void CreateDatabase(string connectionString, DBMSTypes rdbmsType, IORMDatabase db, bool createDB, bool fillTables)
+        {
+            if (createDB) CreateDB(connectionString, rdbmsType, db.DBName);
+
+            // Tables and rows are written through a connection string pointed at the target
+            // database; the original string is only used to create that database.
+            string cnstr = ChangeDBInConnectionString(connectionString, rdbmsType, db.DBName);
+
+            CreateTables(cnstr, rdbmsType, db.Tables);
+
+
+            if (fillTables)
+            {
+                FillTables(cnstr, rdbmsType, db.Rows);
+            }
+        }
+
+        public static IORMDatabase RetrieveDatabase(string connectionString, DBMSTypes rdbmsType, string dbName)
+        {
+            IDAL DAL = ChooseDAL(rdbmsType);
+
+            string cnstr = ChangeDBInConnectionString(connectionString, rdbmsType, dbName);
+
+            // Returns null when the named database cannot be reached, rather than an empty
+            // description.
+            if (!DAL.TryConnect(cnstr))
+                return null;
+
+            var db = new ReferenceObjects.Database(dbName);
+
+            // Structures are added before any row so each row finds its table already registered.
+            foreach (var table in DAL.GetAllTablesStructure(cnstr))
+                db.AddTable(table);
+
+            foreach (string tableName in DAL.GetAllTablesName(cnstr))
+                foreach (var row in DAL.SelectRows(cnstr, tableName))
+                    db.AddRow(row);
+
+            return db;
+        }
+
+        public static void DropDatabase(string connectionString, DBMSTypes rdbmsType, string dbName)
+        {
+            IDAL DAL = ChooseDAL(rdbmsType);
+            DAL.DropDB(connectionString, dbName);
+        }
+
+        private static void CreateDB(string connectionString, DBMSTypes rdbmsType, string dbName)
+        {
+            IDAL DAL = ChooseDAL(rdbmsType);
+            DAL.CreateDB(connectionString, dbName);
+        }
+
+        private static void CreateTables(string connectionString, DBMSTypes rdbmsType, IEnumerable<IRowDescriptor> tables)
+        {
+            foreach (IRowDescriptor td in tables)
+                RowDescriptorMapper.Store(connectionString, rdbmsType, td);
+        }
+
+        /// <summary>
+        /// Inserts only rows whose primary key reads back as absent, so rows already present are
+        /// kept unchanged and filling can be run again over the same database.
+        /// </summary>
+        private static void FillTables(string connectionString, DBMSTypes rdbmsType, IEnumerable<IRow> rows)
+        {
+            // now fill in the tables
+            foreach (IRow row in rows)
+                if (RowMapper.RowRead(connectionString, rdbmsType, row.PrimaryKey) == null)
+                    RowMapper.RowWrite(connectionString, rdbmsType, row);
+        }
+    }
+}

@@ -1,0 +1,61 @@
+using System;
+using System.Security;
+using System.Windows;
+using System.Windows.Controls;
+using GenericClient.Modules.Connection.ViewModels;
+
+namespace GenericClient.Modules.Connection.Views
+{
+    /// <summary>
+    /// Interaction logic for ConnectionView.xaml
+    /// </summary>
+    public partial class ConnectionView : Window
+    {
+        public ConnectionView()
+        {
+            this.InitializeComponent();
+        }
+
+        /// <summary>
+        /// PasswordBox.Password cannot be data-bound, so the initial user and password are copied
+        /// into the controls by hand.
+        /// </summary>
+        private void ConnectionView_Loaded(object sender, RoutedEventArgs e)
+        {
+            ConnectionDialogViewModel vm = this.DataContext as ConnectionDialogViewModel;
+
+            if (vm != null)
+            {
+                this.tbUser.Text = vm.UserName;
+                this.pbPassword.Password = vm.UserToken;
+            }
+        }
+
+        /// <summary>
+        /// Pushes the typed text back to the view model, to match the manual wiring of the
+        /// password.
+        /// </summary>
+        private void tbUser_TextChanged(object sender, EventArgs e)
+        {
+            ConnectionDialogViewModel vm = this.DataContext as ConnectionDialogViewModel;
+
+            if (vm != null)
+            {
+                vm.UserName = this.tbUser.Text;
+            }
+        }
+
+        /// <summary>
+        /// Also fires when Loaded sets Password, which writes the same value back.
+        /// </summary>
+        private void pbPassword_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            ConnectionDialogViewModel vm = this.DataContext as ConnectionDialogViewModel;
+
+            if (vm != null)
+            {
+                vm.UserToken = ((PasswordBox)sender).Password;
+            }
+        }
+    }
+}

@@ -1,0 +1,85 @@
+using System;
+using GenericClient.Interfaces;
+using System.IO;
+
+namespace GenericClient.Modules.DBInstaller
+{
+    public class DBInstallerModule : IModule
+    {
+        private IServiceCatalog serviceCatalog = null;
+        private IEventHub eventHub = null;
+        private IConnectionsManager connectionsManager = null;
+        private IIOService ioService = null;
+
+        public string ModuleName { get; set; }
+
+        public void OnStartup(IServiceCatalog serviceCatalog)
+        {
+            //Save Service Catalog
+            this.serviceCatalog = serviceCatalog;
+
+            //Load Event Hub
+            eventHub = this.serviceCatalog.GetService<IEventHub>();
+
+            //Load Connections Manager
+            connectionsManager = this.serviceCatalog.GetService<IConnectionsManager>();
+
+            //Load IOService
+            ioService = this.serviceCatalog.GetService<IIOService>();
+
+            // Handler runs on every successful connection, so the existence check repeats for each
+            // one.
+            eventHub.Subscribe("ConnectionSucceedEvent", new EventHandler(OnAuthorizationSucceed));
+        }
+
+
+
+        public void OnClose()
+        {
+        }
+
+        private void OnAuthorizationSucceed(object sender, EventArgs e)
+        {
+            IConnection connection = connectionsManager.CurrentConnection;
+            IObjManFacade facade = connection.ObjManFacade;
+
+            if (!facade.IsDatabaseExists("DemoDB"))
+            {
+                //if we connect to new database - we need to install it.
+                String currentDirectory = Directory.GetCurrentDirectory();
+                String databaseFileName = currentDirectory + @"\" + "DemoDB.xml";
+		
+		// The file must exist when the database is missing; an open failure here is outside the
+		// try, so it propagates and DBInstalledEvent is not raised.
+		using (FileStream fileStream = File.OpenRead(databaseFileName))
+	        {
+                	facade.DeserializeDatabase(fileStream);
+		}
+
+                // Only Commit errors are caught; after a reported failure execution continues and
+                // DBInstalledEvent is still raised.
+                try
+                {
+                    facade.Commit();
+                }
+                catch (Exception ex)
+                {
+                    String meassage = ex.Message;
+
+                    if (ex.InnerException != null)
+                    {
+                        // Only one level of inner exception is appended.
+                        meassage += "\n\rInner exception: " + ex.InnerException.Message;
+                    }
+
+                    ioService.ShowMessageBox(meassage, "Error");
+                }
+            }
+
+            // Raised whether the database already existed or was just installed.
+            eventHub.RaiseEvent("DBInstalledEvent", this, new EventArgs());
+        }
+
+        
+    }
+}

@@ -5,7 +5,7 @@ using DynORM.Interfaces;
 using DynORM.ReferenceObjects;
 using DynORM.DAL.Interfaces;
 using DynORM.ValueObjects;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Globalization;
 using System.Data;
 using DynORM.TypeMappingSubsystem;
@@ -75,7 +75,7 @@ namespace DynORM.DAL
         /// DATABASE has to run from master, because the target catalog does not exist while it is
         /// being created.
         /// </summary>
-        public void CreateDB(string connectionString, string dbName)
+        public void CreateDB(string connectionString, string dbName, params string[] auxData)
         {
             var connectionToDB = ChangeDBInConnectionString(connectionString, dbName);
             var connectionToMasterDB = ChangeDBInConnectionString(connectionString, "master");
@@ -99,7 +99,7 @@ namespace DynORM.DAL
         /// Runs from master, since a database cannot be dropped over a connection that has it as
         /// its current catalog.
         /// </summary>
-        public void DropDB(string connectionString, string dbName)
+        public void DropDB(string connectionString, string dbName, params string[] auxData)
         {
             var connectionToMasterDB = ChangeDBInConnectionString(connectionString, "master");
 
@@ -1348,24 +1348,24 @@ namespace DynORM.DAL
                     string compSyntaxis;
                     switch (comparison.Condition)
                     {
-                        case ORMComparisonOperator.EQ:
+                        case ORMComparisonOperator.Equal:
                             // Comparing with NULL needs IS or IS NOT, because "= NULL" and "<>
                             // NULL" never match. For example, EQ with a null value gives [col] IS
                             // NULL.
                             compSyntaxis = (comparison.Value == null) ? " IS " : " = "; break;
-                        case ORMComparisonOperator.GT:
+                        case ORMComparisonOperator.Greater:
                             compSyntaxis = " > "; break;
-                        case ORMComparisonOperator.GTEQ:
+                        case ORMComparisonOperator.GreaterOrEqual:
                             compSyntaxis = " >= "; break;
                         case ORMComparisonOperator.In:
                             compSyntaxis = " IN "; break;
-                        case ORMComparisonOperator.LT:
+                        case ORMComparisonOperator.Less:
                             compSyntaxis = " < "; break;
-                        case ORMComparisonOperator.LTEQ:
+                        case ORMComparisonOperator.LessOrEqual:
                             compSyntaxis = " <= "; break;
                         case ORMComparisonOperator.Like:
                             compSyntaxis = " LIKE "; break;
-                        case ORMComparisonOperator.NEQ:
+                        case ORMComparisonOperator.NotEqual:
                             compSyntaxis = (comparison.Value == null) ? " IS NOT " : " <> "; break;
                         default:
                             compSyntaxis = " = "; break;

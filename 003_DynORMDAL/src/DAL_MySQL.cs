@@ -1503,7 +1503,7 @@ namespace DynORM.DAL
                             }
                             relations.Add(new PrimaryKey(r.TableName, fs, r.Name));
                         }
-                        else if (r.RelationType == RelationType.ForeingKey)
+                        else if (r.RelationType == RelationType.ForeignKey)
                         {
                             for (int i = 0; i < r.FieldDescriptors.Count; i++)
                             {
@@ -1657,7 +1657,7 @@ namespace DynORM.DAL
                             }
                             relations.Add(new PrimaryKey(r.TableName, fs, r.Name));
                         }
-                        else if (r.RelationType == RelationType.ForeingKey)
+                        else if (r.RelationType == RelationType.ForeignKey)
                         {
                             for (int i = 0; i < r.FieldDescriptors.Count; i++)
                             {
@@ -1932,7 +1932,7 @@ namespace DynORM.DAL
                             }
                             relations.Add(new PrimaryKey(r.TableName, fs, r.Name));
                         }
-                        else if (r.RelationType == RelationType.ForeingKey)
+                        else if (r.RelationType == RelationType.ForeignKey)
                         {
                             for (int i = 0; i < r.FieldDescriptors.Count; i++)
                             {

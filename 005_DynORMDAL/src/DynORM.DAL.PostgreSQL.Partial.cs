@@ -63,7 +63,7 @@ namespace DynORM.DAL
             return result;
         }
 
-        public void CreateDB(string connectionString, string dbName)
+        public void CreateDB(string connectionString, string dbName, params string[] auxData)
         {
             string cs = ChangeDBInConnectionString(connectionString, dbName);
 
@@ -92,7 +92,7 @@ namespace DynORM.DAL
                 System.Threading.Thread.Sleep(10);
         }
 
-        public void DropDB(string connectionString, string dbName)
+        public void DropDB(string connectionString, string dbName, params string[] auxData)
         {
             string csSys = ChangeDBInConnectionString(connectionString, "postgres");
 
@@ -577,7 +577,7 @@ namespace DynORM.DAL
                         };
 
                         fields.Add(new FieldDescriptor(
-                            Types.GetInstance(DBMSTypes.SQLServer)
+                            Types.GetInstance(DBMSTypes.PostgreSQL)
                                 .DBTypeName2CLRType(colType, isNullable), colName, attributes));
                     }
                     else if (colType == "numeric")
@@ -594,7 +594,7 @@ namespace DynORM.DAL
                         };
 
                         fields.Add(new FieldDescriptor(
-                            Types.GetInstance(DBMSTypes.SQLServer)
+                            Types.GetInstance(DBMSTypes.PostgreSQL)
                                 .DBTypeName2CLRType(colType, isNullable), colName, attributes));
                     }
                     else

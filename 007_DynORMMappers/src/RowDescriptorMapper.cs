@@ -195,8 +195,8 @@ namespace DynORM.Mappers
                         dropped = false;
                         break;
                     }
-                    else if (relDesc.RelationType == RelationType.ForeighKey &&
-                        storedRelDesc.RelationType == RelationType.ForeighKey &&
+                    else if (relDesc.RelationType == RelationType.ForeignKey &&
+                        storedRelDesc.RelationType == RelationType.ForeignKey &&
                         (ForeignKeyDescriptor)relDesc == (ForeignKeyDescriptor)storedRelDesc)
                     {
                         dropped = false;
@@ -206,7 +206,7 @@ namespace DynORM.Mappers
 
                 if (dropped)
                 {
-                    if (storedRelDesc.RelationType == RelationType.ForeighKey)
+                    if (storedRelDesc.RelationType == RelationType.ForeignKey)
                         dal.DropForeignKeyConstraint(
                             connectionString, (IForeignKeyDescriptor)storedRelDesc);
                     else if (storedRelDesc.RelationType == RelationType.PrimaryKey)
@@ -256,8 +256,8 @@ namespace DynORM.Mappers
                         added = false;
                         break;
                     }
-                    else if (relDesc.RelationType == RelationType.ForeighKey &&
-                        storedRelDesc.RelationType == RelationType.ForeighKey &&
+                    else if (relDesc.RelationType == RelationType.ForeignKey &&
+                        storedRelDesc.RelationType == RelationType.ForeignKey &&
                         (ForeignKeyDescriptor)relDesc == (ForeignKeyDescriptor)storedRelDesc)
                     {
                         added = false;
@@ -267,7 +267,7 @@ namespace DynORM.Mappers
 
                 if (added)
                 {
-                    if (relDesc.RelationType == RelationType.ForeighKey)
+                    if (relDesc.RelationType == RelationType.ForeignKey)
                         dal.AddForeignKeyConstraint(
                             connectionString, (IForeignKeyDescriptor)relDesc);
                     else if (relDesc.RelationType == RelationType.PrimaryKey)

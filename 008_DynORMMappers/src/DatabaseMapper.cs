@@ -24,7 +24,7 @@ namespace DynORM.Mappers
             if (rdbmsKind == DBMSTypes.MSSQL)
                 DAL = new DAL_MSSQL();
 
-            else if (rdbmsKind == DBMSTypes.POSTGRESQL)
+            else if (rdbmsKind == DBMSTypes.PostgreSQL)
                 DAL = new DAL_PostgreSQL();
 
             else

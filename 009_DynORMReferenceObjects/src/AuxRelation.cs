@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DynORM.Interfaces;
-using DynORM.TypesMapping;
+using DynORM.TypeMappingSubsystem;
 
 namespace DynORM.ReferenceObjects
 {
@@ -44,12 +44,12 @@ namespace DynORM.ReferenceObjects
             // Build new relation
             DynORM.Interfaces.IRelation newRelationInstance;
             // Foreign keys are detected by RelationType and then read through "as IForeignKey". A
-            // relation that reports ForeignKeyRelation without implementing IForeignKey gets a
+            // relation that reports ForeignKey without implementing IForeignKey gets a
             // NullReferenceException. The related fields are carried over unchanged, so only the
             // local side gets the new value.
-            if (oldRelation.RelationType == DynORM.Interfaces.RelationType.PrimaryKeyRelation)
+            if (oldRelation.RelationType == DynORM.Interfaces.RelationType.PrimaryKey)
                 newRelationInstance = new DynORM.ValueObjects.PrimaryKey(oldRelation.TableName, newFields, oldRelation.Name);
-            else if (oldRelation.RelationType == DynORM.Interfaces.RelationType.ForeignKeyRelation)
+            else if (oldRelation.RelationType == DynORM.Interfaces.RelationType.ForeignKey)
                 newRelationInstance = new DynORM.ValueObjects.ForeignKey(oldRelation.TableName, newFields,
                     (oldRelation as IForeignKey).RelatedTableName, (oldRelation as IForeignKey).RelatedFields, oldRelation.Name);
             else
@@ -210,11 +210,11 @@ namespace DynORM.ReferenceObjects
             // The FieldDescriptors dictionary is passed to the new descriptor directly rather than
             // copied, so both descriptors refer to the same dictionary.
             DynORM.Interfaces.IRelationDescriptor newRelationDescriptor;
-            // As with relations, a descriptor that reports ForeignKeyRelation but does not
+            // As with relations, a descriptor that reports ForeignKey but does not
             // implement IForeignKeyDescriptor gets a NullReferenceException from the "as" cast.
-            if (relationDescriptor.RelationType == DynORM.Interfaces.RelationType.PrimaryKeyRelation)
+            if (relationDescriptor.RelationType == DynORM.Interfaces.RelationType.PrimaryKey)
                 newRelationDescriptor = new DynORM.ValueObjects.PrimaryKeyDescriptor(relationDescriptor.TableName, relationDescriptor.FieldDescriptors, newName);
-            else if (relationDescriptor.RelationType == DynORM.Interfaces.RelationType.ForeignKeyRelation)
+            else if (relationDescriptor.RelationType == DynORM.Interfaces.RelationType.ForeignKey)
                 newRelationDescriptor = new DynORM.ValueObjects.ForeignKeyDescriptor(relationDescriptor.TableName, relationDescriptor.FieldDescriptors,
                     (relationDescriptor as IForeignKeyDescriptor).RelatedTableName, (relationDescriptor as IForeignKeyDescriptor).RelatedFieldDescriptors, newName);
             else

@@ -49,7 +49,7 @@ namespace DynORM.ReferenceObjects
 				{
 					// Example: a foreign key over 2 fields consumes 4 entries from values, so with
 					// currentIndex at 3 the next relation starts reading at index 7.
-					int relationObjectsCount = rd.FieldDescriptors.Count() * 2; // two values for each field: object type and its value.
+					int relationObjectsCount = rd.FieldDescriptors.Count() * 2; // two values for each field: its own value, then (after all of those) the related field's value.
 					object[] relationObjectValues = new object[ relationObjectsCount ];
 					for ( int i = 0; i < relationObjectsCount; i++ )
 						relationObjectValues[ i ] = values[ currentIndex++ ];
@@ -99,11 +99,8 @@ namespace DynORM.ReferenceObjects
 						values.Add( Types.GetDefaultValue( fd.Value.FieldType ) );
 					}
 
-					// Union is a set operation, so duplicate default values collapse into one
-					// entry, and a foreign key with one field passes a single object instead of a
-					// type and a value. The sequence passed here therefore does not follow the
-					// two-entries-per-field layout used by the first constructor.
-					this.foreignKeys.Add( new ForeignKey( ( ForeignKeyDescriptor )d, types.Union<object>( values ) ) );
+					// Two entries per field, as the first constructor passes them.
+					this.foreignKeys.Add( new ForeignKey( ( ForeignKeyDescriptor )d, types.Concat<object>( values ) ) );
 				}
 
 			// Add fields with default values.

@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+using DynORM.Interfaces;
+
+namespace DynORM.DAL.Interfaces
+{
+    /// <summary>
+    /// What the mappers need from one database engine. Connection strings name a database, except
+    /// for CreateDB and DropDB, which take one to the server.
+    /// </summary>
+    public interface IDAL
+    {
+        string ChangeDBInConnectionString(string connectionString, string databaseName);
+        bool TryConnect(string connectionString);
+        /// <summary>
+        /// auxData carries what an engine needs beyond a name (Oracle: the new user's password, then SYS's).
+        /// </summary>
+        void CreateDB(string connectionString, string dbName, params string[] auxData);
+        void DropDB(string connectionString, string dbName, params string[] auxData);
+
+        bool CheckTable(string connectionString, string tableName);
+        bool TableContainsAnyRecord(string connectionString, string tableName);
+        bool TableContainsColumn(string connectionString, string tableName, string columnName, string columnType);
+        bool TableContainsConstraint(string connectionString, string tableName, string constraintName, IEnumerable<IFieldDescriptor> fields);
+        void CreateTable(string connectionString, IRowDescriptor structure);
+        IRowDescriptor SelectTableStructure(string connectionString, string tableName);
+        void DropTable(string connectionString, string tableName);
+        void AddColumn(string connectionString, string tableName, IFieldDescriptor fieldDesc);
+        void DropColumn(string connectionString, string tableName, IFieldDescriptor fieldDesc);
+        void AddForeignKeyConstraint(string connectionString, IForeignKeyDescriptor rd);
+        void DropForeignKeyConstraint(string connectionString, IRelationDescriptor rd);
+        void AddPrimaryKeyConstraint(string connectionString, IPrimaryKeyDescriptor pkd, bool createTable);
+        void DropPrimaryKeyConstraint(string connectionString, IPrimaryKeyDescriptor pkd);
+
+        bool DeleteRow(string connectionString, IPrimaryKey pk);
+        bool DeleteRow(string connectionString, IRow row);
+        void AddRow(string connectionString, IRow row);
+        void UpdateRow(string connectionString, IRow row);
+        IRow SelectRow(string connectionString, IPrimaryKey pk);
+        IEnumerable<IRow> SelectRows(string connectionString, string tableName);
+        IEnumerable<IRow> SelectRows(string connectionString, string tableName, IEnumerable<IORMComparison> predicate);
+
+        string Enquote(string str);
+        string Unquote(string str);
+        IEnumerable<IRowDescriptor> GetAllTablesStructure(string connectionString);
+        IEnumerable<string> GetAllTablesName(string connectionString);
+    }
+}

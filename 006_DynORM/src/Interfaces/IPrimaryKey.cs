@@ -1,0 +1,6 @@
+namespace DynORM.Interfaces
+{
+    public interface IPrimaryKey : IRelation
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace DynORM.Interfaces
+{
+    public interface IPrimaryKeyDescriptor : IRelationDescriptor
+    {
+    }
+}

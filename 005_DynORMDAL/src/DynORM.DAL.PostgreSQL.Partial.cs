@@ -104,7 +104,9 @@ namespace DynORM.DAL
                     string.Format("DROP DATABASE {0}", Enquote(dbName)), con);
 
                 // PostgreSQL refuses to drop a database while other sessions are connected to it,
-                // and it throws if the database does not exist.
+                // so this process's pooled connections are closed first. It throws if the
+                // database does not exist.
+                NpgsqlConnection.ClearAllPools();
                 myCommand.ExecuteScalar();
             }
         }
@@ -547,7 +549,7 @@ namespace DynORM.DAL
                                                         FROM INFORMATION_SCHEMA.COLUMNS AS C
                                                         WHERE C.TABLE_NAME = '{0}' AND C.TABLE_SCHEMA='public' AND C.TABLE_CATALOG = '{1}'
                                                         AND NOT EXISTS (SELECT 1
-				                                                        FROM INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE AS CU
+				                                                        FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE AS CU
 				                                                        WHERE CU.COLUMN_NAME = C.COLUMN_NAME
 				                                                        AND CU.TABLE_CATALOG = C.TABLE_CATALOG
 				                                                        AND CU.TABLE_SCHEMA = C.TABLE_SCHEMA
@@ -587,7 +589,7 @@ namespace DynORM.DAL
                         object[] attributes = {
                             reader["NUMERIC_PRECISION"] is DBNull
                                 ? DEFAULT_NUMERIC_PRECISION
-                                : (byte) reader["NUMERIC_PRECISION"],
+                                : (int) reader["NUMERIC_PRECISION"],
                             reader["NUMERIC_SCALE"] is DBNull
                                 ? DEFAULT_NUMERIC_SCALE
                                 : (int) reader["NUMERIC_SCALE"]
@@ -1393,30 +1395,11 @@ namespace DynORM.DAL
 
                     // Criteria are joined with AND, and the value is appended after the operator.
                     strWhere = strWhere == string.Empty ? Enquote(criteria.FieldName) + operatorD : strWhere + " AND " + Enquote(criteria.FieldName) + operatorD;
-                    if(criteria.Value != null)
-                    {
-                        // The literal format follows the value's runtime type, using the same
-                        // rules as for row fields.
-                        Type cType = criteria.Value.GetType();
-                        if (cType == typeof(short) || cType == Types.GetCLRNullableType(typeof(short)) ||
-                            cType == typeof(int) || cType == Types.GetCLRNullableType(typeof(int)) ||
-                            cType == typeof(long) || cType == Types.GetCLRNullableType(typeof(long)))
-                            strWhere += string.Format("{0}", criteria.Value.ToString());
-                        if (cType == typeof (double) || cType == Types.GetCLRNullableType(typeof (double)))
-                            strWhere += string.Format("{0}", ((double)criteria.Value).ToString(System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")));
-                        if (cType == typeof (float) || cType == Types.GetCLRNullableType(typeof (float)))
-                            strWhere += string.Format("{0}", ((float)criteria.Value).ToString(System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")));
-                        if (cType == typeof (decimal) || cType == Types.GetCLRNullableType(typeof (decimal)))
-                            strWhere += string.Format("{0}", ((decimal)criteria.Value).ToString(System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")));
-                        if (cType == typeof (string) || cType == typeof (bool) ||
-                            cType == Types.GetCLRNullableType(typeof (bool)) ||
-                            cType == typeof (DateTime) || cType == Types.GetCLRNullableType(typeof (DateTime)) ||
-                            cType == typeof (Guid) || cType == Types.GetCLRNullableType(typeof (Guid)))
-                            strWhere += string.Format("'{0}'", EscapeLiteral(criteria.Value.ToString()));
-
-                    }
+                    // IN takes a list in parentheses: the items of an enumerable value, or the value alone.
+                    if (criteria.Condition == ORMComparisonOperator.In)
+                        strWhere += "(" + string.Join(", ", Comparison.Items(criteria.Value).Select(PredicateLiteral)) + ")";
                     else
-                        strWhere += "NULL";
+                        strWhere += PredicateLiteral(criteria.Value);
                 }
             }
             using (NpgsqlConnection conn = new NpgsqlConnection(connectionString))
@@ -1480,6 +1463,36 @@ namespace DynORM.DAL
         }
 
         #endregion //Select
+
+        private static string PredicateLiteral(object value)
+        {
+            string strWhere = string.Empty;
+            if(value != null)
+            {
+                // The literal format follows the value's runtime type, using the same
+                // rules as for row fields.
+                Type cType = value.GetType();
+                if (cType == typeof(short) || cType == Types.GetCLRNullableType(typeof(short)) ||
+                    cType == typeof(int) || cType == Types.GetCLRNullableType(typeof(int)) ||
+                    cType == typeof(long) || cType == Types.GetCLRNullableType(typeof(long)))
+                    strWhere += string.Format("{0}", value.ToString());
+                if (cType == typeof (double) || cType == Types.GetCLRNullableType(typeof (double)))
+                    strWhere += string.Format("{0}", ((double)value).ToString(System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")));
+                if (cType == typeof (float) || cType == Types.GetCLRNullableType(typeof (float)))
+                    strWhere += string.Format("{0}", ((float)value).ToString(System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")));
+                if (cType == typeof (decimal) || cType == Types.GetCLRNullableType(typeof (decimal)))
+                    strWhere += string.Format("{0}", ((decimal)value).ToString(System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")));
+                if (cType == typeof (string) || cType == typeof (bool) ||
+                    cType == Types.GetCLRNullableType(typeof (bool)) ||
+                    cType == typeof (DateTime) || cType == Types.GetCLRNullableType(typeof (DateTime)) ||
+                    cType == typeof (Guid) || cType == Types.GetCLRNullableType(typeof (Guid)))
+                    strWhere += string.Format("'{0}'", EscapeLiteral(value.ToString()));
+
+            }
+            else
+                strWhere += "NULL";
+            return strWhere;
+        }
 
         public string Enquote(string str)
         {

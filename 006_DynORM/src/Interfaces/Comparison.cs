@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace DynORM.Interfaces
@@ -15,6 +17,14 @@ namespace DynORM.Interfaces
         public string FieldName { get; private set; }
         public ORMComparisonOperator Condition { get; private set; }
         public object Value { get; private set; }
+
+        /// <summary>
+        /// The items an In comparison lists: those of an enumerable value, or the value alone.
+        /// </summary>
+        public static IEnumerable<object> Items(object value)
+        {
+            return value is IEnumerable && !(value is string) ? ((IEnumerable)value).Cast<object>() : new[] { value };
+        }
 
         public void CheckCorrespondenceToRowDescriptor(IRowDescriptor rowDescriptor)
         {

@@ -285,7 +285,7 @@ namespace DynORM.DAL
                     String.Format(@"SELECT CCU.COLUMN_NAME, C.DATA_TYPE, C.IS_NULLABLE 
                                                         FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE AS CCU
 						                                    INNER JOIN INFORMATION_SCHEMA.COLUMNS AS C
-						                                    ON CCU.TABLE_CATALOG = C.TABLE_CATALOG AND CCU.TABLE_SCHEMA = C.TABLE_SCHEMA AND CCU.TABLE_NAME = C.TABLE_NAME
+						                                    ON CCU.TABLE_CATALOG = C.TABLE_CATALOG AND CCU.TABLE_SCHEMA = C.TABLE_SCHEMA AND CCU.TABLE_NAME = C.TABLE_NAME AND CCU.COLUMN_NAME = C.COLUMN_NAME
                                                         WHERE CCU.TABLE_NAME = '{0}' AND CCU.TABLE_SCHEMA='{2}' AND CCU.TABLE_CATALOG = 'def'
                                                         AND CCU.CONSTRAINT_NAME = '{1}'", EscapeLiteral(tableName), EscapeLiteral(constraintName), EscapeLiteral(sb.Database));
 
@@ -609,13 +609,12 @@ namespace DynORM.DAL
                         var attrs = new object[] { dr["CHARACTER_MAXIMUM_LENGTH"] is DBNull ? DEFAULT_CHARACTER_MAXIMUM_LENGTH : (int)(UInt64)dr["CHARACTER_MAXIMUM_LENGTH"] };
                         fds.Add(new FieldDescriptor(Types.GetInstance(DBMSTypes.MySQL).DBTypeName2CLRType(columnDataType, isNullable), columnName, attrs));
                     }
-                    else if (columnDataType == "numeric")
+                    else if (columnDataType == "decimal")
                     {
-                        // NUMERIC_PRECISION is unboxed here as byte and NUMERIC_SCALE as int. A
-                        // boxed value can be unboxed only to its exact type, so these casts must
-                        // match what the provider returns for each column.
-                        var attrs = new object[] { dr["NUMERIC_PRECISION"] is DBNull ? DEFAULT_NUMERIC_PRECISION : (int)(byte)dr["NUMERIC_PRECISION"],
-                                                    dr["NUMERIC_SCALE"] is DBNull ? (int)DEFAULT_NUMERIC_SCALE : (int)dr["NUMERIC_SCALE"]};
+                        // The catalog reports NUMERIC_PRECISION and NUMERIC_SCALE as unsigned
+                        // 64-bit values; they are converted to int.
+                        var attrs = new object[] { dr["NUMERIC_PRECISION"] is DBNull ? DEFAULT_NUMERIC_PRECISION : Convert.ToInt32(dr["NUMERIC_PRECISION"]),
+                                                    dr["NUMERIC_SCALE"] is DBNull ? (int)DEFAULT_NUMERIC_SCALE : Convert.ToInt32(dr["NUMERIC_SCALE"])};
                         fds.Add(new FieldDescriptor(Types.GetInstance(DBMSTypes.MySQL)
                             .DBTypeName2CLRType(columnDataType, isNullable), columnName, attrs));
                     }
@@ -809,10 +808,12 @@ namespace DynORM.DAL
                 using (MySqlConnection conn = new MySqlConnection(connectionString))
                 {
                     conn.Open();
-                    // ALTER TABLE DROP with a bare name removes the constraint or index that
-                    // carries that name. DropPrimaryKeyConstraint also routes through here.
+                    // ALTER TABLE DROP with a bare name drops a column, so a foreign key is dropped
+                    // as FOREIGN KEY name, and the primary key, which MySQL always names PRIMARY,
+                    // as PRIMARY KEY. DropPrimaryKeyConstraint also routes through here.
                     string dropConstraint = String.Format(
-                                                        @"ALTER TABLE {0} DROP {1}", Enquote(rd.TableName), Enquote(rd.Name));
+                                                        @"ALTER TABLE {0} DROP {1}", Enquote(rd.TableName),
+                                                        rd.RelationType == RelationType.PrimaryKey ? "PRIMARY KEY" : "FOREIGN KEY " + Enquote(rd.Name));
 
                     MySqlCommand command = new MySqlCommand(dropConstraint, conn);
                     command.ExecuteNonQuery();
@@ -1790,8 +1791,6 @@ namespace DynORM.DAL
                         case ORMComparisonOperator.GreaterOrEqual:
                             insertConditionWord = " >= ";
                             break;
-                        // IN is given a single scalar literal of the listed types. Any other value
-                        // type appends nothing after the operator.
                         case ORMComparisonOperator.In:
                             insertConditionWord = " IN ";
                             break;
@@ -1824,57 +1823,11 @@ namespace DynORM.DAL
                         : predicateConstruction + " AND " + Enquote(pd.FieldName) + insertConditionWord;
 
 
-                    if (pd.Value != null)
-                    {
-                        // The literal form follows the runtime type of the value, not the column
-                        // type. For example, an int compared with a decimal column is written
-                        // without a decimal point.
-                        Type tp = pd.Value.GetType();
-
-                        if (tp == typeof(short) || tp == Types.GetCLRNullableType(typeof(short)) ||
-                        tp == typeof(int) || tp == Types.GetCLRNullableType(typeof(int)) ||
-                        tp == typeof(long) || tp == Types.GetCLRNullableType(typeof(long)))
-                        {
-                            predicateConstruction += string.Format("{0}",
-                                pd.Value.ToString());
-                        }
-                        if (tp == typeof(double) || tp == Types.GetCLRNullableType(typeof(double)))
-                        {
-                            predicateConstruction += string.Format("{0}",
-                                ((double)pd.Value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
-                        }
-                        if (tp == typeof(float) || tp == Types.GetCLRNullableType(typeof(float)))
-                        {
-                            predicateConstruction += string.Format("{0}",
-                                ((float)pd.Value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
-                        }
-                        if (tp == typeof(decimal) || tp == Types.GetCLRNullableType(typeof(decimal)))
-                        {
-                            predicateConstruction += string.Format("{0}",
-                                ((decimal)pd.Value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
-                        }
-                        if (tp == typeof(string))
-                        {
-                            predicateConstruction += string.Format("'{0}'", EscapeLiteral(pd.Value.ToString()));
-                        }
-                        if (tp == typeof(DateTime) || tp == Types.GetCLRNullableType(typeof(DateTime)))
-                        {
-                            predicateConstruction += string.Format("'{0}'",
-                                ((DateTime)pd.Value).ToString("yyyy-MM-dd HH:mm:ss"));
-                        }
-                        if (tp == typeof(bool) || tp == Types.GetCLRNullableType(typeof(bool)))
-                        {
-                            predicateConstruction += string.Format("{0}", ((bool)pd.Value ? 1 : 0));
-                        }
-                        if (tp == typeof(Guid) || tp == Types.GetCLRNullableType(typeof(Guid)))
-                        {
-                            predicateConstruction += string.Format("unhex('{0}')", ((Guid)pd.Value).ToString("N"));
-                        }
-                    }
+                    // IN takes a list in parentheses: the items of an enumerable value, or the value alone.
+                    if (pd.Condition == ORMComparisonOperator.In)
+                        predicateConstruction += "(" + string.Join(", ", Comparison.Items(pd.Value).Select(PredicateLiteral)) + ")";
                     else
-                    {
-                        predicateConstruction += "NULL";
-                    }
+                        predicateConstruction += PredicateLiteral(pd.Value);
                 }
             }
 
@@ -1990,6 +1943,63 @@ namespace DynORM.DAL
                     conn.Dispose();
             }
             return retVal;
+        }
+
+        private static string PredicateLiteral(object value)
+        {
+            string predicateConstruction = string.Empty;
+            if (value != null)
+            {
+                // The literal form follows the runtime type of the value, not the column
+                // type. For example, an int compared with a decimal column is written
+                // without a decimal point.
+                Type tp = value.GetType();
+
+                if (tp == typeof(short) || tp == Types.GetCLRNullableType(typeof(short)) ||
+                tp == typeof(int) || tp == Types.GetCLRNullableType(typeof(int)) ||
+                tp == typeof(long) || tp == Types.GetCLRNullableType(typeof(long)))
+                {
+                    predicateConstruction += string.Format("{0}",
+                        value.ToString());
+                }
+                if (tp == typeof(double) || tp == Types.GetCLRNullableType(typeof(double)))
+                {
+                    predicateConstruction += string.Format("{0}",
+                        ((double)value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
+                }
+                if (tp == typeof(float) || tp == Types.GetCLRNullableType(typeof(float)))
+                {
+                    predicateConstruction += string.Format("{0}",
+                        ((float)value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
+                }
+                if (tp == typeof(decimal) || tp == Types.GetCLRNullableType(typeof(decimal)))
+                {
+                    predicateConstruction += string.Format("{0}",
+                        ((decimal)value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
+                }
+                if (tp == typeof(string))
+                {
+                    predicateConstruction += string.Format("'{0}'", EscapeLiteral(value.ToString()));
+                }
+                if (tp == typeof(DateTime) || tp == Types.GetCLRNullableType(typeof(DateTime)))
+                {
+                    predicateConstruction += string.Format("'{0}'",
+                        ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss"));
+                }
+                if (tp == typeof(bool) || tp == Types.GetCLRNullableType(typeof(bool)))
+                {
+                    predicateConstruction += string.Format("{0}", ((bool)value ? 1 : 0));
+                }
+                if (tp == typeof(Guid) || tp == Types.GetCLRNullableType(typeof(Guid)))
+                {
+                    predicateConstruction += string.Format("unhex('{0}')", ((Guid)value).ToString("N"));
+                }
+            }
+            else
+            {
+                predicateConstruction += "NULL";
+            }
+            return predicateConstruction;
         }
 
         public string Enquote(string str)

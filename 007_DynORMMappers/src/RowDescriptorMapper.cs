@@ -17,8 +17,8 @@ namespace DynORM.Mappers
         #region Public methods
 
         /// <summary>
-        /// Any value other than MSSQL or PostgreSQL throws, so every public method here fails
-        /// before touching the database for an unsupported kind.
+        /// Any value other than MSSQL, PostgreSQL, MySQL or Oracle throws, so every public method
+        /// here fails before touching the database for an unsupported kind.
         /// </summary>
         public static IDAL ChooseDAL(DBMSTypes rdbmsKind)
         {
@@ -28,6 +28,10 @@ namespace DynORM.Mappers
                 result = new DAL_MSSQL();
             else if (rdbmsKind == DBMSTypes.PostgreSQL)
                 result = new DAL_PostgreSQL();
+            else if (rdbmsKind == DBMSTypes.MySQL)
+                result = new DAL_MySQL();
+            else if (rdbmsKind == DBMSTypes.Oracle)
+                result = new DAL_Oracle();
             else
                 throw new Exception("RDBMS type is not supported.");
 

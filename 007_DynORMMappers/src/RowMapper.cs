@@ -25,6 +25,10 @@ namespace DynORM.Mappers
                 result = new DAL_MSSQL();
             else if (rdbmsKind == DBMSTypes.PostgreSQL)
                 result = new DAL_PostgreSQL();
+            else if (rdbmsKind == DBMSTypes.MySQL)
+                result = new DAL_MySQL();
+            else if (rdbmsKind == DBMSTypes.Oracle)
+                result = new DAL_Oracle();
             else
                 throw new Exception("RDBMS type is not supported.");
 

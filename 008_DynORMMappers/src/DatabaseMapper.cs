@@ -8,14 +8,14 @@ using DynORM.Interfaces;
 namespace DynORM.Mappers
 {
     /// <summary>
-    /// Entry point that maps a whole in-memory database description to a SQL Server or PostgreSQL
-    /// database and back.
+    /// Entry point that maps a whole in-memory database description to a SQL Server, PostgreSQL,
+    /// MySQL or Oracle database and back.
     /// </summary>
     public static class DatabaseMapper
     {
         /// <summary>
-        /// Any kind other than MSSQL or POSTGRESQL throws, so every public operation fails before
-        /// touching a server for an unsupported type.
+        /// Any kind other than MSSQL, PostgreSQL, MySQL or Oracle throws, so every public operation
+        /// fails before touching a server for an unsupported type.
         /// </summary>
         public static IDAL ChooseDAL(DBMSTypes rdbmsKind)
         {
@@ -26,6 +26,10 @@ namespace DynORM.Mappers
 
             else if (rdbmsKind == DBMSTypes.PostgreSQL)
                 DAL = new DAL_PostgreSQL();
+            else if (rdbmsKind == DBMSTypes.MySQL)
+                DAL = new DAL_MySQL();
+            else if (rdbmsKind == DBMSTypes.Oracle)
+                DAL = new DAL_Oracle();
 
             else
                 throw new Exception("RDBMS type is not supported.");

@@ -180,3 +180,15 @@ namespace DynORM.Tests
         }
     }
 }
+
+namespace DynORM.Tests
+{
+    public class MySQLMapperJobs : MapperJobs
+    {
+        protected override DBMSTypes Engine { get { return DBMSTypes.MySQL; } }
+        protected override string ServerConnectionString
+        {
+            get { return Environment.GetEnvironmentVariable("DYNORM_MYSQL") ?? "Server=localhost;Port=3306;User ID=dynorm;Password=dynorm;Database=mysql;SslMode=Disabled"; }
+        }
+    }
+}

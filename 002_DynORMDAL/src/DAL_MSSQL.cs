@@ -108,6 +108,9 @@ namespace DynORM.DAL
             conn.Open();
 
             var createCommand = new SqlCommand(String.Format("DROP DATABASE {0}", Enquote(dbName)), conn);
+                // SQL Server refuses to drop a database in use, so this process's pooled
+                // connections to it are closed first.
+                SqlConnection.ClearAllPools();
                 createCommand.ExecuteScalar();
             }
         }
@@ -1372,28 +1375,11 @@ namespace DynORM.DAL
                     }
                     where = where == string.Empty ? Enquote(comparison.FieldName) + compSyntaxis : where + " AND " + Enquote(comparison.FieldName) + compSyntaxis;
 
-                    if (comparison.Value != null)
-                    {
-                        // The literal's format is chosen from the runtime type of the value, not
-                        // from the column's type.
-                        var type = comparison.Value.GetType();
-                        if (type == typeof(Int16) || type == Types.GetCLRNullableType(typeof(Int16)))
-                            where += string.Format("{0}", ((object)comparison.Value).ToString());
-                        if (type == typeof(Int32) || type == Types.GetCLRNullableType(typeof(Int32)))
-                            where += string.Format("{0}", ((object)comparison.Value).ToString());
-                        if (type == typeof(Int64) || type == Types.GetCLRNullableType(typeof(Int64)))
-                            where += string.Format("{0}", ((object)comparison.Value).ToString());
-                        if (type == typeof(Double) || type == Types.GetCLRNullableType(typeof(Double)))
-                            where += string.Format("{0}", ((Double)comparison.Value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
-                        if (type == typeof(Single) || type == Types.GetCLRNullableType(typeof(Single)))
-                            where += string.Format("{0}", ((Single)comparison.Value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
-                        if (type == typeof(Decimal) || type == Types.GetCLRNullableType(typeof(Decimal)))
-                            where += string.Format("{0}", ((Decimal)comparison.Value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
-                        if (type == typeof(String) || type == typeof(Boolean) || type == Types.GetCLRNullableType(typeof(Boolean)) ||
-                            type == typeof(DateTime) || type == Types.GetCLRNullableType(typeof(DateTime)) || type == typeof(Guid) || type == Types.GetCLRNullableType(typeof(Guid)))
-                            where += string.Format("'{0}'", EscapeLiteral(((object)comparison.Value).ToString()));
-                    }
-                    else where += "NULL";
+                    // IN takes a list in parentheses: the items of an enumerable value, or the value alone.
+                    if (comparison.Condition == ORMComparisonOperator.In)
+                        where += "(" + string.Join(", ", Comparison.Items(comparison.Value).Select(PredicateLiteral)) + ")";
+                    else
+                        where += PredicateLiteral(comparison.Value);
                 }
             }
 
@@ -1458,6 +1444,34 @@ namespace DynORM.DAL
         /// Wraps the name in brackets and doubles any closing bracket, so "a]b" becomes "[a]]b]". A
         /// null name gives "[]".
         /// </summary>
+        private static string PredicateLiteral(object value)
+        {
+            string where = string.Empty;
+            if (value != null)
+            {
+                // The literal's format is chosen from the runtime type of the value, not
+                // from the column's type.
+                var type = value.GetType();
+                if (type == typeof(Int16) || type == Types.GetCLRNullableType(typeof(Int16)))
+                    where += string.Format("{0}", ((object)value).ToString());
+                if (type == typeof(Int32) || type == Types.GetCLRNullableType(typeof(Int32)))
+                    where += string.Format("{0}", ((object)value).ToString());
+                if (type == typeof(Int64) || type == Types.GetCLRNullableType(typeof(Int64)))
+                    where += string.Format("{0}", ((object)value).ToString());
+                if (type == typeof(Double) || type == Types.GetCLRNullableType(typeof(Double)))
+                    where += string.Format("{0}", ((Double)value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
+                if (type == typeof(Single) || type == Types.GetCLRNullableType(typeof(Single)))
+                    where += string.Format("{0}", ((Single)value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
+                if (type == typeof(Decimal) || type == Types.GetCLRNullableType(typeof(Decimal)))
+                    where += string.Format("{0}", ((Decimal)value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
+                if (type == typeof(String) || type == typeof(Boolean) || type == Types.GetCLRNullableType(typeof(Boolean)) ||
+                    type == typeof(DateTime) || type == Types.GetCLRNullableType(typeof(DateTime)) || type == typeof(Guid) || type == Types.GetCLRNullableType(typeof(Guid)))
+                    where += string.Format("'{0}'", EscapeLiteral(((object)value).ToString()));
+            }
+            else where += "NULL";
+            return where;
+        }
+
         public string Enquote(string str)
         {
             return String.Format("[{0}]", str == null ? null : str.Replace("]", "]]"));

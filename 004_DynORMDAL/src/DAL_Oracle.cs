@@ -40,7 +40,8 @@ namespace DynORM.DAL
         public string ChangeDBInConnectionString(string connectionString, string databaseName)
         {
             OracleConnectionStringBuilder sqlsb = new OracleConnectionStringBuilder(connectionString);
-            sqlsb.DataSource = databaseName;
+            // A database is a user (schema) in Oracle, as CreateDB and DropDB treat it.
+            sqlsb.UserID = databaseName;
             return sqlsb.ConnectionString;
         }
         public bool TryConnect(string connectionString)
@@ -1158,7 +1159,7 @@ namespace DynORM.DAL
                                     }
                                     else
                                     {
-                                        fdPK.Add(i, new Field(fd, (decimal)(double)(double)dataReader[fd.FieldName]));
+                                        fdPK.Add(i, new Field(fd, (decimal)dataReader[fd.FieldName]));
                                     }
                                 }
                                 else
@@ -1196,8 +1197,8 @@ namespace DynORM.DAL
                                     }
                                     else
                                     {
-                                        fdPK.Add(i, new Field(fd, (decimal)(double)(double)dataReader[fd.FieldName]));
-                                        refFdPK.Add(i, new Field(fdRef, (decimal)(double)(double)dataReader[fd.FieldName]));
+                                        fdPK.Add(i, new Field(fd, (decimal)dataReader[fd.FieldName]));
+                                        refFdPK.Add(i, new Field(fdRef, (decimal)dataReader[fd.FieldName]));
                                     }
                                 }
                                 else
@@ -1230,7 +1231,7 @@ namespace DynORM.DAL
                             }
                             else
                             {
-                                fields.Add(new Field(item, (decimal)(double)(double)dataReader[item.FieldName]));
+                                fields.Add(new Field(item, (decimal)dataReader[item.FieldName]));
                             }
                         }
                         else if (item.FieldType == typeof(bool) || item.FieldType == Types.GetCLRNullableType(typeof(bool)))
@@ -1334,7 +1335,7 @@ namespace DynORM.DAL
                                     }
                                     else
                                     {
-                                        fdPK.Add(i, new Field(fd, (decimal)(double)(double)dataReader[fd.FieldName]));
+                                        fdPK.Add(i, new Field(fd, (decimal)dataReader[fd.FieldName]));
                                     }
                                 }
                                 else
@@ -1372,8 +1373,8 @@ namespace DynORM.DAL
                                     }
                                     else
                                     {
-                                        fdPK.Add(i, new Field(fd, (decimal)(double)(double)dataReader[fd.FieldName]));
-                                        refFdPK.Add(i, new Field(fdRef, (decimal)(double)(double)dataReader[fd.FieldName]));
+                                        fdPK.Add(i, new Field(fd, (decimal)dataReader[fd.FieldName]));
+                                        refFdPK.Add(i, new Field(fdRef, (decimal)dataReader[fd.FieldName]));
                                     }
                                 }
                                 else
@@ -1406,7 +1407,7 @@ namespace DynORM.DAL
                             }
                             else
                             {
-                                fields.Add(new Field(item, (decimal)(double)(double)dataReader[item.FieldName]));
+                                fields.Add(new Field(item, (decimal)dataReader[item.FieldName]));
                             }
                         }
                         else if (item.FieldType == typeof(bool) || item.FieldType == Types.GetCLRNullableType(typeof(bool)))
@@ -1530,48 +1531,11 @@ namespace DynORM.DAL
                     }
 
                     predicates = predicates == string.Empty ? Enquote(cond.FieldName) + oper : predicates + " AND " + Enquote(cond.FieldName) + oper;
-                    if (cond.Value != null)
-                    {
-                        Type valueType = cond.Value.GetType();
-                        if (valueType == typeof(short) || valueType == Types.GetCLRNullableType(typeof(short)) ||
-                            valueType == typeof(int) || valueType == Types.GetCLRNullableType(typeof(int)) ||
-                            valueType == typeof(long) || valueType == Types.GetCLRNullableType(typeof(long)))
-                        {
-                            predicates += string.Format("{0}", cond.Value.ToString());
-                        }
-                        if (valueType == typeof(double) || valueType == Types.GetCLRNullableType(typeof(double)))
-                        {
-                            predicates += string.Format("{0}", ((double)cond.Value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
-                        }
-                        if (valueType == typeof(float) || valueType == Types.GetCLRNullableType(typeof(float)))
-                        {
-                            predicates += string.Format("{0}", ((float)cond.Value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
-                        }
-                        if (valueType == typeof(decimal) || valueType == Types.GetCLRNullableType(typeof(decimal)))
-                        {
-                            predicates += string.Format("{0}", ((decimal)cond.Value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
-                        }
-                        if (valueType == typeof(string))
-                        {
-                            predicates += string.Format("'{0}'", cond.Value.ToString().Replace("'", "''"));
-                        }
-                        if (valueType == typeof(DateTime) || valueType == Types.GetCLRNullableType(typeof(DateTime)))
-                        {
-                            predicates += string.Format("to_date('{0}', 'YYYY-MM-DD HH24:MI:SS')", ((DateTime)cond.Value).ToString("yyyy-MM-dd HH:mm:ss"));
-                        }
-                        if (valueType == typeof(bool) || valueType == Types.GetCLRNullableType(typeof(bool)))
-                        {
-                            predicates += string.Format("'{0}'", ((bool)cond.Value ? 'Y' : 'N'));
-                        }
-                        if (valueType == typeof(Guid) || valueType == Types.GetCLRNullableType(typeof(Guid)))
-                        {
-                            predicates += string.Format("'{0}'", ((Guid)cond.Value).ToString("N").ToUpper());
-                        }
-                    }
+                    // IN takes a list in parentheses: the items of an enumerable value, or the value alone.
+                    if (cond.Condition == ORMComparisonOperator.In)
+                        predicates += "(" + string.Join(", ", Comparison.Items(cond.Value).Select(PredicateLiteral)) + ")";
                     else
-                    {
-                        predicates += "NULL";
-                    }
+                        predicates += PredicateLiteral(cond.Value);
                 }
             }
             OracleConnection connection = new OracleConnection(connectionString);
@@ -1625,7 +1589,7 @@ namespace DynORM.DAL
                                     }
                                     else
                                     {
-                                        fdPK.Add(i, new Field(fd, (decimal)(double)(double)dataReader[fd.FieldName]));
+                                        fdPK.Add(i, new Field(fd, (decimal)dataReader[fd.FieldName]));
                                     }
                                 }
                                 else
@@ -1663,8 +1627,8 @@ namespace DynORM.DAL
                                     }
                                     else
                                     {
-                                        fdPK.Add(i, new Field(fd, (decimal)(double)(double)dataReader[fd.FieldName]));
-                                        refFdPK.Add(i, new Field(fdRef, (decimal)(double)(double)dataReader[fd.FieldName]));
+                                        fdPK.Add(i, new Field(fd, (decimal)dataReader[fd.FieldName]));
+                                        refFdPK.Add(i, new Field(fdRef, (decimal)dataReader[fd.FieldName]));
                                     }
                                 }
                                 else
@@ -1697,7 +1661,7 @@ namespace DynORM.DAL
                             }
                             else
                             {
-                                fields.Add(new Field(item, (decimal)(double)(double)dataReader[item.FieldName]));
+                                fields.Add(new Field(item, (decimal)dataReader[item.FieldName]));
                             }
                         }
                         else if (item.FieldType == typeof(bool) || item.FieldType == Types.GetCLRNullableType(typeof(bool)))
@@ -1725,6 +1689,54 @@ namespace DynORM.DAL
                     connection.Dispose();
             }
             return resultRows;
+        }
+
+        private static string PredicateLiteral(object value)
+        {
+            string predicates = string.Empty;
+            if (value != null)
+            {
+                Type valueType = value.GetType();
+                if (valueType == typeof(short) || valueType == Types.GetCLRNullableType(typeof(short)) ||
+                    valueType == typeof(int) || valueType == Types.GetCLRNullableType(typeof(int)) ||
+                    valueType == typeof(long) || valueType == Types.GetCLRNullableType(typeof(long)))
+                {
+                    predicates += string.Format("{0}", value.ToString());
+                }
+                if (valueType == typeof(double) || valueType == Types.GetCLRNullableType(typeof(double)))
+                {
+                    predicates += string.Format("{0}", ((double)value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
+                }
+                if (valueType == typeof(float) || valueType == Types.GetCLRNullableType(typeof(float)))
+                {
+                    predicates += string.Format("{0}", ((float)value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
+                }
+                if (valueType == typeof(decimal) || valueType == Types.GetCLRNullableType(typeof(decimal)))
+                {
+                    predicates += string.Format("{0}", ((decimal)value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
+                }
+                if (valueType == typeof(string))
+                {
+                    predicates += string.Format("'{0}'", value.ToString().Replace("'", "''"));
+                }
+                if (valueType == typeof(DateTime) || valueType == Types.GetCLRNullableType(typeof(DateTime)))
+                {
+                    predicates += string.Format("to_date('{0}', 'YYYY-MM-DD HH24:MI:SS')", ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss"));
+                }
+                if (valueType == typeof(bool) || valueType == Types.GetCLRNullableType(typeof(bool)))
+                {
+                    predicates += string.Format("'{0}'", ((bool)value ? 'Y' : 'N'));
+                }
+                if (valueType == typeof(Guid) || valueType == Types.GetCLRNullableType(typeof(Guid)))
+                {
+                    predicates += string.Format("'{0}'", ((Guid)value).ToString("N").ToUpper());
+                }
+            }
+            else
+            {
+                predicates += "NULL";
+            }
+            return predicates;
         }
 
         public string Enquote(string str)

@@ -50,7 +50,7 @@ namespace DynORM.Mappers
 
         public static void CreateDatabase(string connectionString, DBMSTypes rdbmsType, IORMDatabase db, bool createDB, bool fillTables)
         {
-            if (createDB) CreateDB(connectionString, rdbmsType, db.DBName);
+            if (createDB) CreateDB(connectionString, rdbmsType, db.DBName, db.AuxDatas.ToArray());
 
             // Tables and rows are written through a connection string pointed at the target
             // database; the original string is only used to create that database.
@@ -95,10 +95,14 @@ namespace DynORM.Mappers
             DAL.DropDB(connectionString, dbName);
         }
 
-        private static void CreateDB(string connectionString, DBMSTypes rdbmsType, string dbName)
+        /// <summary>
+        /// auxData is the database's AuxDatas, which hold what an engine needs beyond the name
+        /// (Oracle: the new user's password, then SYS's).
+        /// </summary>
+        private static void CreateDB(string connectionString, DBMSTypes rdbmsType, string dbName, params string[] auxData)
         {
             IDAL DAL = ChooseDAL(rdbmsType);
-            DAL.CreateDB(connectionString, dbName);
+            DAL.CreateDB(connectionString, dbName, auxData);
         }
 
         private static void CreateTables(string connectionString, DBMSTypes rdbmsType, IEnumerable<IRowDescriptor> tables)

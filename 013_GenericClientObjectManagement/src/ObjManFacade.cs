@@ -195,12 +195,12 @@ namespace GenericClient.ObjectManagement
                 var fkFields = new List<IField>();
                 var fkRefFields = new List<IField>();
 
-                foreach (var rd in fk.FieldDescriptors)
+                foreach (var rd in fk.FieldDescriptors.Values)
                 {
                     fkFields.Add(new Field(rd, null));
                 }
 
-                foreach (var rd in fk.RelatedFieldDescriptors)
+                foreach (var rd in fk.RelatedFieldDescriptors.Values)
                 {
                     fkRefFields.Add(new Field(rd, null));
                 }

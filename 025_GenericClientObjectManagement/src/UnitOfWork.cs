@@ -152,7 +152,7 @@ namespace GenericClient.ObjectManagement
 
             foreach (var rd in rowDescriptorsNew)
             {
-                RowDescriptorMapper.Store(connection.ConnectionStringToDataBase, connection.DBMSType, rd, true);
+                RowDescriptorMapper.Store(connection.ConnectionStringToDataBase, connection.DBMSType, rd);
                 // A stored table is moved to clean, so a later RegisterNew for the same table name
                 // throws instead of creating it twice.
                 rowDescriptorsClean.Add(rd);
@@ -168,7 +168,7 @@ namespace GenericClient.ObjectManagement
 
             foreach (var rd in rowDescriptorsDirty)
             {
-                RowDescriptorMapper.Store(connection.ConnectionStringToDataBase, connection.DBMSType, rd, true);
+                RowDescriptorMapper.Store(connection.ConnectionStringToDataBase, connection.DBMSType, rd);
                 rowDescriptorsClean.Add(rd);
             }
             rowDescriptorsDirty.Clear();
@@ -180,7 +180,7 @@ namespace GenericClient.ObjectManagement
             }
             rowsDirty.Clear();
 
-            // Deleted rows are not added to clean, so after commit they report state None.
+            // Deleted rows are not added to clean, so after commit they report state Unknown.
             foreach (var r in rowsDeleted)
                 RowMapper.RowDelete(connection.ConnectionStringToDataBase, connection.DBMSType, r);
             rowsDeleted.Clear();
@@ -239,7 +239,7 @@ namespace GenericClient.ObjectManagement
         /// <summary>
         /// States are checked in a fixed order, New, Clean, Deleted, Dirty, and the first match
         /// wins. The Register methods keep a key in at most one list, so the order only matters if
-        /// the lists were changed some other way. None means the unit of work does not track the
+        /// the lists were changed some other way. Unknown means the unit of work does not track the
         /// object.
         /// </summary>
         public Interfaces.Enums.StateInUoW GetState(IRow row)
@@ -253,7 +253,7 @@ namespace GenericClient.ObjectManagement
             if (IsDirty(row))
                 return Interfaces.Enums.StateInUoW.Dirty;
 
-            return Interfaces.Enums.StateInUoW.None;
+            return Interfaces.Enums.StateInUoW.Unknown;
         }
 
         public Interfaces.Enums.StateInUoW GetState(IRowDescriptor rowDescriptor)
@@ -267,7 +267,7 @@ namespace GenericClient.ObjectManagement
             if (IsDirty(rowDescriptor))
                 return Interfaces.Enums.StateInUoW.Dirty;
 
-            return Interfaces.Enums.StateInUoW.None;
+            return Interfaces.Enums.StateInUoW.Unknown;
         }
     }
 }

@@ -31,6 +31,14 @@ namespace DynORM.ValueObjects
         }
 
         /// <summary>
+        /// The fields in order take the positions 0, 1, 2..., and so do the related fields.
+        /// </summary>
+        public ForeignKey(string tableName, IEnumerable<IField> fields, string relatedTableName, IEnumerable<IField> relatedFields, string name = null)
+            : this(tableName, PrimaryKey.Positions(fields), relatedTableName, PrimaryKey.Positions(relatedFields), name)
+        {
+        }
+
+        /// <summary>
         /// Two values for each field: first the local fields' values, then the related fields'
         /// values, each in ascending order of the fields' positions.
         /// </summary>

@@ -51,14 +51,13 @@ namespace DynORM.ValueObjects
         }
 
         /// <summary>
-        /// Checks what every relation descriptor must have: a table, a name, and sound fields.
+        /// Checks what every relation descriptor must have: a table and sound fields. A key's name
+        /// names its constraint when a table is created; a key of values may have none.
         /// </summary>
         public static CheckIntegrityResult CheckRelation(string kind, string tableName, string name, IDictionary<int, IFieldDescriptor> fields)
         {
             if (string.IsNullOrEmpty(tableName))
                 return new CheckIntegrityResult(false, kind + " has no TableName.");
-            if (string.IsNullOrEmpty(name))
-                return new CheckIntegrityResult(false, kind + " of table " + tableName + " has no Name.");
             if (fields == null || fields.Count == 0)
                 return new CheckIntegrityResult(false, kind + " " + name + " has no fields.");
             foreach (var fd in fields.Values)

@@ -23,6 +23,19 @@ namespace DynORM.ValueObjects
         }
 
         /// <summary>
+        /// The fields in order take the positions 0, 1, 2...
+        /// </summary>
+        public PrimaryKey(string tableName, IEnumerable<IField> fields, string name = null)
+            : this(tableName, Positions(fields), name)
+        {
+        }
+
+        internal static IDictionary<int, IField> Positions(IEnumerable<IField> fields)
+        {
+            return fields.Select((f, i) => new KeyValuePair<int, IField>(i, f)).ToDictionary(kv => kv.Key, kv => kv.Value);
+        }
+
+        /// <summary>
         /// One value for each key field, in ascending order of the fields' positions.
         /// </summary>
         public PrimaryKey(IPrimaryKeyDescriptor pkd, params object[] values)

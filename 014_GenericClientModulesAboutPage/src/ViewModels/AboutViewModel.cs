@@ -4,7 +4,7 @@ namespace GenericClient.Modules.AboutPage.ViewModels
     /// <summary>
     /// Has no state of its own; its type is what lets the module find an already open About page.
     /// </summary>
-    internal class AboutViewModel : ViewModelBase
+    public class AboutViewModel : ViewModelBase
     {
         public AboutViewModel()
         {

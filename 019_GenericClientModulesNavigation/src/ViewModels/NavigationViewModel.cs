@@ -10,7 +10,7 @@ namespace GenericClient.Modules.Navigation.ViewModels
     /// Pane view model bound to the connection current when it was created; later connection
     /// changes do not rebind it.
     /// </summary>
-    class NavigationViewModel : ViewModelBase
+    public class NavigationViewModel : ViewModelBase
     {
         private IEventHub eventHub;
         private IConnectionsManager connectionManager;

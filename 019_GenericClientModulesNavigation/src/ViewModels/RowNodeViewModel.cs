@@ -21,11 +21,11 @@ namespace GenericClient.Modules.Navigation.ViewModels
         {
             // The parent relation holds the row's key fields; the title lists their values, e.g.
             // key 5 and 7 gives "Orders 5; 7; ".
-            var parentur = row.Relations.FirstOrDefault(r => r.RelationType == RelationType.Parent);
+            var parentur = row.Relations.FirstOrDefault(r => r.RelationType == RelationType.PrimaryKey);
 
             var name = string.Empty;
             // Throws if the row has no parent relation, since FirstOrDefault then returns null.
-            foreach (var field in parentur.Fields)
+            foreach (var field in parentur.Fields.Values)
                 name += field.FieldValue.ToString() + "; ";
 
             Title = row.TableName + " " + name;
@@ -53,7 +53,7 @@ namespace GenericClient.Modules.Navigation.ViewModels
         /// </summary>
         public override object GetBLLObject()
         {
-            var primaryKey = (from r in relations where r.RelationType == RelationType.Parent select r).FirstOrDefault();
+            var primaryKey = (from r in relations where r.RelationType == RelationType.PrimaryKey select r).FirstOrDefault();
 
             return mapper.Retrieve(primaryKey);
         }

@@ -1,0 +1,8 @@
+using GenericClient.Interfaces;
+
+namespace GenericClient.Modules.AboutPage
+{
+    public interface IAboutPageModule : IModule
+    {
+    }
+}

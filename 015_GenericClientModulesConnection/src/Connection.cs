@@ -2,7 +2,7 @@ using System;
 using GenericClient.ObjectManagement;
 using GenericClient.Interfaces;
 using DynORM.Enums;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using Npgsql;
 namespace GenericClient.Modules.Connection
 {
@@ -61,7 +61,7 @@ namespace GenericClient.Modules.Connection
         {
             get
             {
-                if (dbmsType == DBMSTypes.MicrosoftSQL)
+                if (dbmsType == DBMSTypes.MSSQL)
                 {
                     SqlConnectionStringBuilder dataBaseLevel = new SqlConnectionStringBuilder(connectionStringToDataBase);
                     // Only the literal "." counts as local for SQL Server; "localhost" or
@@ -71,7 +71,7 @@ namespace GenericClient.Modules.Connection
                     else
                         return dataBaseLevel.DataSource;
                 }
-                if (dbmsType == DBMSTypes.Postgre)
+                if (dbmsType == DBMSTypes.PostgreSQL)
                 {
                     NpgsqlConnectionStringBuilder dataBaseLevel = new NpgsqlConnectionStringBuilder(connectionStringToDataBase);
                     if (dataBaseLevel.Host == "127.0.0.1")
@@ -93,12 +93,12 @@ namespace GenericClient.Modules.Connection
         {
             get
             {
-                if (dbmsType == DBMSTypes.MicrosoftSQL)
+                if (dbmsType == DBMSTypes.MSSQL)
                 {
                     SqlConnectionStringBuilder dataBaseLevel = new SqlConnectionStringBuilder(connectionStringToDataBase);
                     return dataBaseLevel.InitialCatalog;
                 }
-                if (dbmsType == DBMSTypes.Postgre)
+                if (dbmsType == DBMSTypes.PostgreSQL)
                 {
                     NpgsqlConnectionStringBuilder dataBaseLevel = new NpgsqlConnectionStringBuilder(connectionStringToDataBase);
                     return dataBaseLevel.Database;

@@ -1,5 +1,4 @@
 using System.Windows;
-using GenericClient.Mapper;
 using GenericClient.Interfaces;
 namespace GenericClient.Modules.Connection
 {

@@ -2,6 +2,7 @@ using System;
 using DynORM.Interfaces;
 using GenericClient.Interfaces;
 using DynORM.ValueObjects;
+using DynORM.TypeMappingSubsystem;
 using System.Globalization;
 
 namespace GenericClient.Modules.MainWorkspace.ViewModels
@@ -87,7 +88,7 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
                         }
 
                     if(this.fieldType == typeof(Guid) || 
-                       this.fieldType == AuxTypes.GetCLRNullableType(typeof(Guid)))
+                       this.fieldType == Types.GetCLRNullableType(typeof(Guid)))
                         {
                         Guid guidVal;
                         if(Guid.TryParse(val, out guidVal) == false)
@@ -101,7 +102,7 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
                         }
 
                     if(this.fieldType == typeof(DateTime) ||
-                       this.fieldType == AuxTypes.GetCLRNullableType(typeof(DateTime)))
+                       this.fieldType == Types.GetCLRNullableType(typeof(DateTime)))
                         {
                         DateTime dateVal;
                         if(DateTime.TryParse(val, out dateVal) == false)
@@ -112,7 +113,7 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
                         }
 
                     if(this.fieldType == typeof(int) ||
-                       this.fieldType == AuxTypes.GetCLRNullableType(typeof(int)))
+                       this.fieldType == Types.GetCLRNullableType(typeof(int)))
                         {
                         int intVal;
                         if(int.TryParse(val, out intVal) == false)
@@ -122,7 +123,7 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
                         fieldValue = intVal;
                         }
                     if(this.fieldType == typeof(short) ||
-                       this.fieldType == AuxTypes.GetCLRNullableType(typeof(short)))
+                       this.fieldType == Types.GetCLRNullableType(typeof(short)))
                         {
                         short shortVal;
                         if(short.TryParse(val, out shortVal) == false)
@@ -132,7 +133,7 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
                         fieldValue = shortVal;
                         }
                     if(this.fieldType == typeof(long) ||
-                       this.fieldType == AuxTypes.GetCLRNullableType(typeof(long)))
+                       this.fieldType == Types.GetCLRNullableType(typeof(long)))
                         {
                         long longVal;
                         if(long.TryParse(val, out longVal) == false)
@@ -143,7 +144,7 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
                         }
 
                     if(this.fieldType == typeof(bool) ||
-                       this.fieldType == AuxTypes.GetCLRNullableType(typeof(bool)))
+                       this.fieldType == Types.GetCLRNullableType(typeof(bool)))
                         {
                         bool boolVal;
                         if(bool.TryParse(val, out boolVal) == false)
@@ -156,7 +157,7 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
                     // Decimal, double and float are parsed with NumberStyles.Any and en-GB culture
                     // whatever the user's locale, so "1,234.5" gives 1234.5 while "1,5" gives 15.
                     if (this.fieldType == typeof(decimal) ||
-                        this.fieldType == AuxTypes.GetCLRNullableType(typeof(decimal)))
+                        this.fieldType == Types.GetCLRNullableType(typeof(decimal)))
                         {
                         decimal decVal;
                         NumberStyles styles = NumberStyles.Any;
@@ -169,7 +170,7 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
                         }
 
                     if (this.fieldType == typeof(double) ||
-                        this.fieldType == AuxTypes.GetCLRNullableType(typeof(double)))
+                        this.fieldType == Types.GetCLRNullableType(typeof(double)))
                         {
                         double dblVal;
                         NumberStyles styles = NumberStyles.Any;
@@ -182,7 +183,7 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
                         }
 
                     if (this.fieldType == typeof(float) ||
-                        this.fieldType == AuxTypes.GetCLRNullableType(typeof(float)))
+                        this.fieldType == Types.GetCLRNullableType(typeof(float)))
                         {
                         float fltVal;
                         NumberStyles styles = NumberStyles.Any;

@@ -26,7 +26,7 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
             name = BLLRef.Name;
             relationType = BLLRef.RelationType;
 
-            foreach (IField field in BLLRef.Fields)
+            foreach (IField field in BLLRef.Fields.Values)
                 fields.Add(new FieldViewModel(field));
 
             // Only a foreign key has a related table and related fields. For a primary key they
@@ -34,7 +34,7 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
             if (relationType == RelationType.ForeignKey)
             {
                 relatedTableName = ((IForeignKey)BLLRef).RelatedTableName;
-                foreach (IField field in ((IForeignKey)BLLRef).RelatedFields)
+                foreach (IField field in ((IForeignKey)BLLRef).RelatedFields.Values)
                     relatedFields.Add(new FieldViewModel(field));
             }
         }

@@ -5,6 +5,7 @@ using System.Collections.ObjectModel;
 using DynORM.Interfaces;
 using System.Windows.Input;
 using DynORM.ValueObjects;
+using DynORM.TypeMappingSubsystem;
 
 namespace GenericClient.Modules.MainWorkspace.ViewModels
 {
@@ -130,9 +131,9 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
             {
                 // Each value type is listed together with its nullable counterpart. String appears
                 // only once because it is a reference type.
-                return new ObservableCollection<string>() { typeof(Guid).ToString(),        AuxTypes.GetCLRNullableType(typeof(Guid)).ToString(),        typeof(DateTime).ToString(),    AuxTypes.GetCLRNullableType(typeof(DateTime)).ToString(),        typeof(int).ToString(),         AuxTypes.GetCLRNullableType(typeof(int)).ToString(),
-                                                                typeof(short).ToString(),   AuxTypes.GetCLRNullableType(typeof(short)).ToString(),       typeof(long).ToString(),        AuxTypes.GetCLRNullableType(typeof(long)).ToString(),       typeof(string).ToString(),      typeof(bool).ToString(),        AuxTypes.GetCLRNullableType(typeof(bool)).ToString(),
-                                                                typeof(decimal).ToString(), AuxTypes.GetCLRNullableType(typeof(decimal)).ToString(),    typeof(double).ToString(),      AuxTypes.GetCLRNullableType(typeof(double)).ToString(),     typeof(float).ToString(),       AuxTypes.GetCLRNullableType(typeof(float)).ToString()};
+                return new ObservableCollection<string>() { typeof(Guid).ToString(),        Types.GetCLRNullableType(typeof(Guid)).ToString(),        typeof(DateTime).ToString(),    Types.GetCLRNullableType(typeof(DateTime)).ToString(),        typeof(int).ToString(),         Types.GetCLRNullableType(typeof(int)).ToString(),
+                                                                typeof(short).ToString(),   Types.GetCLRNullableType(typeof(short)).ToString(),       typeof(long).ToString(),        Types.GetCLRNullableType(typeof(long)).ToString(),       typeof(string).ToString(),      typeof(bool).ToString(),        Types.GetCLRNullableType(typeof(bool)).ToString(),
+                                                                typeof(decimal).ToString(), Types.GetCLRNullableType(typeof(decimal)).ToString(),    typeof(double).ToString(),      Types.GetCLRNullableType(typeof(double)).ToString(),     typeof(float).ToString(),       Types.GetCLRNullableType(typeof(float)).ToString()};
             }
         }
 

@@ -23,10 +23,10 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
             {
             // Assumes a primary relation exists; without one the loop below throws
             // NullReferenceException.
-            IRelation primaryRelationRef = BLLRef.Relations.FirstOrDefault(r => r.RelationType == RelationType.Primary);
+            IRelation primaryRelationRef = BLLRef.Relations.FirstOrDefault(r => r.RelationType == RelationType.PrimaryKey);
 
             string pkValues = string.Empty;
-            foreach (IField field in primaryRelationRef.Fields)
+            foreach (IField field in primaryRelationRef.Fields.Values)
                 {
                 if (field.FieldValue != null)
                     {
@@ -66,7 +66,7 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
         /// </summary>
         public void OnUpdateRow()
             {
-            IRow row = base.Connection.ObjManFacade.Retrieve((IPrimaryKey)Relations.First(r => r.RelationType == RelationType.Primary).GetBLLObject());
+            IRow row = base.Connection.ObjManFacade.Retrieve((IPrimaryKey)Relations.First(r => r.RelationType == RelationType.PrimaryKey).GetBLLObject());
             this.UpdateValues(row);
             base.Connection.ObjManFacade.Update(row);
             try
@@ -118,15 +118,15 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
 
             foreach (IForeignKey oldForeignKey in oldRow.ForeignKeys.ToList())
                 {
-                foreach (RelationViewModel relationViewModel in this.Relations.Where(rvm => rvm.RelationType == RelationType.Foreign).ToList())
+                foreach (RelationViewModel relationViewModel in this.Relations.Where(rvm => rvm.RelationType == RelationType.ForeignKey).ToList())
                     {
                     // Foreign keys are matched by ForeignKey equality and then each field by
                     // descriptor; values come from freshly built relation objects.
                     if (((ForeignKey)relationViewModel.GetBLLObject()) == (ForeignKey)oldForeignKey)
                         {
-                        foreach (IField oldForeignField in ((IRelation)oldForeignKey).Fields.ToList())
+                        foreach (IField oldForeignField in ((IRelation)oldForeignKey).Fields.Values.ToList())
                             {
-                            foreach (IField viewModelField in relationViewModel.GetBLLObject().Fields.ToList())
+                            foreach (IField viewModelField in relationViewModel.GetBLLObject().Fields.Values.ToList())
                                 {
                                 if (((FieldDescriptor)viewModelField.GetDescriptor()) == ((FieldDescriptor)oldForeignField.GetDescriptor()))
                                     {

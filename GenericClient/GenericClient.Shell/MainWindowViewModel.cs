@@ -41,7 +41,8 @@ namespace GenericClient
             get { return mainWindowService.ActiveDocument; }
             set
             {
-                if (value != mainWindowService.ActiveDocument)
+                // The documents' tabs can't show a pane, and answer null for it: that is no change.
+                if (value != null && value != mainWindowService.ActiveDocument)
                     mainWindowService.ActiveDocument = value;
             }
         }

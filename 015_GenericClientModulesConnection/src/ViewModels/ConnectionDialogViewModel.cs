@@ -105,7 +105,7 @@ namespace GenericClient.Modules.Connection.ViewModels
                 // notification.
                 this.dbmsType = value;
 
-                if (this.dbmsType == DBMSTypes.SqlServer)
+                if (this.dbmsType == DBMSTypes.MSSQL)
                 {
                     this.connectionVM = new MSSQLConnectionViewModel(this.defaultToServerMSSQLConnectionString);
                 }
@@ -170,7 +170,7 @@ namespace GenericClient.Modules.Connection.ViewModels
         {
             get
             {
-                if ((connectionVM.ServerName == ".") && (connectionVM.DBMSType == DBMSTypes.SqlServer)
+                if ((connectionVM.ServerName == ".") && (connectionVM.DBMSType == DBMSTypes.MSSQL)
                     || (connectionVM.ServerName == "127.0.0.1") && (connectionVM.DBMSType == DBMSTypes.PostgreSQL))
                 {
                     return "(local)";
@@ -180,7 +180,7 @@ namespace GenericClient.Modules.Connection.ViewModels
             }
             set 
             {
-                if (value == "(local)" && (connectionVM.DBMSType == DBMSTypes.SqlServer))
+                if (value == "(local)" && (connectionVM.DBMSType == DBMSTypes.MSSQL))
                 {
                     connectionVM.ServerName = ".";
                 }
@@ -208,7 +208,7 @@ namespace GenericClient.Modules.Connection.ViewModels
             set
             {
                 connectionVM.ConnectionStringToServer = value;
-                OnPropertyChanged("ConnectionStringToDataBase");
+                OnPropertyChanged("ConnectionString");
             }
         }
 

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Sql;
-using System.Data.SqlClient;
+using Microsoft.Data.Sql;
+using Microsoft.Data.SqlClient;
 using DynORM.Enums;
 
 namespace GenericClient.Modules.Connection.ViewModels
@@ -24,7 +24,7 @@ namespace GenericClient.Modules.Connection.ViewModels
         {
             get
             {
-                return DBMSTypes.SqlServer;
+                return DBMSTypes.MSSQL;
             }
         }
 

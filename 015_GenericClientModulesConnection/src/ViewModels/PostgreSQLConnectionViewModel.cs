@@ -23,7 +23,7 @@ namespace GenericClient.Modules.Connection.ViewModels
 
         public override DBMSTypes DBMSType
         {
-            get { return DBMSTypes.Postgre; }
+            get { return DBMSTypes.PostgreSQL; }
         }
 
         /// <summary>
@@ -98,11 +98,11 @@ namespace GenericClient.Modules.Connection.ViewModels
         {
             get
             {
-                return conStrBuilder.UserName;
+                return conStrBuilder.Username;
             }
             set
             {
-                conStrBuilder.UserName = value;
+                conStrBuilder.Username = value;
             }
         }
 

@@ -35,6 +35,21 @@ namespace GenericClient.Modules.Connection.Views
         /// Pushes the typed text back to the view model, to match the manual wiring of the
         /// password.
         /// </summary>
+        /// <summary>
+        /// Logs in through the view model, then closes the dialog as accepted.
+        /// </summary>
+        private void btnLogin_Click(object sender, RoutedEventArgs e)
+        {
+            ConnectionDialogViewModel vm = this.DataContext as ConnectionDialogViewModel;
+
+            if (vm != null)
+            {
+                vm.LoginCommand.Execute(null);
+            }
+
+            this.DialogResult = true;
+        }
+
         private void tbUser_TextChanged(object sender, EventArgs e)
         {
             ConnectionDialogViewModel vm = this.DataContext as ConnectionDialogViewModel;

@@ -2,6 +2,7 @@ using System;
 using GenericClient.Interfaces;
 using DynORM.Interfaces;
 using DynORM.ValueObjects;
+using DynORM.TypeMappingSubsystem;
 using System.Windows.Input;
 
 namespace GenericClient.Services.IO.ViewModels {
@@ -70,22 +71,22 @@ namespace GenericClient.Services.IO.ViewModels {
      }
      // A text that does not parse leaves the previous value in place and raises no change notice.
      // For example, 12a entered for an int field keeps the old number.
-     if(fieldType == typeof(int) || fieldType == AuxTypes.GetCLRNullableType(typeof(int))) {
+     if(fieldType == typeof(int) || fieldType == Types.GetCLRNullableType(typeof(int))) {
       int t = 0;
       if(!int.TryParse(tmpValue, out t)) return;
       fieldValue = t;
      }
-     if(fieldType == typeof(bool) || fieldType == AuxTypes.GetCLRNullableType(typeof(bool))) {
+     if(fieldType == typeof(bool) || fieldType == Types.GetCLRNullableType(typeof(bool))) {
       bool t = false;
       if(!bool.TryParse(tmpValue, out t)) return;
       fieldValue = t;
      }
      // Nullable types are matched too, so an optional key field accepts the same input as a
      // required one.
-     if(fieldType == typeof(Guid) || fieldType == AuxTypes.GetCLRNullableType(typeof(Guid))) {
+     if(fieldType == typeof(Guid) || fieldType == Types.GetCLRNullableType(typeof(Guid))) {
       fieldValue = new Guid(tmpValue);
      }
-     if(fieldType == typeof(double) || fieldType == AuxTypes.GetCLRNullableType(typeof(double))) {
+     if(fieldType == typeof(double) || fieldType == Types.GetCLRNullableType(typeof(double))) {
       double t = 0;
       if(!double.TryParse(tmpValue, out t)) return;
       fieldValue = t;

@@ -20,7 +20,7 @@ namespace GenericClient.Services.IO.ViewModels {
    // The key descriptor is read through its relation view to get the table name and fields.
    tableName = ((IRelationDescriptor)pkDescriptor).TableName;
 
-   foreach(IFieldDescriptor fd in ((IRelationDescriptor)pkDescriptor).FieldDescriptors) {
+   foreach(IFieldDescriptor fd in ((IRelationDescriptor)pkDescriptor).FieldDescriptors.Values) {
     fields.Add(new FieldViewModel(fd));
    }
   }

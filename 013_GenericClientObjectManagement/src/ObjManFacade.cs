@@ -327,7 +327,7 @@ namespace GenericClient.ObjectManagement
             var isDbExist = false;
             try
             {
-                IORMDatabase tempDb = DatabaseMapper.RetrieveDatabase(this.connection.ConnectionStringToServer, this.connection.DBMSType, database.DBName);
+                IORMDatabase tempDb = DatabaseMapper.RetrieveDatabase(this.connection.ConnectionStringToServer, this.connection.DBMSType, this.connection.Database);
 
                 if (tempDb != null)
                 {
@@ -343,12 +343,12 @@ namespace GenericClient.ObjectManagement
                 isDbExist = false;
             }
 
-            // The database is created empty under the name taken from the XML. The tables and rows
-            // below are only registered here and are written by the next Commit.
+            // The connection's database is created empty when missing: the next Commit writes the
+            // tables and rows below there, whatever name the XML gives.
             if (!isDbExist)
             {
                 // ReSharper disable once ReturnValueOfPureMethodIsNotUsed
-                DatabaseMapper.CreateDatabase(this.connection.ConnectionStringToServer, this.connection.DBMSType, new Database(database.DBName), true, false);
+                DatabaseMapper.CreateDatabase(this.connection.ConnectionStringToServer, this.connection.DBMSType, new Database(this.connection.Database), true, false);
             }
 
             // Tables are registered before rows, so each table is already pending when its rows

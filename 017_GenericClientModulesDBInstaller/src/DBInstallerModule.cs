@@ -46,8 +46,9 @@ namespace GenericClient.Modules.DBInstaller
             if (!facade.IsDatabaseExists("DemoDB"))
             {
                 //if we connect to new database - we need to install it.
-                String currentDirectory = Directory.GetCurrentDirectory();
-                String databaseFileName = currentDirectory + @"\" + "DemoDB.xml";
+                // DemoDB.xml ships beside this module's assembly.
+                String moduleDirectory = Path.GetDirectoryName(typeof(DBInstallerModule).Assembly.Location);
+                String databaseFileName = Path.Combine(moduleDirectory, "DemoDB.xml");
 		
 		// The file must exist when the database is missing; an open failure here is outside the
 		// try, so it propagates and DBInstalledEvent is not raised.

@@ -52,10 +52,13 @@ namespace GenericClient.ObjectManagement
         public void RegisterClean(IRow row)
         {
             // A new object stays new, because it still has to be inserted as a whole on commit.
+            // A deleted one is taken back out of the deletion set, as ObjManFacade does on reading it.
             if (IsNew(row))
                 return;
-            else if (IsDeleted(row) || IsDirty(row))
-                throw new Exception("Dirty or deleted object is being registered as clean.");
+            else if (IsDeleted(row))
+                rowsDeleted.RemoveAll(r => r.PrimaryKey.Equals(row.PrimaryKey));
+            else if (IsDirty(row))
+                throw new Exception("Dirty object is being registered as clean.");
 
             if (!IsClean(row))
                 rowsClean.Add(row);
@@ -65,8 +68,11 @@ namespace GenericClient.ObjectManagement
         {
             if (IsNew(rowDescriptor))
                 return;
-            else if (IsDeleted(rowDescriptor) || IsDirty(rowDescriptor))
-                throw new Exception("Dirty or deleted object is being registered as clean.");
+            else if (IsDeleted(rowDescriptor))
+                rowDescriptorsDeleted.RemoveAll(rd => string.Compare(rd.TableName,
+                    rowDescriptor.TableName, StringComparison.OrdinalIgnoreCase) == 0);
+            else if (IsDirty(rowDescriptor))
+                throw new Exception("Dirty object is being registered as clean.");
 
             if (!IsClean(rowDescriptor))
                 rowDescriptorsClean.Add(rowDescriptor);

@@ -35,6 +35,20 @@ namespace GenericClient.Tests
     /// <summary>
     /// The program's start as App does it: the services in a catalog, found by interface.
     /// </summary>
+    /// <summary>
+    /// The connections manager serves one catalog in a process, as in the program: the tests that
+    /// use it share this catalog, one at a time.
+    /// </summary>
+    [CollectionDefinition("Program")]
+    public class Program
+    {
+        private static readonly Lazy<ServiceCatalog> catalog = new Lazy<ServiceCatalog>(() => StartTests.StartServices(
+            "GenericClient.Services.ConnectionsManagement.ConnectionsManager", "GenericClient.Services.MainWindow.MainWindowService"));
+
+        public static ServiceCatalog Catalog { get { return catalog.Value; } }
+    }
+
+    [Collection("Program")]
     public class StartTests
     {
         public static ServiceCatalog StartServices(params string[] services)
@@ -130,7 +144,7 @@ namespace GenericClient.Tests
         [Fact]
         public void ConnectionsManager_KeepsTheCurrentConnectionInRange()
         {
-            ServiceCatalog catalog = StartServices("GenericClient.Services.ConnectionsManagement.ConnectionsManager");
+            ServiceCatalog catalog = Program.Catalog;
             IConnectionsManager manager = catalog.GetService<IConnectionsManager>();
             var announced = new List<IConnection>();
             catalog.GetService<IEventHub>().Subscribe("CurrentConnectionChangedEvent",

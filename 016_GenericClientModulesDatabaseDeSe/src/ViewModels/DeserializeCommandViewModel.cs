@@ -27,6 +27,8 @@ namespace GenericClient.Modules.DatabaseDeSerialization.ViewModels
             if (connectionManager.CurrentConnection == null) return;
             var inputService = serviceCatalog.GetService<IIOService>();
             var filename = inputService.OpenFile();
+            // An empty name means the file dialog was cancelled.
+            if (string.IsNullOrEmpty(filename)) return;
             var objManFacade = connectionManager.CurrentConnection.ObjManFacade;
             try
             {

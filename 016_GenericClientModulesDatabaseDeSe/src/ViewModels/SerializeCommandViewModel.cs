@@ -26,6 +26,8 @@ namespace GenericClient.Modules.DatabaseDeSerialization.ViewModels
             
             var inputService = serviceCatalog.GetService<IIOService>();
             var filename = inputService.SaveFile();
+            // An empty name means the file dialog was cancelled.
+            if (string.IsNullOrEmpty(filename)) return;
             var objManFacade = connectionManager.CurrentConnection.ObjManFacade;
             try
             {

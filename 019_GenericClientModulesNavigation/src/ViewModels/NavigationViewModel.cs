@@ -69,6 +69,9 @@ namespace GenericClient.Modules.Navigation.ViewModels
         /// </summary>
         public void GetServerData()
         {
+            // A pane opened before connecting has no server to read.
+            if (connection == null) return;
+
             var rowDescriptors = connection.ObjManFacade.RetrieveDescriptors();
 
             var rows = new List<IRow>();

@@ -44,7 +44,7 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
             // An empty identity means the user gave no name, and nothing is changed.
             string rowDescriptorIdentity = ioService.RequstRowDescriptorIdentity("Input row descriptor identity");
 
-            if (rowDescriptorIdentity == string.Empty)
+            if (string.IsNullOrEmpty(rowDescriptorIdentity))
                 {
                 return;
                 }

@@ -10,6 +10,7 @@ using DynORM.Interfaces;
 using DynORM.BLLMapper.Helpers;
 using DynORM.ER.Interfaces;
 using DynORM.Interfaces.BLLMapper.Enum;
+using DynORM.Interfaces.BLLMapper.Attributes;
 
 namespace DynORM.BLLMapper
 {

@@ -174,10 +174,12 @@ namespace DynORM.Tests
     public class PostgreSQLMapperJobs : MapperJobs
     {
         protected override DBMSTypes Engine { get { return DBMSTypes.PostgreSQL; } }
-        protected override string ServerConnectionString
+        public static string Server
         {
             get { return Environment.GetEnvironmentVariable("DYNORM_PG") ?? "Host=localhost;Port=5432;Username=postgres;Password=postgres;Database=postgres"; }
         }
+
+        protected override string ServerConnectionString { get { return Server; } }
     }
 }
 

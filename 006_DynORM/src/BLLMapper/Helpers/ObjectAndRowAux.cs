@@ -8,6 +8,7 @@ using DynORM.ReferenceObjects;
 using DynORM.Mappers;
 using System.Reflection;
 using DynORM.Interfaces.BLLMapper.Enum;
+using DynORM.Interfaces.BLLMapper.Attributes;
 
 namespace DynORM.BLLMapper.Helpers
 {
@@ -26,7 +27,7 @@ namespace DynORM.BLLMapper.Helpers
         {
             // Only SQL Server and PostgreSQL are accepted. Any other value throws before an
             // instance exists.
-            if (dbmsType == DBMSTypes.MSSQLDBMS || dbmsType == DBMSTypes.PostgreSQLDBMS)
+            if (dbmsType == DBMSTypes.MSSQL || dbmsType == DBMSTypes.PostgreSQL)
                 (this.dbmsType) = dbmsType;
             else throw new Exception("DBMS type is not supported.");
         }
@@ -36,12 +37,12 @@ namespace DynORM.BLLMapper.Helpers
         /// </summary>
         public static ObjectAndRowAux GetInstance(DBMSTypes type)
         {
-            if (type == DBMSTypes.MSSQLDBMS)
+            if (type == DBMSTypes.MSSQL)
             {
                 if (instance_mssql == null) instance_mssql = new ObjectAndRowAux(type);
                 return instance_mssql;
             }
-            else if (type == DBMSTypes.PostgreSQLDBMS)
+            else if (type == DBMSTypes.PostgreSQL)
             {
                 if (instance_postgresql == null) instance_postgresql = new ObjectAndRowAux(type);
                 return instance_postgresql;
@@ -444,7 +445,8 @@ namespace DynORM.BLLMapper.Helpers
                     Type childType = fi.FieldType;
                     IEnumerable<ForeignKeyDeclarationAttribute> attrs = childType.GetCustomAttributes(typeof(ForeignKeyDeclarationAttribute), true).Select(a => (ForeignKeyDeclarationAttribute)a);
                     ForeignKeyDeclarationAttribute attribute = attrs.FirstOrDefault(attr1 => attr1.ForeignType == parent.GetType() && attr1.MemberName == fi.Name && attr1.RelationQuantity != RelationQuantity.ManyToMany);
-                    if (attribute != null)
+                    // A single child left null has nothing to store or visit.
+                    if (attribute != null && fi.GetValue(parent) != null)
                         childs.Add(new Tuple<int, object, RelationQuantity>(attribute.Ord, fi.GetValue(parent), attribute.RelationQuantity));
                 }
             }
@@ -471,7 +473,7 @@ namespace DynORM.BLLMapper.Helpers
                         Type childType = pi.PropertyType;
                         IEnumerable<ForeignKeyDeclarationAttribute> attrs = childType.GetCustomAttributes(typeof(ForeignKeyDeclarationAttribute), true).Select(a => (ForeignKeyDeclarationAttribute)a);
                         ForeignKeyDeclarationAttribute attribute = attrs.FirstOrDefault(attr1 => attr1.ForeignType == parent.GetType() && attr1.MemberName == pi.Name && attr1.RelationQuantity != RelationQuantity.ManyToMany);
-                        if (attribute != null)
+                        if (attribute != null && pi.GetValue(parent, null) != null)
                             childs.Add(new Tuple<int, object, RelationQuantity>(attribute.Ord, pi.GetValue(parent, null), attribute.RelationQuantity));
                     }
                 }
@@ -527,10 +529,11 @@ namespace DynORM.BLLMapper.Helpers
                     // (child_parent_<predefined>_ord_key). Reads and writes therefore meet on
                     // identical column names. One comparison is added per parent key column, so
                     // the filter matches only rows whose whole foreign key equals the parent key.
-                    predicate.Add(new Comparison(String.Format("{0}_{1}_{2}_{3}_{4}", TypeAndRowDescriptorAux.GetBLLObjTypeTableName(childType), TypeAndRowDescriptorAux.GetBLLObjTypeTableName(parent.GetType()), ForeignKeyDescriptor.PredefinedFieldNameForForeignIDs, attribute.Ord, kv.Key), ORMComparisonOperator.Equals, kv.Value.FieldValue));
+                    predicate.Add(new Comparison(String.Format("{0}_{1}_{2}_{3}_{4}", TypeAndRowDescriptorAux.GetBLLObjTypeTableName(childType), TypeAndRowDescriptorAux.GetBLLObjTypeTableName(parent.GetType()), ForeignKeyDescriptor.PredefinedFieldNameForForeignIDs, attribute.Ord, kv.Key), ORMComparisonOperator.Equal, kv.Value.FieldValue));
                 }
                 IEnumerable<IRow> childRows = RowMapper.RowsRead(connectionString, this.dbmsType, TypeAndRowDescriptorAux.GetBLLObjTypeTableName(childType), predicate);
-                foreach (IRow childRow in childRows)
+                // A child table that doesn't exist yet holds no children.
+                foreach (IRow childRow in childRows ?? Enumerable.Empty<IRow>())
                 {
                     // Child objects are built with structure checking on, so a child table that
                     // does not match its type throws here.
@@ -561,7 +564,7 @@ namespace DynORM.BLLMapper.Helpers
             {
                 // Link table column names omit the relation ordinal, unlike one-to-many columns.
                 // The ordinal is already part of the link table's own name.
-                predicate.Add(new Comparison(String.Format("{0}_{1}_{2}_{3}", linkTableName, TypeAndRowDescriptorAux.GetBLLObjTypeTableName(parent.GetType()), ForeignKeyDescriptor.PredefinedFieldNameForForeignIDs, kv.Key), ORMComparisonOperator.Equals, kv.Value.FieldValue));
+                predicate.Add(new Comparison(String.Format("{0}_{1}_{2}_{3}", linkTableName, TypeAndRowDescriptorAux.GetBLLObjTypeTableName(parent.GetType()), ForeignKeyDescriptor.PredefinedFieldNameForForeignIDs, kv.Key), ORMComparisonOperator.Equal, kv.Value.FieldValue));
             }
             IEnumerable<IRow> linkedRows = RowMapper.RowsRead(connectionString, this.dbmsType, linkTableName, predicate);
             foreach (IRow linkedRow in linkedRows)
@@ -573,7 +576,7 @@ namespace DynORM.BLLMapper.Helpers
                 {
                     // Each related field keeps its own column name, so this filter targets the
                     // child table's primary key columns directly.
-                    childPredicate.Add(new Comparison(kv.Value.FieldName, ORMComparisonOperator.Equals, kv.Value.FieldValue));
+                    childPredicate.Add(new Comparison(kv.Value.FieldName, ORMComparisonOperator.Equal, kv.Value.FieldValue));
                 }
                 // First throws when a link row points at a child row that no longer exists.
                 IRow childRow = RowMapper.RowsRead(connectionString, this.dbmsType, TypeAndRowDescriptorAux.GetBLLObjTypeTableName(childType), childPredicate).First();
@@ -615,9 +618,9 @@ namespace DynORM.BLLMapper.Helpers
                             }
                         }
 
-                        // Children are appended to whatever the collection already holds. The
-                        // collection is not cleared first, and it must already be non-null on the
-                        // parent.
+                        // The collection is cleared first, so reading the parent again doesn't repeat
+                        // its children. It must already be non-null on the parent.
+                        ((System.Collections.IList)fi.GetValue(parent)).Clear();
                         MethodInfo addme = fi.FieldType.GetMethods().Where<MethodInfo>(m => (m.Name == "Add" && m.GetParameters().Count() == 1)).FirstOrDefault();
                         foreach (Object childobj in childobjsAux)
                         {
@@ -684,6 +687,7 @@ namespace DynORM.BLLMapper.Helpers
                                 }
                             }
 
+                            ((System.Collections.IList)pi.GetValue(parent, null)).Clear();
                             MethodInfo addme = pi.PropertyType.GetMethods().Where<MethodInfo>(m => (m.Name == "Add" && m.GetParameters().Count() == 1)).FirstOrDefault();
                             foreach (Object childobj in childobjsAux)
                             {
@@ -754,6 +758,7 @@ namespace DynORM.BLLMapper.Helpers
 
                 if (childField != null)
                 {
+                    ((System.Collections.IList)childField.GetValue(parent)).Clear();
                     MethodInfo addme = childField.FieldType.GetMethods().Where<MethodInfo>(m => (m.Name == "Add" && m.GetParameters().Count() == 1)).FirstOrDefault();
                     foreach (Object childobj in childobjsAux)
                     {
@@ -762,6 +767,7 @@ namespace DynORM.BLLMapper.Helpers
                 }
                 else if (childProp != null)
                 {
+                    ((System.Collections.IList)childProp.GetValue(parent, null)).Clear();
                     MethodInfo addme = childProp.PropertyType.GetMethods().Where<MethodInfo>(m => (m.Name == "Add" && m.GetParameters().Count() == 1)).FirstOrDefault();
                     foreach (Object childobj in childobjsAux)
                     {
@@ -967,7 +973,7 @@ namespace DynORM.BLLMapper.Helpers
             IPrimaryKey cheorPK = GetPrimaryKeyFromObj(child);
 
             IRow childRow = RowMapper.RowRead(connectionString, this.dbmsType, cheorPK);
-            ForeignKeyDeclarationAttribute attr = child.GetType().GetCustomAttributes(typeof(ForeignKeyDeclarationAttribute), true).Select(o => (ForeignKeyDeclarationAttribute)o).Where(fkda1 => (fkda1.Ord == ord && fkda1.RelationQuantity != RelationQuantity.ManyToMany)).First();
+            ForeignKeyDeclarationAttribute attr = child.GetType().GetCustomAttributes(typeof(ForeignKeyDeclarationAttribute), true).Select(o => (ForeignKeyDeclarationAttribute)o).Where(fkda1 => (fkda1.ForeignType == parent.GetType() && fkda1.Ord == ord && fkda1.RelationQuantity != RelationQuantity.ManyToMany)).First();
             if (childRow != null)
             {
                 foreach (IForeignKey fk in childRow.ForeignKeys)

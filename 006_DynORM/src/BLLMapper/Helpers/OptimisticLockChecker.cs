@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using DynORM.Interfaces.BLLMapper.Attributes;
 using System.Linq;
 
 namespace DynORM.BLLMapper.Helpers
@@ -95,8 +96,9 @@ namespace DynORM.BLLMapper.Helpers
     }
 
     /// <summary>
-    /// Returns true when the stored row is missing, so a first insert always passes. It returns
-    /// false only when the in-memory version is strictly lower than the stored one.
+    /// Returns true when the stored row is missing, so a first insert always passes. It is called
+    /// after the in-memory version was incremented, and returns false when that version is not
+    /// higher than the stored one.
     /// </summary>
     public static bool CheckVersion(object bllObj, string connectionString, DynORM.Enums.DBMSTypes dbmsType)
     {
@@ -120,7 +122,7 @@ namespace DynORM.BLLMapper.Helpers
 
       if (realValueTypedAsBllObjectType == null)
         return true;
-      else if (GetVersion(bllObj) < GetVersion(realValueTypedAsBllObjectType))
+      else if (GetVersion(bllObj) <= GetVersion(realValueTypedAsBllObjectType))
         return false;
       else
         return true;
@@ -157,8 +159,8 @@ namespace DynORM.BLLMapper.Helpers
 
     /// <summary>
     /// The version is incremented before the check. For example, an object loaded at version 3
-    /// becomes 4 and passes against a stored 3 or 4, but fails if another save has already raised
-    /// the stored version to 5. The increment stays on the object even when the check throws.
+    /// becomes 4 and passes against a stored 3, but fails if another save has already raised the
+    /// stored version to 4. The increment stays on the object even when the check throws.
     /// </summary>
     public static void CheckOptimisticLock(
       object bllObj, string connectionString, DynORM.Enums.DBMSTypes dbmsType)

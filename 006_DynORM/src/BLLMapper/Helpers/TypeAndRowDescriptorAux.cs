@@ -327,7 +327,7 @@ namespace DynORM.BLLMapper.Helpers
 
             IEnumerable<ForeignKeyDeclarationAttribute> fks = from a in bllObjType.GetCustomAttributes(typeof(ForeignKeyDeclarationAttribute), true) 
                                                               select (ForeignKeyDeclarationAttribute)a;
-            fks = fks.Where(fkda => fkda.RelationQuantity != DynORM.Interfaces.BLLMapper.Enum.RelationQuantity.ZeroOrN);
+            fks = fks.Where(fkda => fkda.RelationQuantity != DynORM.Interfaces.BLLMapper.Enum.RelationQuantity.ManyToMany);
             foreach (ForeignKeyDeclarationAttribute fkda in fks)
             {
                 string
@@ -343,7 +343,7 @@ namespace DynORM.BLLMapper.Helpers
                 {
                     // For optional relations the origin column uses the nullable form of the key
                     // type, so a row can exist with no referenced row.
-                    if (fkda.RelationQuantity == DynORM.Interfaces.BLLMapper.Enum.RelationQuantity.ZeroOne || fkda.RelationQuantity == DynORM.Interfaces.BLLMapper.Enum.RelationQuantity.ZeroOneOrN)
+                    if (fkda.RelationQuantity == DynORM.Interfaces.BLLMapper.Enum.RelationQuantity.OneToOne || fkda.RelationQuantity == DynORM.Interfaces.BLLMapper.Enum.RelationQuantity.ManyToOne)
                         originFieldNames.Add(kv.Key, new FieldDescriptor(
                             GetCLRNullableType(kv.Value.FieldType), 
                             string.Format("{0}_{1}_{2}_{3}_{4}", originTableName, foreignTableName, ForeignKeyDescriptor.PredefinedFieldNameForForeignIDs, fkda.Ord, kv.Key)

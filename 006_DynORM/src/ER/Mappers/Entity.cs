@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using DynORM.BLLMapper.Helpers;
 using DynORM.Enums;
 using DynORM.Interfaces;
+using DynORM.Mappers;
 using System;
 
 namespace DynORM.ER.Mappers
@@ -66,8 +67,10 @@ namespace DynORM.ER.Mappers
             // null check.
             List<object> ret = new List<object>();
 
-            // If there are BLL objects of that type in the specified database.
-            if (TypeAndRowDescriptorAux.GetInstance(dbmsType).IsExistsInDB(bllObjType, connectionString)) return ret;
+            // Without the type's table there are no BLL objects of that type in the database.
+            if (!TypeAndRowDescriptorAux.GetInstance(dbmsType).IsExistsInDB(bllObjType, connectionString)) return ret;
+
+            ret.AddRange(ObjectAndRowAux.GetInstance(dbmsType).CreateBLLObjs(bllObjType, connectionString, predicate));
 
             // Each returned object gets the same ghost status as a single read, so both read paths
             // leave objects in the same lazy-load state.
@@ -97,6 +100,18 @@ namespace DynORM.ER.Mappers
             // together with the fields, and the table structure is changed only when
             // updateStructure is true.
             ObjectAndRowAux.GetInstance(dbmsType).StoreParentsPKsandFields(connectionString, bllObj, updateStructure);
+        }
+
+
+        /// <summary>
+        /// Create the table of a BLL class, or alter it to the class's current members.
+        /// </summary>
+        /// <param name="bllObjType">BLL class whose table is stored.</param>
+        /// <param name="connectionString">Connection string to database where the table should be.</param>
+        /// <param name="dbmsType">Database Management System vendor of that database.</param>
+        public static void StoreStructure(Type bllObjType, string connectionString, DBMSTypes dbmsType)
+        {
+            RowDescriptorMapper.Store(connectionString, dbmsType, TypeAndRowDescriptorAux.GetInstance(dbmsType).GetBLLObjTypeRowDescriptor(bllObjType));
         }
 
 

@@ -1,0 +1,8 @@
+namespace DynORM.Interfaces
+{
+    public enum BLLComparisonOperator
+    {
+        Equal,
+        NotEqual
+    }
+}

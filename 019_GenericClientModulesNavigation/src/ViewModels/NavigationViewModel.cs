@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Input;
 using DynORM.Interfaces;
 using GenericClient.Interfaces;
@@ -81,7 +82,10 @@ namespace GenericClient.Modules.Navigation.ViewModels
 
             // Assigning a new server node raises change notification and rebuilds the bound tree
             // from scratch.
-            Server = new ServerNodeViewModel(serviceCatalog, rowDescriptors, rows);
+            var server = new ServerNodeViewModel(serviceCatalog, rowDescriptors, rows);
+            foreach (NodeViewModelBase node in server.Rows.Cast<NodeViewModelBase>().Concat(server.RowDescriptors))
+                node.UseObjManFacade(connection.ObjManFacade);
+            Server = server;
         }
     }
 }

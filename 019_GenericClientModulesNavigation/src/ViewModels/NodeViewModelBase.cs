@@ -27,6 +27,15 @@ namespace GenericClient.Modules.Navigation.ViewModels
             mainWindowService = serviceCatalog.GetService<IMainWindowService>();
         }
 
+        /// <summary>
+        /// Points the node at the connection of the pane that shows it, which needn't be the
+        /// current one when the pane is rebuilt.
+        /// </summary>
+        internal void UseObjManFacade(IObjManFacade objManFacade)
+        {
+            mapper = objManFacade;
+        }
+
         public NodeViewModelBase(IServiceCatalog serviceCatalog, string title)
             : this(serviceCatalog)
         {

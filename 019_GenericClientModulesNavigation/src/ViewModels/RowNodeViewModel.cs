@@ -26,7 +26,7 @@ namespace GenericClient.Modules.Navigation.ViewModels
             var name = string.Empty;
             // Throws if the row has no parent relation, since FirstOrDefault then returns null.
             foreach (var field in parentur.Fields.Values)
-                name += field.FieldValue.ToString() + "; ";
+                name += System.Convert.ToString(field.FieldValue) + "; ";
 
             Title = row.TableName + " " + name;
 

@@ -258,7 +258,7 @@ namespace DynORM.DAL
                 string cmdSt =
                     string.Format(
                         @"SELECT CCU.COLUMN_NAME, C.DATA_TYPE, C.IS_NULLABLE 
-                                                    FROM INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE AS CCU
+                                                    FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE AS CCU
 					                                    INNER JOIN INFORMATION_SCHEMA.COLUMNS AS C
 						                                    ON CCU.TABLE_CATALOG = C.TABLE_CATALOG AND CCU.TABLE_SCHEMA = C.TABLE_SCHEMA AND CCU.TABLE_NAME = C.TABLE_NAME AND CCU.COLUMN_NAME = C.COLUMN_NAME
                                                     WHERE CCU.TABLE_NAME = '{0}' AND CCU.TABLE_SCHEMA='public' AND CCU.TABLE_CATALOG = '{2}'

@@ -47,7 +47,7 @@ namespace DynORM.ValueObjects
         {
             if (ReferenceEquals(a, b)) return true;
             if (ReferenceEquals(a, null) || ReferenceEquals(b, null)) return false;
-            return string.Compare(a.fieldName, b.fieldName, StringComparison.OrdinalIgnoreCase) == 0 && a.fieldType == b.fieldType;
+            return KeyedItems.SameField(a, b);
         }
 
         public static bool operator !=(FieldDescriptor a, FieldDescriptor b)
@@ -62,7 +62,7 @@ namespace DynORM.ValueObjects
 
         public override int GetHashCode()
         {
-            return (fieldName ?? string.Empty).ToUpperInvariant().GetHashCode() ^ (fieldType == null ? 0 : fieldType.GetHashCode());
+            return KeyedItems.NameHash(fieldName) ^ (fieldType == null ? 0 : fieldType.GetHashCode());
         }
 
         #endregion

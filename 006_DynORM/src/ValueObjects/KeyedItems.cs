@@ -21,13 +21,22 @@ namespace DynORM.ValueObjects
             return (name ?? string.Empty).ToUpperInvariant().GetHashCode();
         }
 
+        /// <summary>
+        /// Two columns are the same when their names match without regard to case and their types
+        /// are the same.
+        /// </summary>
+        public static bool SameField(IFieldDescriptor a, IFieldDescriptor b)
+        {
+            return SameName(a.FieldName, b.FieldName) && a.FieldType == b.FieldType;
+        }
+
         public static bool DescriptorsEqual(IDictionary<int, IFieldDescriptor> a, IDictionary<int, IFieldDescriptor> b)
         {
             if (a.Count != b.Count) return false;
             foreach (var kv in a)
             {
                 IFieldDescriptor other;
-                if (!b.TryGetValue(kv.Key, out other) || !SameName(kv.Value.FieldName, other.FieldName) || kv.Value.FieldType != other.FieldType)
+                if (!b.TryGetValue(kv.Key, out other) || !SameField(kv.Value, other))
                     return false;
             }
             return true;

@@ -319,7 +319,7 @@ namespace DynORM.DAL
         private void CreateTable(string connectionString, string tableName, IFieldDescriptor fieldDescriptor)
         {
             var fieldName = fieldDescriptor.FieldName;
-            var fieldType = Types.GetInstance(Enums.DBMSTypes.MSSQL).CLRType2DBTypeName(fieldDescriptor.FieldType);
+            var fieldType = ColumnType(fieldDescriptor);
 
             if (!CheckTable(connectionString, tableName))
             {
@@ -621,6 +621,40 @@ namespace DynORM.DAL
         }
 
         /// <summary>
+        /// The column type of a descriptor, with an nvarchar's length and a numeric's precision
+        /// and scale.
+        /// </summary>
+        private string ColumnType(IFieldDescriptor fieldDesc)
+        {
+            // The SQL type is looked up by the name of the underlying type, so int and
+            // int? both map to the same SQL type. Nullability is written separately as
+            // NULL or NOT NULL.
+            var doNotingWithGuidPlease = Nullable.GetUnderlyingType(fieldDesc.FieldType) == null ? fieldDesc.FieldType.Name : Nullable.GetUnderlyingType(fieldDesc.FieldType).Name;
+            var fieldType = Types.GetInstance(Enums.DBMSTypes.MSSQL).CLRTypeName2DBTypeName(doNotingWithGuidPlease);
+
+            //проверки атрибутов для полей string и decimal
+            if (fieldType == "nvarchar")
+            {
+                // One attribute is taken as the length. For example, ["64"] gives
+                // nvarchar(64), and no attributes give nvarchar(128).
+                if (fieldDesc.Attributes.Count() == 1)
+                    fieldType += string.Format("({0})", fieldDesc.Attributes[0]);
+                else
+                    fieldType += string.Format("({0})", DEFAULT_CHARACTER_MAXIMUM_LENGTH);
+            }
+            if (fieldType == "numeric")
+            {
+                // Two attributes give numeric(p, s). Any other count falls back to
+                // numeric(15, 3).
+                if (fieldDesc.Attributes.Count() == 2)
+                    fieldType += string.Format("({0}, {1})", fieldDesc.Attributes[0], fieldDesc.Attributes[1]);
+                else
+                    fieldType += string.Format("({0}, {1})", DEFAULT_NUMERIC_PRECISION, DEFAULT_NUMERIC_SCALE);
+            }
+            return fieldType;
+        }
+
+        /// <summary>
         /// Adds a column to an existing table. Nothing happens when the table does not exist.
         /// </summary>
         public void AddColumn(string connectionString, string tableName, IFieldDescriptor fieldDesc)
@@ -631,34 +665,7 @@ namespace DynORM.DAL
                 {
                     conn.Open();
 
-                    // The SQL type is looked up by the name of the underlying type, so int and
-                    // int? both map to the same SQL type. Nullability is written separately as
-                    // NULL or NOT NULL.
-                    var doNotingWithGuidPlease = Nullable.GetUnderlyingType(fieldDesc.FieldType) == null ? fieldDesc.FieldType.Name : Nullable.GetUnderlyingType(fieldDesc.FieldType).Name;
-                    var fieldType = Types.GetInstance(Enums.DBMSTypes.MSSQL).CLRTypeName2DBTypeName(doNotingWithGuidPlease);
-
-                    //проверки атрибутов для полей string и decimal
-                    if (fieldType == "nvarchar")
-                    {
-                        // One attribute is taken as the length. For example, ["64"] gives
-                        // nvarchar(64), and no attributes give nvarchar(128).
-                        if (fieldDesc.Attributes.Count() == 1)
-                            fieldType += string.Format("({0})", fieldDesc.Attributes[0]);
-                        else
-                            fieldType += string.Format("({0})", DEFAULT_CHARACTER_MAXIMUM_LENGTH);
-                    }
-                    if (fieldType == "numeric")
-                    {
-                        // Two attributes give numeric(p, s). Any other count falls back to
-                        // numeric(15, 3).
-                        if (fieldDesc.Attributes.Count() == 2)
-                            fieldType += string.Format("({0}, {1})", fieldDesc.Attributes[0], fieldDesc.Attributes[1]);
-                        else
-                            fieldType += string.Format("({0}, {1})", DEFAULT_NUMERIC_PRECISION, DEFAULT_NUMERIC_SCALE);
-                    }
-                    
-                    
-                    
+                    var fieldType = ColumnType(fieldDesc);
 
                     //добавление типа соответствующего null в зависимости от того, какой тип передан;
 

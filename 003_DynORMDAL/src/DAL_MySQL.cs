@@ -331,7 +331,7 @@ namespace DynORM.DAL
         private void CreateTable(string connectionString, string tableName, IFieldDescriptor fieldDescriptor)
         {
             string _columnName = fieldDescriptor.FieldName;
-            string _columnTypeName = Types.GetInstance(DBMSTypes.MySQL).CLRType2DBTypeName(fieldDescriptor.FieldType);
+            string _columnTypeName = ColumnType(fieldDescriptor);
 
             if (!CheckTable(connectionString, tableName))
             {
@@ -630,6 +630,42 @@ namespace DynORM.DAL
         }
 
         /// <summary>
+        /// The column type of a descriptor, with a varchar's length and a numeric's precision and
+        /// scale. Nullable types are resolved to their underlying type name.
+        /// </summary>
+        private string ColumnType(IFieldDescriptor fieldDesc)
+        {
+            string tempName = Nullable.GetUnderlyingType(fieldDesc.FieldType) == null ? fieldDesc.FieldType.Name : Nullable.GetUnderlyingType(fieldDesc.FieldType).Name;
+            string DBType = Types.GetInstance(DBMSTypes.MySQL).CLRTypeName2DBTypeName(tempName);
+
+            if (DBType == "varchar")
+            {
+                // Attributes is cast to object[] without a null check. A descriptor whose
+                // Attributes is null throws here for varchar or numeric columns.
+                if (((object[])fieldDesc.Attributes).Count() == 1)
+                {
+                    DBType += string.Format("({0})", ((object[])fieldDesc.Attributes)[0]);
+                }
+                else
+                {
+                    DBType += string.Format("({0})", DEFAULT_CHARACTER_MAXIMUM_LENGTH);
+                }
+            }
+            if (DBType == "numeric")
+            {
+                if (((object[])fieldDesc.Attributes).Count() == 2)
+                {
+                    DBType += string.Format("({0}, {1})", ((object[])fieldDesc.Attributes)[0], ((object[])fieldDesc.Attributes)[1]);
+                }
+                else
+                {
+                    DBType += string.Format("({0}, {1})", DEFAULT_NUMERIC_PRECISION, DEFAULT_NUMERIC_SCALE);
+                }
+            }
+            return DBType;
+        }
+
+        /// <summary>
         /// Does nothing when the table is absent. The column is built from the descriptor's CLR
         /// type, with nullable types resolved to their underlying type name.
         /// </summary>
@@ -640,33 +676,7 @@ namespace DynORM.DAL
                 using (MySqlConnection conn = new MySqlConnection(connectionString))
                 {
                     conn.Open();
-                    string tempName = Nullable.GetUnderlyingType(fieldDesc.FieldType) == null ? fieldDesc.FieldType.Name : Nullable.GetUnderlyingType(fieldDesc.FieldType).Name;
-                    string DBType = Types.GetInstance(DBMSTypes.MySQL).CLRTypeName2DBTypeName(tempName);
-
-                    if (DBType == "varchar")
-                    {
-                        // Attributes is cast to object[] without a null check. A descriptor whose
-                        // Attributes is null throws here for varchar or numeric columns.
-                        if (((object[])fieldDesc.Attributes).Count() == 1)
-                        {
-                            DBType += string.Format("({0})", ((object[])fieldDesc.Attributes)[0]);
-                        }
-                        else
-                        {
-                            DBType += string.Format("({0})", DEFAULT_CHARACTER_MAXIMUM_LENGTH);
-                        }
-                    }
-                    if (DBType == "numeric")
-                    {
-                        if (((object[])fieldDesc.Attributes).Count() == 2)
-                        {
-                            DBType += string.Format("({0}, {1})", ((object[])fieldDesc.Attributes)[0], ((object[])fieldDesc.Attributes)[1]);
-                        }
-                        else
-                        {
-                            DBType += string.Format("({0}, {1})", DEFAULT_NUMERIC_PRECISION, DEFAULT_NUMERIC_SCALE);
-                        }
-                    }
+                    string DBType = ColumnType(fieldDesc);
                     string nullable = Types.IsCLRTypeNullable(fieldDesc.FieldType) ? "NULL" : "NOT NULL";
 
                     // A NOT NULL column with no default cannot be added to a table that already

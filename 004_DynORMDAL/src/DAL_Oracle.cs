@@ -268,7 +268,7 @@ namespace DynORM.DAL
         private void CreateTable(string connectionString, string tableName, IFieldDescriptor fieldDescriptor)
         {
             string columnName = fieldDescriptor.FieldName;
-            string columnType = Types.GetInstance(DBMSTypes.Oracle).CLRType2DBTypeName(fieldDescriptor.FieldType);
+            string columnType = ColumnType(fieldDescriptor);
             if (!this.CheckTable(connectionString, tableName))
                 using (OracleConnection sqln = new OracleConnection(connectionString))
                 {
@@ -531,36 +531,46 @@ namespace DynORM.DAL
             return fieldDescriptors;
         }
 
+        /// <summary>
+        /// The column type of a descriptor, with an NVARCHAR2's length and a NUMBER's precision
+        /// and scale.
+        /// </summary>
+        private string ColumnType(IFieldDescriptor fieldDesc)
+        {
+            string clrTypeName = Nullable.GetUnderlyingType(fieldDesc.FieldType) == null ? fieldDesc.FieldType.Name : Nullable.GetUnderlyingType(fieldDesc.FieldType).Name;
+            string dataType = Types.GetInstance(DBMSTypes.Oracle).CLRTypeName2DBTypeName(clrTypeName);
+            if (dataType == "NVARCHAR2")
+            {
+                if (((object[])fieldDesc.Attributes).Count() == 1)
+                {
+                    dataType += string.Format("({0})", ((object[])fieldDesc.Attributes)[0]);
+                }
+                else
+                {
+                    dataType += string.Format("({0})", DEFAULT_CHARACTER_MAXIMUM_LENGTH);
+                }
+            }
+            if (dataType == "NUMBER")
+            {
+                if (((object[])fieldDesc.Attributes).Count() == 2)
+                {
+                    dataType += string.Format("({0}, {1})", ((object[])fieldDesc.Attributes)[0], ((object[])fieldDesc.Attributes)[1]);
+                }
+                else
+                {
+                    dataType += string.Format("({0}, {1})", DEFAULT_NUMERIC_PRECISION, DEFAULT_NUMERIC_SCALE);
+                }
+            }
+            return dataType;
+        }
+
         public void AddColumn(string connectionString, string tableName, IFieldDescriptor fieldDesc)
         {
             if (CheckTable(connectionString, tableName))
                 using (OracleConnection sqln = new OracleConnection(connectionString))
                 {
                     sqln.Open();
-                    string clrTypeName = Nullable.GetUnderlyingType(fieldDesc.FieldType) == null ? fieldDesc.FieldType.Name : Nullable.GetUnderlyingType(fieldDesc.FieldType).Name;
-                    string dataType = Types.GetInstance(DBMSTypes.Oracle).CLRTypeName2DBTypeName(clrTypeName);
-                    if (dataType == "NVARCHAR2")
-                    {
-                        if (((object[])fieldDesc.Attributes).Count() == 1)
-                        {
-                            dataType += string.Format("({0})", ((object[])fieldDesc.Attributes)[0]);
-                        }
-                        else
-                        {
-                            dataType += string.Format("({0})", DEFAULT_CHARACTER_MAXIMUM_LENGTH);
-                        }
-                    }
-                    if (dataType == "NUMBER")
-                    {
-                        if (((object[])fieldDesc.Attributes).Count() == 2)
-                        {
-                            dataType += string.Format("({0}, {1})", ((object[])fieldDesc.Attributes)[0], ((object[])fieldDesc.Attributes)[1]);
-                        }
-                        else
-                        {
-                            dataType += string.Format("({0}, {1})", DEFAULT_NUMERIC_PRECISION, DEFAULT_NUMERIC_SCALE);
-                        }
-                    }
+                    string dataType = ColumnType(fieldDesc);
                     string isNull = Types.IsCLRTypeNullable(fieldDesc.FieldType) ? "NULL" : "NOT NULL";
                     if (this.TableContainsAnyRecord(connectionString, tableName) && !Types.IsCLRTypeNullable(fieldDesc.FieldType))
                         return;

@@ -568,7 +568,7 @@ namespace DynORM.DAL
                         ? true
                         : ((string) reader["IS_NULLABLE"] == "YES" ? true : false);
 
-                    if (colType == "nvarchar")
+                    if (colType == "character varying")
                     {
                         // Length attribute for the column. When the schema reports no length, 128
                         // is used.
@@ -624,10 +624,10 @@ namespace DynORM.DAL
                     string colType = Types.GetInstance(DBMSTypes.PostgreSQL)
                                                 .CLRTypeName2DBTypeName(typeName);
 
-                    if (colType == "nvarchar")
+                    if (colType == "varchar")
                     {
-                        // A single attribute is taken as the length, e.g. nvarchar(50). Anything
-                        // else gives nvarchar(128).
+                        // A single attribute is taken as the length, e.g. varchar(50). Anything
+                        // else gives varchar(128).
                         if (((object[])fieldDesc.Attributes).Count() == 1)
                             colType += string.Format("({0})", ((object[])fieldDesc.Attributes)[0]);
                         else

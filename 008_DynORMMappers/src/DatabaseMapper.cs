@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using DynORM.BLLMapper;
 using DynORM.DAL;
 using DynORM.DAL.Interfaces;
 using DynORM.Enums;
@@ -51,6 +53,7 @@ namespace DynORM.Mappers
         public static void CreateDatabase(string connectionString, DBMSTypes rdbmsType, IORMDatabase db, bool createDB, bool fillTables)
         {
             if (createDB) CreateDB(connectionString, rdbmsType, db.DBName, db.AuxDatas.ToArray());
+            db = ParentsFirst(db);
 
             // Tables and rows are written through a connection string pointed at the target
             // database; the original string is only used to create that database.
@@ -63,6 +66,26 @@ namespace DynORM.Mappers
             {
                 FillTables(cnstr, rdbmsType, db.Rows);
             }
+        }
+
+        /// <summary>
+        /// The same database with its tables ordered so that each comes after the tables its
+        /// foreign keys reference (a reference to itself aside), and its rows in that table order,
+        /// so that every key and row written finds what it refers to.
+        /// </summary>
+        public static IORMDatabase ParentsFirst(IORMDatabase db)
+        {
+            List<IRowDescriptor> tables = db.Tables.ToList();
+            Func<object, IEnumerable<object>> parents = t => tables.Where(p => p != t && ((IRowDescriptor)t).ForeignKeyDescriptors
+                .Any(fk => string.Equals(fk.RelatedTableName, p.TableName, StringComparison.OrdinalIgnoreCase)));
+            tables = TopologicalSorter.TopologicalSort(tables, parents).OrderBy(kv => kv.Key).Select(kv => (IRowDescriptor)kv.Value).ToList();
+
+            var ordered = new ReferenceObjects.Database(db.DBName);
+            ordered.AuxDatas.AddRange(db.AuxDatas);
+            tables.ForEach(ordered.AddTable);
+            foreach (IRow row in db.Rows.OrderBy(r => tables.FindIndex(t => string.Equals(t.TableName, r.TableName, StringComparison.OrdinalIgnoreCase))))
+                ordered.AddRow(row);
+            return ordered;
         }
 
         public static IORMDatabase RetrieveDatabase(string connectionString, DBMSTypes rdbmsType, string dbName)

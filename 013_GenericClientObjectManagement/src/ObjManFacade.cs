@@ -352,13 +352,15 @@ namespace GenericClient.ObjectManagement
             }
 
             // Tables are registered before rows, so each table is already pending when its rows
-            // are added.
-            foreach (var table in database.Tables)
+            // are added, and parents before children, so Commit writes each key and row after
+            // what it refers to.
+            IORMDatabase ordered = DatabaseMapper.ParentsFirst(database);
+            foreach (var table in ordered.Tables)
             {
                 this.CreateDescriptor(table);
             }
 
-            foreach (var row in database.Rows)
+            foreach (var row in ordered.Rows)
             {
                 this.Create(row);
             }

@@ -53,7 +53,7 @@ namespace DynORM.Tests
         [Fact]
         public void Row_WrittenToXml_ReadsBackEqual()
         {
-            Row row = Sample.ChildRow(1, 5, "O'Neil <&>", 12.5m);
+            Row row = Sample.ChildRow(1, "5", "O'Neil <&>", 12.5m);
             row["Day"] = null;
             string xml = Write("Row", row.WriteXml);
 
@@ -61,7 +61,7 @@ namespace DynORM.Tests
 
             Sample.AssertSameRow(row, back);
             Assert.Null(back["Day"]);
-            Assert.Equal(5, back.ForeignKeys.Single().RelatedFields[0].FieldValue);
+            Assert.Equal("5", back.ForeignKeys.Single().RelatedFields[0].FieldValue);
             Assert.Equal("Child", back.TableName);
         }
 
@@ -87,8 +87,8 @@ namespace DynORM.Tests
             db.AuxDatas.Add("note");
             db.AddTable(Sample.Parent());
             db.AddTable(Sample.Child());
-            db.AddRow(Sample.ParentRow(5, "p"));
-            db.AddRow(Sample.ChildRow(1, 5, "c", 1m));
+            db.AddRow(Sample.ParentRow("5", "p"));
+            db.AddRow(Sample.ChildRow(1, "5", "c", 1m));
             var serializer = new XmlSerializer(typeof(Database));
             var sw = new StringWriter();
             serializer.Serialize(sw, db);
@@ -100,7 +100,7 @@ namespace DynORM.Tests
             Assert.Equal(new[] { "Parent", "Child" }, back.Tables.Select(t => t.TableName));
             Assert.Equal(2, back.Rows.Count());
             Sample.AssertSameRow(db.Rows.Last(), back.Rows.Last());
-            back.RemoveRow(Sample.ParentRow(5, "other").PrimaryKey);
+            back.RemoveRow(Sample.ParentRow("5", "other").PrimaryKey);
             Assert.Single(back.Rows);
         }
 
@@ -135,7 +135,7 @@ namespace DynORM.Tests
 
             // A field without a name, and a value that isn't of its field's type.
             Assert.False(new FieldDescriptor(typeof(int), "").CheckStructureIntegrity(false).Result);
-            Row row = Sample.ChildRow(1, 2, "c", 1m);
+            Row row = Sample.ChildRow(1, "2", "c", 1m);
             row["Small"] = "not a number";
             CheckIntegrityResult res = row.CheckValuesIntegrity(false);
             Assert.False(res.Result);

@@ -61,20 +61,21 @@ namespace DynORM.Tests
             RowDescriptorMapper.Store(cs, Engine, Sample.Child());
 
             AssertSameStructure(Sample.Child(), RowDescriptorMapper.Retrieve(cs, Engine, "Child"));
+            Assert.Equal(new object[] { 50 }, RowDescriptorMapper.Retrieve(cs, Engine, "Child").FieldDescriptors.Single(f => f.FieldName == "Name").Attributes);
             Assert.Equal(new[] { "Child", "Parent" }, RowDescriptorMapper.Retrieve(cs, Engine).Select(t => t.TableName).OrderBy(n => n));
             Assert.True(RowDescriptorMapper.IsExistsInDB("Child", cs, Engine));
 
             // Storing the same structure again changes nothing, rows included.
-            RowMapper.RowWrite(cs, Engine, Sample.ParentRow(1, "p"));
+            RowMapper.RowWrite(cs, Engine, Sample.ParentRow("1", "p"));
             RowDescriptorMapper.Store(cs, Engine, Sample.Parent());
-            Assert.Equal("p", RowMapper.RowRead(cs, Engine, Sample.ParentRow(1, "").PrimaryKey)["Title"]);
+            Assert.Equal("p", RowMapper.RowRead(cs, Engine, Sample.ParentRow("1", "").PrimaryKey)["Title"]);
 
             // A column added, a column dropped, the foreign key dropped (its column stays).
             IRowDescriptor changed = WithoutField(Sample.Child(), "Ratio");
             changed.AddField(new FieldDescriptor(typeof(int?), "Extra"));
             changed.RemoveRelation(changed.ForeignKeyDescriptors.Single());
             RowDescriptorMapper.Store(cs, Engine, changed);
-            changed.AddField(new FieldDescriptor(typeof(int?), "ParentId"));
+            changed.AddField(new FieldDescriptor(typeof(string), "ParentId", 10));
             AssertSameStructure(changed, RowDescriptorMapper.Retrieve(cs, Engine, "Child"));
 
             // The foreign key added back over that column.
@@ -94,16 +95,16 @@ namespace DynORM.Tests
             string cs = NewDatabase();
             RowDescriptorMapper.Store(cs, Engine, Sample.Parent());
             RowDescriptorMapper.Store(cs, Engine, Sample.Child());
-            RowMapper.RowWrite(cs, Engine, Sample.ParentRow(5, "p"));
-            Row first = Sample.ChildRow(1, 5, "O'Neil", 12.5m);
+            RowMapper.RowWrite(cs, Engine, Sample.ParentRow("5", "p"));
+            Row first = Sample.ChildRow(1, "5", "O'Neil", 12.5m);
             RowMapper.RowWrite(cs, Engine, first);
             RowMapper.RowWrite(cs, Engine, Sample.ChildRow(2, null, "Smith", 3m));
-            RowMapper.RowWrite(cs, Engine, Sample.ChildRow(3, 5, "Stone", 7.25m));
+            RowMapper.RowWrite(cs, Engine, Sample.ChildRow(3, "5", "Stone", 7.25m));
 
             Sample.AssertSameRow(first, RowMapper.RowRead(cs, Engine, first.PrimaryKey));
 
             // Upsert: the same key updates the row.
-            Row updated = Sample.ChildRow(1, 5, "Oneil", 99.99m);
+            Row updated = Sample.ChildRow(1, "5", "Oneil", 99.99m);
             RowMapper.RowWrite(cs, Engine, updated);
             Sample.AssertSameRow(updated, RowMapper.RowRead(cs, Engine, first.PrimaryKey));
 
@@ -120,7 +121,7 @@ namespace DynORM.Tests
             Assert.Equal(new object[] { 1, 3 }, ids(new[] { new Comparison("Name", ORMComparisonOperator.NotEqual, "Smith") }));
             Assert.Equal(new object[] { 1, 3 }, ids(new[] { new Comparison("Price", ORMComparisonOperator.Greater, 5m) }));
             Assert.Equal(new object[] { 2 }, ids(new[] { new Comparison("Price", ORMComparisonOperator.Less, 5m) }));
-            Assert.Equal(new object[] { 3 }, ids(new[] { new Comparison("Name", ORMComparisonOperator.Like, "St%"), new Comparison("ParentId", ORMComparisonOperator.Equal, 5) }));
+            Assert.Equal(new object[] { 3 }, ids(new[] { new Comparison("Name", ORMComparisonOperator.Like, "St%"), new Comparison("ParentId", ORMComparisonOperator.Equal, "5") }));
             Assert.Equal(new object[] { 2 }, ids(new[] { new Comparison("ParentId", ORMComparisonOperator.Equal, null) }));
             Assert.Equal(new object[] { 1, 2 }, ids(new[] { new Comparison("Id", ORMComparisonOperator.In, new[] { 1, 2, 9 }) }));
 
@@ -135,8 +136,8 @@ namespace DynORM.Tests
             var source = new Database("dynorm_db_" + Guid.NewGuid().ToString("N").Substring(0, 8));
             source.AddTable(Sample.Parent());
             source.AddTable(Sample.Child());
-            source.AddRow(Sample.ParentRow(5, "p"));
-            source.AddRow(Sample.ChildRow(1, 5, "c", 2m));
+            source.AddRow(Sample.ParentRow("5", "p"));
+            source.AddRow(Sample.ChildRow(1, "5", "c", 2m));
             var serializer = new XmlSerializer(typeof(Database));
             var xml = new StringWriter();
             serializer.Serialize(xml, source);
@@ -158,13 +159,31 @@ namespace DynORM.Tests
         }
 
         [Fact]
+        public void Database_WithItsChildTableFirst_KeepsTheForeignKeyAndRows()
+        {
+            var db = new Database("dynorm_db_" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            db.AddTable(Sample.Child());
+            db.AddTable(Sample.Parent());
+            db.AddRow(Sample.ChildRow(1, "5", "c", 2m));
+            db.AddRow(Sample.ParentRow("5", "p"));
+
+            DatabaseMapper.CreateDatabase(ServerConnectionString, Engine, db);
+            databases.Add(db.DBName);
+
+            string cs = DatabaseMapper.ChooseDAL(Engine).ChangeDBInConnectionString(ServerConnectionString, db.DBName);
+            AssertSameStructure(Sample.Child(), RowDescriptorMapper.Retrieve(cs, Engine, "Child"));
+            Sample.AssertSameRow(db.Rows.First(), RowMapper.RowsRead(cs, Engine, "Child").Single());
+            Assert.Single(RowMapper.RowsRead(cs, Engine, "Parent"));
+        }
+
+        [Fact]
         public void MissingKey_ReadsAsNull_AndAnUnsoundRowIsRefused()
         {
             string cs = NewDatabase();
             RowDescriptorMapper.Store(cs, Engine, Sample.Parent());
-            Assert.Null(RowMapper.RowRead(cs, Engine, Sample.ParentRow(404, "").PrimaryKey));
+            Assert.Null(RowMapper.RowRead(cs, Engine, Sample.ParentRow("404", "").PrimaryKey));
 
-            Row bad = new Row(new IField[] { new Field(typeof(int), "Title", "twelve") }, Sample.ParentRow(1, "p").Relations);
+            Row bad = new Row(new IField[] { new Field(typeof(int), "Title", "twelve") }, Sample.ParentRow("1", "p").Relations);
             Exception e = Assert.ThrowsAny<Exception>(() => RowMapper.RowWrite(cs, Engine, bad));
             Assert.Equal(bad.CheckValuesIntegrity(false).Reason, e.Message);
             Assert.Empty(RowMapper.RowsRead(cs, Engine, "Parent"));

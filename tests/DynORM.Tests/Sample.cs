@@ -8,7 +8,8 @@ using DynORM.ValueObjects;
 namespace DynORM.Tests
 {
     /// <summary>
-    /// A parent table and a child table that references it, with a column of each mapped type.
+    /// A parent table keyed by a text column and a child table that references it, with a column
+    /// of each mapped type.
     /// </summary>
     public static class Sample
     {
@@ -24,15 +25,15 @@ namespace DynORM.Tests
 
         public static RowDescriptor Parent(string table = "Parent")
         {
-            var pk = new PrimaryKeyDescriptor(table, Keyed(new FieldDescriptor(typeof(int), "Id")), table + "_PK");
+            var pk = new PrimaryKeyDescriptor(table, Keyed(new FieldDescriptor(typeof(string), "Id", 10)), table + "_PK");
             return new RowDescriptor(table, new IFieldDescriptor[] { new FieldDescriptor(typeof(string), "Title", 50) }, new IRelationDescriptor[] { pk });
         }
 
         public static RowDescriptor Child(string table = "Child", string parent = "Parent")
         {
             var pk = new PrimaryKeyDescriptor(table, Keyed(new FieldDescriptor(typeof(int), "Id")), table + "_PK");
-            var fk = new ForeignKeyDescriptor(table, Keyed(new FieldDescriptor(typeof(int?), "ParentId")), parent,
-                Keyed(new FieldDescriptor(typeof(int), "Id")), "FK_" + table + "_" + parent);
+            var fk = new ForeignKeyDescriptor(table, Keyed(new FieldDescriptor(typeof(string), "ParentId", 10)), parent,
+                Keyed(new FieldDescriptor(typeof(string), "Id", 10)), "FK_" + table + "_" + parent);
             var fields = new IFieldDescriptor[]
             {
                 new FieldDescriptor(typeof(string), "Name", 50),
@@ -47,14 +48,14 @@ namespace DynORM.Tests
             return new RowDescriptor(table, fields, new IRelationDescriptor[] { pk, fk });
         }
 
-        public static Row ParentRow(int id, string title, string table = "Parent")
+        public static Row ParentRow(string id, string title, string table = "Parent")
         {
             RowDescriptor rd = Parent(table);
             return new Row(new IField[] { new Field(rd.FieldDescriptors.First(), title) },
                 new IRelation[] { new PrimaryKey(rd.PrimaryKeyDescriptor, id) });
         }
 
-        public static Row ChildRow(int id, int? parentId, string name, decimal price, string table = "Child", string parent = "Parent")
+        public static Row ChildRow(int id, string parentId, string name, decimal price, string table = "Child", string parent = "Parent")
         {
             RowDescriptor rd = Child(table, parent);
             var values = new Dictionary<string, object>

@@ -38,7 +38,7 @@ namespace DynORM.DAL
         /// a string pointing at "Shop" with databaseName "master" yields one pointing at "master",
         /// with the server and credentials kept.
         /// </summary>
-        public string ChangeDBInConnectionString(string connectionString, string databaseName)
+        public string ChangeDBInConnectionString(string connectionString, string databaseName, params string[] auxData)
         {
             var connectionStringBuilder = new SqlConnectionStringBuilder(connectionString) { InitialCatalog = databaseName };
             return connectionStringBuilder.ConnectionString;

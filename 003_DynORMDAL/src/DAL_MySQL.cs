@@ -55,7 +55,7 @@ namespace DynORM.DAL
             return sb.ConnectionString;
         }
 
-        public string ChangeDBInConnectionString(string connectionString, string databaseName)
+        public string ChangeDBInConnectionString(string connectionString, string databaseName, params string[] auxData)
         {
             MySqlConnectionStringBuilder sb = new MySqlConnectionStringBuilder(connectionString);
             sb.Database = databaseName;

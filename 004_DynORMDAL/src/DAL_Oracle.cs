@@ -37,10 +37,13 @@ namespace DynORM.DAL
             }
             return ocsb.ConnectionString;
         }
-        public string ChangeDBInConnectionString(string connectionString, string databaseName)
+        public string ChangeDBInConnectionString(string connectionString, string databaseName, params string[] auxData)
         {
+            // A database is a user (schema) in Oracle, as CreateDB and DropDB treat it. auxData's
+            // first value, where given, is that user's password.
+            if (auxData.Length > 0)
+                return ChangeUserInConnectionString(connectionString, databaseName, auxData[0]);
             OracleConnectionStringBuilder sqlsb = new OracleConnectionStringBuilder(connectionString);
-            // A database is a user (schema) in Oracle, as CreateDB and DropDB treat it.
             sqlsb.UserID = databaseName;
             return sqlsb.ConnectionString;
         }
@@ -113,6 +116,9 @@ namespace DynORM.DAL
             {
                 sqlc.Open();
                 OracleCommand cmd = new OracleCommand(string.Format("DROP USER {0} CASCADE", loginName), sqlc);
+                // Oracle refuses to drop a user that is connected, so this process's pooled
+                // sessions are closed first.
+                OracleConnection.ClearAllPools();
                 cmd.ExecuteScalar();
             }
         }
@@ -158,6 +164,7 @@ namespace DynORM.DAL
                 string sqlQuery = @"SELECT column_name
                                                         FROM all_tab_columns
                                                         WHERE table_name = :tableName
+                                                        AND owner = USER
                                                         AND column_name = :columnName
                                                         AND data_type = :columnType";
                 OracleCommand availableDBs = new OracleCommand(sqlQuery, sqln);
@@ -181,6 +188,7 @@ namespace DynORM.DAL
                 string sqlQuery = @"SELECT column_name
                                                         FROM all_tab_columns
                                                         WHERE table_name = :tableName
+                                                        AND owner = USER
                                                         AND column_name = :columnName";
                 OracleCommand availableDBs = new OracleCommand(sqlQuery, sqln);
                 availableDBs.BindByName = true;
@@ -201,7 +209,8 @@ namespace DynORM.DAL
                 string sqlQuery = @"SELECT alc.constraint_name
                                                         FROM all_constraints alc
                                                         WHERE alc.constraint_name = :constraintName
-                                                        AND alc.table_name = :tableName";
+                                                        AND alc.table_name = :tableName
+                                                        AND alc.owner = USER";
                 OracleCommand availableDBs = new OracleCommand(sqlQuery, sqln);
                 availableDBs.BindByName = true;
                 availableDBs.Parameters.Add("tableName", tableName);
@@ -222,7 +231,7 @@ namespace DynORM.DAL
             using (OracleConnection sqln = new OracleConnection(connectionString))
             {
                 sqln.Open();
-                string sqlQuery = @"SELECT atc.column_name, atc.data_type, atc.nullable
+                string sqlQuery = @"SELECT atc.column_name, atc.data_type, atc.nullable, atc.data_precision, atc.data_scale
                                                         FROM all_constraints alc
                                                         LEFT JOIN all_cons_columns cols
                                                             ON alc.constraint_name = cols.constraint_name
@@ -232,7 +241,8 @@ namespace DynORM.DAL
                                                             AND atc.owner = cols.owner
                                                             AND atc.column_name = cols.column_name
                                                         WHERE alc.constraint_name = :constraintName
-                                                        AND alc.table_name = :tableName";
+                                                        AND alc.table_name = :tableName
+                                                        AND alc.owner = USER";
                 OracleCommand cmd = new OracleCommand(sqlQuery, sqln);
                 cmd.BindByName = true;
                 cmd.Parameters.Add("tableName", tableName);
@@ -244,7 +254,7 @@ namespace DynORM.DAL
                     string dataType = r["DATA_TYPE"] is DBNull ? string.Empty : (string)r["DATA_TYPE"];
                     bool isNullable = r["NULLABLE"] is DBNull ? true : string.Compare((string)r["NULLABLE"], "Y", StringComparison.OrdinalIgnoreCase) == 0 ? true : false;
 
-                    Type colType = Types.GetInstance(DBMSTypes.Oracle).DBTypeName2CLRType(dataType, isNullable);
+                    Type colType = ColumnClrType(dataType, r["DATA_PRECISION"], r["DATA_SCALE"], isNullable);
                     dbFields.Add(new FieldDescriptor(colType, columnName));
                 }
             }
@@ -315,7 +325,7 @@ namespace DynORM.DAL
             using (OracleConnection sqln = new OracleConnection(connectionString))
             {
                 sqln.Open();
-                string sqlQuery = @"SELECT alc.constraint_name, atc.column_name, atc.data_type, atc.nullable AS IS_NULLABLE, cols.POSITION
+                string sqlQuery = @"SELECT alc.constraint_name, atc.column_name, atc.data_type, atc.nullable AS IS_NULLABLE, atc.data_precision, atc.data_scale, cols.POSITION
                                                         FROM all_constraints alc
                                                         LEFT JOIN all_cons_columns cols
                                                             ON alc.constraint_name = cols.constraint_name
@@ -325,12 +335,14 @@ namespace DynORM.DAL
                                                             AND atc.owner = cols.owner
                                                             AND atc.column_name = cols.column_name
                                                         WHERE alc.table_name = :tableName
+                                                        AND alc.owner = USER
                                                         AND CASE alc.constraint_type
                                                             WHEN 'P' THEN 'PRIMARY KEY'
                                                             WHEN 'R' THEN 'FOREIGN KEY'
                                                             WHEN 'U' THEN 'UNIQUE'
                                                             WHEN 'C' THEN 'CHECK'
-                                                            END = 'PRIMARY KEY'";
+                                                            END = 'PRIMARY KEY'
+                                                        ORDER BY alc.constraint_name, cols.position";
                 OracleCommand cmd = new OracleCommand(sqlQuery, sqln);
                 cmd.BindByName = true;
                 cmd.Parameters.Add("tableName", tableName);
@@ -342,7 +354,7 @@ namespace DynORM.DAL
                     string columnName = dataReader["COLUMN_NAME"] is DBNull ? string.Empty : (string)dataReader["COLUMN_NAME"];
                     string dataType = dataReader["DATA_TYPE"] is DBNull ? string.Empty : (string)dataReader["DATA_TYPE"];
                     bool isNullable = dataReader["IS_NULLABLE"] is DBNull ? true : ((string)dataReader["IS_NULLABLE"]) == "Y" ? true : false;
-                    Type colType = Types.GetInstance(DBMSTypes.Oracle).DBTypeName2CLRType(dataType, isNullable);
+                    Type colType = ColumnClrType(dataType, dataReader["DATA_PRECISION"], dataReader["DATA_SCALE"], isNullable);
                     IFieldDescriptor fdPK = new FieldDescriptor(colType, columnName);
 
                     if (currConstraint != (string)dataReader["CONSTRAINT_NAME"])
@@ -381,6 +393,8 @@ namespace DynORM.DAL
                                                                atc.column_name as FK_COLUMN_NAME, 
                                                                atc.data_type as FK_COLUMN_DATA_TYPE, 
                                                                atc.nullable as FK_COLUMN_IS_NULLABLE, 
+                                                               atc.data_precision as FK_COLUMN_PRECISION, 
+                                                               atc.data_scale as FK_COLUMN_SCALE, 
                                                                cols.position as FK_ORDINAL_POSITION, 
        
                                                                r_alc.constraint_name as REFERENCED_CONSTRAINT_NAME, 
@@ -388,6 +402,8 @@ namespace DynORM.DAL
                                                                r_atc.column_name as REFERENCED_COLUMN_NAME, 
                                                                r_atc.data_type as REFERENCED_COLUMN_DATA_TYPE, 
                                                                r_atc.nullable as REFERENCED_COLUMN_IS_NULLABLE, 
+                                                               r_atc.data_precision as REFERENCED_COLUMN_PRECISION, 
+                                                               r_atc.data_scale as REFERENCED_COLUMN_SCALE, 
                                                                r_cols.position as REFERENCED_ORDINAL_POSITION
                                                         FROM all_constraints alc
                                                         LEFT JOIN all_cons_columns cols
@@ -409,13 +425,14 @@ namespace DynORM.DAL
                                                             AND r_atc.owner = r_cols.owner
                                                             AND r_atc.column_name = r_cols.column_name
                                                         WHERE alc.table_name = :tableName
+                                                        AND alc.owner = USER
                                                         AND CASE alc.constraint_type
                                                             WHEN 'P' THEN 'PRIMARY KEY'
                                                             WHEN 'R' THEN 'FOREIGN KEY'
                                                             WHEN 'U' THEN 'UNIQUE'
                                                             WHEN 'C' THEN 'CHECK'
                                                             END = 'FOREIGN KEY'
-                                                        ORDER BY alc.constraint_name";
+                                                        ORDER BY alc.constraint_name, cols.position";
                 OracleCommand cmd = new OracleCommand(sqlQuery, sqln);
                 cmd.BindByName = true;
                 cmd.Parameters.Add("tableName", tableName);
@@ -427,13 +444,13 @@ namespace DynORM.DAL
                     string columnName = dataReader["FK_COLUMN_NAME"] is DBNull ? string.Empty : (string)dataReader["FK_COLUMN_NAME"];
                     string dataType = dataReader["FK_COLUMN_DATA_TYPE"] is DBNull ? string.Empty : (string)dataReader["FK_COLUMN_DATA_TYPE"];
                     bool isNullable = dataReader["FK_COLUMN_IS_NULLABLE"] is DBNull ? true : ((string)dataReader["FK_COLUMN_IS_NULLABLE"]) == "Y" ? true : false;
-                    Type colType = Types.GetInstance(DBMSTypes.Oracle).DBTypeName2CLRType(dataType, isNullable);
+                    Type colType = ColumnClrType(dataType, dataReader["FK_COLUMN_PRECISION"], dataReader["FK_COLUMN_SCALE"], isNullable);
                     IFieldDescriptor fdFK = new FieldDescriptor(colType, columnName);
 
                     string refColumnName = dataReader["REFERENCED_COLUMN_NAME"] is DBNull ? string.Empty : (string)dataReader["REFERENCED_COLUMN_NAME"];
                     string refDataType = dataReader["REFERENCED_COLUMN_DATA_TYPE"] is DBNull ? string.Empty : (string)dataReader["REFERENCED_COLUMN_DATA_TYPE"];
                     bool refIsNullable = dataReader["REFERENCED_COLUMN_IS_NULLABLE"] is DBNull ? true : ((string)dataReader["REFERENCED_COLUMN_IS_NULLABLE"]) == "Y" ? true : false;
-                    Type refColType = Types.GetInstance(DBMSTypes.Oracle).DBTypeName2CLRType(refDataType, refIsNullable);
+                    Type refColType = ColumnClrType(refDataType, dataReader["REFERENCED_COLUMN_PRECISION"], dataReader["REFERENCED_COLUMN_SCALE"], refIsNullable);
                     IFieldDescriptor refFdFK = new FieldDescriptor(refColType, refColumnName);
 
                     string refTableName = dataReader["REFERENCED_TABLE_NAME"] is DBNull ? string.Empty : (string)dataReader["REFERENCED_TABLE_NAME"];
@@ -465,6 +482,18 @@ namespace DynORM.DAL
             return relations;
         }
 
+        /// <summary>
+        /// The CLR type of a column. A NUMBER of scale 0 and precision 9, 4 or 18 is the integer
+        /// type that the type mapping writes as NUMBER(9), NUMBER(4) or NUMBER(18).
+        /// </summary>
+        private static Type ColumnClrType(string dataType, object precision, object scale, bool isNullable)
+        {
+            if (dataType == "NUMBER" && !(precision is DBNull) && !(scale is DBNull) && Convert.ToInt32(scale) == 0
+                && new[] { 9, 4, 18 }.Contains(Convert.ToInt32(precision)))
+                dataType = string.Format("NUMBER({0})", Convert.ToInt32(precision));
+            return Types.GetInstance(DBMSTypes.Oracle).DBTypeName2CLRType(dataType, isNullable);
+        }
+
         private List<IFieldDescriptor> CollectFields(string connectionString, string tableName)
         {
             List<IFieldDescriptor> fieldDescriptors = new List<IFieldDescriptor>();
@@ -472,9 +501,10 @@ namespace DynORM.DAL
             using (OracleConnection sqln = new OracleConnection(connectionString))
             {
                 sqln.Open();
-                string sqlQuery = @"SELECT atc.COLUMN_NAME, atc.DATA_TYPE, atc.nullable as IS_NULLABLE, atc.data_length as CHARACTER_MAXIMUM_LENGTH, atc.data_precision as NUMERIC_PRECISION, atc.data_scale as NUMERIC_SCALE
+                string sqlQuery = @"SELECT atc.COLUMN_NAME, atc.DATA_TYPE, atc.nullable as IS_NULLABLE, atc.char_length as CHARACTER_MAXIMUM_LENGTH, atc.data_precision as NUMERIC_PRECISION, atc.data_scale as NUMERIC_SCALE
                                                         FROM all_tab_columns atc
                                                         WHERE atc.table_name = :tableName
+                                                        AND atc.owner = USER
                                                         AND NOT EXISTS (SELECT 1
                                                                         FROM all_cons_columns cols
                                                                         JOIN all_constraints alc
@@ -508,19 +538,7 @@ namespace DynORM.DAL
                         int precision = r["NUMERIC_PRECISION"] is DBNull ? DEFAULT_NUMERIC_PRECISION : (int)(decimal)r["NUMERIC_PRECISION"];
                         int scale = r["NUMERIC_SCALE"] is DBNull ? DEFAULT_NUMERIC_SCALE : (int)(decimal)r["NUMERIC_SCALE"];
                         object[] auxData = new object[] {precision, scale};
-                        if (precision == 9 && scale == 0)
-                        {
-                            dataType = "NUMBER(9)";
-                        }
-                        else if (precision == 4 && scale == 0)
-                        {
-                            dataType = "NUMBER(4)";
-                        }
-                        else if (precision == 18 && scale == 0)
-                        {
-                            dataType = "NUMBER(18)";
-                        }
-                        fieldDescriptors.Add(new FieldDescriptor(Types.GetInstance(DBMSTypes.Oracle).DBTypeName2CLRType(dataType, isNullable), columnName, auxData));
+                        fieldDescriptors.Add(new FieldDescriptor(ColumnClrType(dataType, precision, scale, isNullable), columnName, auxData));
                     }
                     else
                     {
@@ -600,6 +618,7 @@ namespace DynORM.DAL
                 string sqlQuery = @"SELECT column_name
                                                         FROM all_tab_columns
                                                         WHERE table_name = :tableName
+                                                        AND owner = USER
                                                         AND column_name = :columnName";
                 OracleCommand cmd = new OracleCommand(sqlQuery, sqln);
                 cmd.BindByName = true;

@@ -30,7 +30,7 @@ namespace DynORM.DAL
         
         #region CreateDB, DropDB
         
-        public string ChangeDBInConnectionString(string connectionString, string databaseName)
+        public string ChangeDBInConnectionString(string connectionString, string databaseName, params string[] auxData)
         {
             // Returns the same connection string with only the database name changed.
             return new NpgsqlConnectionStringBuilder(connectionString)

@@ -39,10 +39,10 @@ namespace DynORM.Mappers
             return DAL;
         }
 
-        private static string ChangeDBInConnectionString(string connectionString, DBMSTypes rdbmsKind, string databaseName)
+        private static string ChangeDBInConnectionString(string connectionString, DBMSTypes rdbmsKind, string databaseName, params string[] auxData)
         {
             var dal = ChooseDAL(rdbmsKind);
-            return dal.ChangeDBInConnectionString(connectionString, databaseName);
+            return dal.ChangeDBInConnectionString(connectionString, databaseName, auxData);
         }
 
         public static void CreateDatabase(string connectionString, DBMSTypes rdbmsType, IORMDatabase db)
@@ -57,7 +57,7 @@ namespace DynORM.Mappers
 
             // Tables and rows are written through a connection string pointed at the target
             // database; the original string is only used to create that database.
-            string cnstr = ChangeDBInConnectionString(connectionString, rdbmsType, db.DBName);
+            string cnstr = ChangeDBInConnectionString(connectionString, rdbmsType, db.DBName, db.AuxDatas.ToArray());
 
             CreateTables(cnstr, rdbmsType, db.Tables);
 
@@ -88,11 +88,15 @@ namespace DynORM.Mappers
             return ordered;
         }
 
-        public static IORMDatabase RetrieveDatabase(string connectionString, DBMSTypes rdbmsType, string dbName)
+        /// <summary>
+        /// auxData: what the engine needs beyond the name, as CreateDatabase takes it from the
+        /// database's AuxDatas (Oracle: the database user's password).
+        /// </summary>
+        public static IORMDatabase RetrieveDatabase(string connectionString, DBMSTypes rdbmsType, string dbName, params string[] auxData)
         {
             IDAL DAL = ChooseDAL(rdbmsType);
 
-            string cnstr = ChangeDBInConnectionString(connectionString, rdbmsType, dbName);
+            string cnstr = ChangeDBInConnectionString(connectionString, rdbmsType, dbName, auxData);
 
             // Returns null when the named database cannot be reached, rather than an empty
             // description.
@@ -112,10 +116,13 @@ namespace DynORM.Mappers
             return db;
         }
 
-        public static void DropDatabase(string connectionString, DBMSTypes rdbmsType, string dbName)
+        /// <summary>
+        /// auxData as for CreateDatabase (Oracle: the database user's password, then SYS's).
+        /// </summary>
+        public static void DropDatabase(string connectionString, DBMSTypes rdbmsType, string dbName, params string[] auxData)
         {
             IDAL DAL = ChooseDAL(rdbmsType);
-            DAL.DropDB(connectionString, dbName);
+            DAL.DropDB(connectionString, dbName, auxData);
         }
 
         /// <summary>

@@ -9,11 +9,12 @@ namespace DynORM.DAL.Interfaces
     /// </summary>
     public interface IDAL
     {
-        string ChangeDBInConnectionString(string connectionString, string databaseName);
-        bool TryConnect(string connectionString);
         /// <summary>
-        /// auxData carries what an engine needs beyond a name (Oracle: the new user's password, then SYS's).
+        /// auxData carries what an engine needs beyond a name (Oracle: the database user's
+        /// password, then SYS's; ChangeDBInConnectionString takes the first alone).
         /// </summary>
+        string ChangeDBInConnectionString(string connectionString, string databaseName, params string[] auxData);
+        bool TryConnect(string connectionString);
         void CreateDB(string connectionString, string dbName, params string[] auxData);
         void DropDB(string connectionString, string dbName, params string[] auxData);
 

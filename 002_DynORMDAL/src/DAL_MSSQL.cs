@@ -1447,10 +1447,6 @@ namespace DynORM.DAL
             return rows;
         }
 
-        /// <summary>
-        /// Wraps the name in brackets and doubles any closing bracket, so "a]b" becomes "[a]]b]". A
-        /// null name gives "[]".
-        /// </summary>
         private static string PredicateLiteral(object value)
         {
             string where = string.Empty;
@@ -1479,6 +1475,10 @@ namespace DynORM.DAL
             return where;
         }
 
+        /// <summary>
+        /// Wraps the name in brackets and doubles any closing bracket, so "a]b" becomes "[a]]b]". A
+        /// null name gives "[]".
+        /// </summary>
         public string Enquote(string str)
         {
             return String.Format("[{0}]", str == null ? null : str.Replace("]", "]]"));

@@ -52,19 +52,7 @@ namespace GenericClient.Interfaces
                 handler(this, new PropertyChangedEventArgs(propertyName));
         }
 
-        protected void OnRequestClose()
-        {
-            EventHandler handler = RequestClose;
-            if (handler != null)
-                handler(this, EventArgs.Empty);
-        }
-
         public void Dispose()
-        {
-            OnDispose();
-        }
-
-        protected virtual void OnDispose()
         {
         }
     }

@@ -152,7 +152,7 @@ namespace DynORM.Tests
             mapper.DeleteBatch(new object[] { cid, dan });
             Assert.Equal(new[] { "Ann" }, mapper.Read<Customer>().Select(c => c.Name));
 
-            // Delete leaves the orders, detached; DeleteCascade takes them along.
+            // DeleteCascade takes the orders along.
             Customer loaded = mapper.ReadDeep<Customer>(ann.Id);
             mapper.DeleteCascade(loaded);
             Assert.Empty(mapper.Read<Customer>());

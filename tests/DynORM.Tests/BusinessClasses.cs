@@ -75,10 +75,7 @@ namespace DynORM.Tests
         [Field]
         public int? Weight;
     }
-}
 
-namespace DynORM.Tests
-{
     public class Box : BLLSuperType
     {
         [PrimaryKey(Ord = 0, Name = "Box_PK")]

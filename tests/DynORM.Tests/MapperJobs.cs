@@ -200,10 +200,7 @@ namespace DynORM.Tests
 
         protected override string ServerConnectionString { get { return Server; } }
     }
-}
 
-namespace DynORM.Tests
-{
     public class MySQLMapperJobs : MapperJobs
     {
         protected override DBMSTypes Engine { get { return DBMSTypes.MySQL; } }

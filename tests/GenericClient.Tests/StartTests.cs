@@ -33,9 +33,6 @@ namespace GenericClient.Tests
     }
 
     /// <summary>
-    /// The program's start as App does it: the services in a catalog, found by interface.
-    /// </summary>
-    /// <summary>
     /// The connections manager serves one catalog in a process, as in the program: the tests that
     /// use it share this catalog, one at a time.
     /// </summary>

@@ -43,10 +43,5 @@ namespace DynORM.ValueObjects
         {
             return Result.GetHashCode() ^ Reason.GetHashCode();
         }
-
-        public override string ToString()
-        {
-            return InnerResult == null ? Reason : Reason + " " + InnerResult;
-        }
     }
 }

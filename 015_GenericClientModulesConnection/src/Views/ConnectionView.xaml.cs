@@ -32,10 +32,6 @@ namespace GenericClient.Modules.Connection.Views
         }
 
         /// <summary>
-        /// Pushes the typed text back to the view model, to match the manual wiring of the
-        /// password.
-        /// </summary>
-        /// <summary>
         /// Logs in through the view model, then closes the dialog as accepted.
         /// </summary>
         private void btnLogin_Click(object sender, RoutedEventArgs e)
@@ -50,6 +46,10 @@ namespace GenericClient.Modules.Connection.Views
             this.DialogResult = true;
         }
 
+        /// <summary>
+        /// Pushes the typed text back to the view model, to match the manual wiring of the
+        /// password.
+        /// </summary>
         private void tbUser_TextChanged(object sender, EventArgs e)
         {
             ConnectionDialogViewModel vm = this.DataContext as ConnectionDialogViewModel;

@@ -29,7 +29,7 @@ namespace GenericClient.Modules.Navigation.ViewModels
             eventHub = serviceCatalog.GetService<IEventHub>();
 
             // Subscribes before the connection check, so a not-connected pane also receives
-            // refreshes and GetServerData then fails on the null connection.
+            // refreshes; GetServerData then returns at once on the null connection.
             eventHub.Subscribe("RefreshNotification", new EventHandler<RefreshNotificationEventArgs>(OnRefreshed));
 
             if (connection == null)

@@ -19,9 +19,6 @@ namespace DynORM.DAL.Interfaces
         void DropDB(string connectionString, string dbName, params string[] auxData);
 
         bool CheckTable(string connectionString, string tableName);
-        bool TableContainsAnyRecord(string connectionString, string tableName);
-        bool TableContainsColumn(string connectionString, string tableName, string columnName, string columnType);
-        bool TableContainsConstraint(string connectionString, string tableName, string constraintName, IEnumerable<IFieldDescriptor> fields);
         void CreateTable(string connectionString, IRowDescriptor structure);
         IRowDescriptor SelectTableStructure(string connectionString, string tableName);
         void DropTable(string connectionString, string tableName);
@@ -40,8 +37,6 @@ namespace DynORM.DAL.Interfaces
         IEnumerable<IRow> SelectRows(string connectionString, string tableName);
         IEnumerable<IRow> SelectRows(string connectionString, string tableName, IEnumerable<IORMComparison> predicate);
 
-        string Enquote(string str);
-        string Unquote(string str);
         IEnumerable<IRowDescriptor> GetAllTablesStructure(string connectionString);
         IEnumerable<string> GetAllTablesName(string connectionString);
     }

@@ -43,7 +43,7 @@ namespace GenericClient.Modules.DBInstaller
             IConnection connection = connectionsManager.CurrentConnection;
             IObjManFacade facade = connection.ObjManFacade;
 
-            if (!facade.IsDatabaseExists("DemoDB"))
+            if (!facade.IsDatabaseExists(connection.Database))
             {
                 //if we connect to new database - we need to install it.
                 // DemoDB.xml ships beside this module's assembly.

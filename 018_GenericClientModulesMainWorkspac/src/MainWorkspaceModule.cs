@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using DynORM.Interfaces;
 using GenericClient.Interfaces;
 using GenericClient.Modules.MainWorkspace.ViewModels;
 
@@ -6,18 +9,25 @@ namespace GenericClient.Modules.MainWorkspace
     {
     /// <summary>
     /// Puts the main workspace's commands into the Manage data menu: add a table or a row, edit the
-    /// table open in the workspace, store it, update the row.
+    /// table open in the workspace, store it, update the row. Opens the table or row selected in
+    /// the navigation tree, and closes the workspace's documents on Cancel.
     /// </summary>
     public class MainWorkspaceModule : IModule
         {
+        private IServiceCatalog serviceCatalog;
         private IMainWindowService mainWindowService;
+        private IEventHub eventHub;
         private readonly List<CommandViewModel> commands = new List<CommandViewModel>();
+        private EventHandler<SelectedObjectChangedEventArgs> selectedObjectChanged;
+        private EventHandler canceled;
 
         public string ModuleName { get; set; }
 
         public void OnStartup(IServiceCatalog serviceCatalog)
             {
+            this.serviceCatalog = serviceCatalog;
             this.mainWindowService = serviceCatalog.GetService<IMainWindowService>();
+            this.eventHub = serviceCatalog.GetService<IEventHub>();
 
             this.commands.Add(new AddRowDescCommandViewModel(serviceCatalog));
             this.commands.Add(new AddRelationDescCommandViewModel(serviceCatalog));
@@ -29,12 +39,51 @@ namespace GenericClient.Modules.MainWorkspace
 
             foreach (CommandViewModel command in this.commands)
                 this.mainWindowService.ManageDataCommands.Add(command);
+
+            this.selectedObjectChanged = this.OnSelectedObjectChanged;
+            this.canceled = (sender, e) => this.CloseMainWorkspaces();
+            this.eventHub.Subscribe("SelectedObjectChanged", this.selectedObjectChanged);
+            this.eventHub.Subscribe("Canceled", this.canceled);
             }
 
         public void OnClose()
             {
             foreach (CommandViewModel command in this.commands)
                 this.mainWindowService.ManageDataCommands.Remove(command);
+
+            this.eventHub.Unsubscribe("SelectedObjectChanged", this.selectedObjectChanged);
+            this.eventHub.Unsubscribe("Canceled", this.canceled);
+            }
+
+        /// <summary>
+        /// A table or row opens in its workspace as the active document. Null is ignored, and so
+        /// is the table or key already open: a refreshed tree selects its node again.
+        /// </summary>
+        private void OnSelectedObjectChanged(object sender, SelectedObjectChangedEventArgs e)
+            {
+            IRowDescriptor rowDescriptor = e.SelectedObject as IRowDescriptor;
+            IRow row = e.SelectedObject as IRow;
+            ViewModelBase open = this.mainWindowService.Workspaces.FirstOrDefault(vm => vm.SharedGroupSign == "MainWorkspace");
+            RowDescriptorWorkspaceViewModel openTable = open as RowDescriptorWorkspaceViewModel;
+            RowWorkspaceViewModel openRow = open as RowWorkspaceViewModel;
+
+            ViewModelBase workspace = null;
+            if (rowDescriptor != null && (openTable == null || string.Compare(openTable.TableName, rowDescriptor.TableName, StringComparison.OrdinalIgnoreCase) != 0))
+                workspace = new RowDescriptorWorkspaceViewModel(this.serviceCatalog, rowDescriptor);
+            else if (row != null && (openRow == null || !openRow.Relations.First(r => r.RelationType == RelationType.PrimaryKey).GetBLLObject().Equals(row.PrimaryKey)))
+                workspace = new RowWorkspaceViewModel(this.serviceCatalog, row);
+            if (workspace == null)
+                return;
+
+            this.CloseMainWorkspaces();
+            this.mainWindowService.Workspaces.Add(workspace);
+            this.mainWindowService.ActiveDocument = workspace;
+            }
+
+        private void CloseMainWorkspaces()
+            {
+            foreach (ViewModelBase viewModel in this.mainWindowService.Workspaces.Where(vm => vm.SharedGroupSign == "MainWorkspace").ToList())
+                this.mainWindowService.Workspaces.Remove(viewModel);
             }
         }
     }

@@ -288,6 +288,11 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
         {
             RelationDescriptorViewModel newRelDesc = new RelationDescriptorViewModel(serviceCatalog);
             newRelDesc.TableName = tableName;
+            // Key names are unique in a database: the library's <Table>_PK for the table's key,
+            // then <Table>_FK_1, <Table>_FK_2 and so on.
+            newRelDesc.Name = relationDescriptors.Any(rd => rd.RelationType == DynORM.Interfaces.RelationType.PrimaryKey)
+                ? string.Format("{0}_FK_{1}", tableName, relationDescriptors.Count(rd => rd.RelationType == DynORM.Interfaces.RelationType.ForeignKey) + 1)
+                : tableName + "_PK";
             relationDescriptors.Add(newRelDesc);
             InforceRelationNameUniqness();
             CurrentRelationDescriptor = newRelDesc;

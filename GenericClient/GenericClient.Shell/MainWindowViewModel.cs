@@ -12,6 +12,7 @@ namespace GenericClient
     {
         private readonly IMainWindowService mainWindowService;
         private readonly IEventHub eventHub;
+        private ViewModelBase activePane;
 
         public MainWindowViewModel(IServiceCatalog serviceCatalog)
         {
@@ -21,8 +22,24 @@ namespace GenericClient
 
             eventHub.Subscribe("StatusChanged", new EventHandler<StatusChangedEventArgs>((s, e) => OnPropertyChanged("Status")));
             eventHub.Subscribe("HintChanged", new EventHandler<HintChangedEventArgs>((s, e) => OnPropertyChanged("Hint")));
-            eventHub.Subscribe("ActiveDocumentChanged", new EventHandler((s, e) => OnPropertyChanged("ActiveDocument")));
+            eventHub.Subscribe("ActiveDocumentChanged", new EventHandler((s, e) => OnActiveDocumentChanged()));
         }
+
+        /// <summary>
+        /// A pane made active is brought up among the panes, and the documents keep theirs.
+        /// </summary>
+        private void OnActiveDocumentChanged()
+        {
+            if (Anchorables.Contains(mainWindowService.ActiveDocument))
+            {
+                activePane = mainWindowService.ActiveDocument;
+                OnPropertyChanged("ActivePane");
+            }
+            else
+                OnPropertyChanged("ActiveDocument");
+        }
+
+        public ViewModelBase ActivePane { get { return activePane; } }
 
         public ObservableCollection<CommandViewModel> DatabaseCommands { get { return mainWindowService.DatabaseCommands; } }
         public ObservableCollection<CommandViewModel> EditCommands { get { return mainWindowService.EditCommands; } }

@@ -8,14 +8,13 @@ using DynORM.Mappers;
 using DynORM.ReferenceObjects;
 using DynORM.ValueObjects;
 using GenericClient.Interfaces;
-using GenericClient.Modules.DBInstaller;
 using Xunit;
 
 namespace GenericClient.Tests
 {
     /// <summary>
-    /// The client's data jobs through a connection's ObjManFacade, against the PostgreSQL the
-    /// README names, each in databases of its own that are dropped afterwards.
+    /// The client's data jobs through the Edit and Modules commands and the DB installer, against
+    /// the PostgreSQL the README names, each in databases of its own that are dropped afterwards.
     /// </summary>
     [Collection("Program")]
     public class DataJobTests : IDisposable
@@ -55,8 +54,22 @@ namespace GenericClient.Tests
             return row == null ? null : row["Name"];
         }
 
+        /// <summary>
+        /// Makes the connection the current one, as connecting does, and clicks a command of the
+        /// Edit or Modules menu on it.
+        /// </summary>
+        private static void Click(TestConnection connection, string command)
+        {
+            IMainWindowService window = Program.Catalog.GetService<IMainWindowService>();
+            IConnectionsManager manager = Program.Catalog.GetService<IConnectionsManager>();
+            manager.AddConnection(connection);
+            manager.CurrentConnection = connection;
+            Program.Click(window.EditCommands.Concat(window.ModulesCommands), command);
+            manager.RemoveCurrentConnection();
+        }
+
         [Fact]
-        public void Facade_CreatesUpdatesDeletesAndRollsBack()
+        public void SaveAndCancel_CommitAndRollBackThePendingWork()
         {
             TestConnection connection = Connect();
             IObjManFacade facade = connection.ObjManFacade;
@@ -64,7 +77,7 @@ namespace GenericClient.Tests
             facade.CreateDescriptor("Items", new IFieldDescriptor[] { new FieldDescriptor(typeof(string), "Name", 40) }, new IRelationDescriptor[] { pkd });
             facade.Create(new IField[] { new Field(typeof(string), "Name", "pen") }, new IRelation[] { Key(1) });
             facade.Create(new IField[] { new Field(typeof(string), "Name", "cup") }, new IRelation[] { Key(2) });
-            facade.Commit();
+            Click(connection, "Save");
 
             IObjManFacade reader = new TestConnection(DBMSTypes.PostgreSQL, Server, connection.Database).ObjManFacade;
             Assert.True((PrimaryKeyDescriptor)reader.RetrieveDescriptor("Items").PrimaryKeyDescriptor == pkd);
@@ -73,25 +86,25 @@ namespace GenericClient.Tests
             IRow row = facade.Retrieve(Key(1));
             row["Name"] = "ink";
             facade.Update(row);
-            facade.Commit();
+            Click(connection, "Save");
             reader.Refresh();
             Assert.Equal("ink", NameOf(reader, 1));
 
-            // Pending changes are dropped by a rollback, and the row reads as stored.
+            // Pending changes are dropped by Cancel, and the row reads as stored.
             row = facade.Retrieve(Key(1));
             row["Name"] = "lost";
             facade.Update(row);
             facade.Delete(Key(2));
-            facade.Refresh();
+            Click(connection, "Cancel");
             Assert.Equal("ink", NameOf(facade, 1));
             Assert.Equal("cup", NameOf(facade, 2));
 
-            // Reading a row that is pending deletion takes it back; otherwise Commit deletes it.
+            // Reading a row that is pending deletion takes it back; otherwise Save deletes it.
             facade.Delete(Key(2));
             Assert.Equal("cup", NameOf(facade, 2));
-            facade.Commit();
+            Click(connection, "Save");
             facade.Delete(facade.Retrieve(Key(1)));
-            facade.Commit();
+            Click(connection, "Save");
             reader.Refresh();
             Assert.Null(NameOf(reader, 1));
             Assert.Equal("cup", NameOf(reader, 2));
@@ -100,18 +113,18 @@ namespace GenericClient.Tests
         [Fact]
         public void Database_IsSerializedToXml_AndDeserializedIntoAnother()
         {
-            IObjManFacade source = Connect().ObjManFacade;
-            using (FileStream demo = File.OpenRead(Path.Combine(AppContext.BaseDirectory, "DemoDB.xml")))
-                source.DeserializeDatabase(demo);
-            source.Commit();
-            var xml = new MemoryStream();
-            source.SerializeDatabase(xml);
+            TestConnection source = Connect();
+            Program.IO.FileName = Path.Combine(AppContext.BaseDirectory, "DemoDB.xml");
+            Click(source, "Deserialize");
+            Click(source, "Save");
+            Program.IO.FileName = Path.Combine(Path.GetTempPath(), source.Database + ".xml");
+            Click(source, "Serialize");
 
             // The target database doesn't exist yet: deserializing creates it.
             TestConnection target = Connect(create: false);
-            xml.Position = 0;
-            target.ObjManFacade.DeserializeDatabase(xml);
-            target.ObjManFacade.Commit();
+            Click(target, "Deserialize");
+            Click(target, "Save");
+            File.Delete(Program.IO.FileName);
 
             IORMDatabase copy = DatabaseMapper.RetrieveDatabase(Server, DBMSTypes.PostgreSQL, target.Database);
             Assert.Equal(new[] { "Customers", "Orders" }, copy.Tables.Select(t => t.TableName).OrderBy(n => n));
@@ -133,8 +146,6 @@ namespace GenericClient.Tests
             hub.Subscribe("DBInstalledEvent", onInstalled);
             if (DatabaseMapper.RetrieveDatabase(Server, DBMSTypes.PostgreSQL, "DemoDB") != null)
                 DatabaseMapper.DropDatabase(Server, DBMSTypes.PostgreSQL, "DemoDB");
-            var module = new DBInstallerModule();
-            module.OnStartup(catalog);
             try
             {
                 for (int i = 0; i < 2; i++)
@@ -162,6 +173,30 @@ namespace GenericClient.Tests
             IORMDatabase demo = DatabaseMapper.RetrieveDatabase(Server, DBMSTypes.PostgreSQL, "DemoDB");
             Assert.Equal(new[] { "Customers", "Orders" }, demo.Tables.Select(t => t.TableName).OrderBy(n => n));
             Assert.Equal(4, demo.Rows.Count());
+        }
+
+        [Fact]
+        public void DemoDatabase_LeavesAnExistingOtherDatabaseUnchanged()
+        {
+            if (DatabaseMapper.RetrieveDatabase(Server, DBMSTypes.PostgreSQL, "DemoDB") != null)
+                DatabaseMapper.DropDatabase(Server, DBMSTypes.PostgreSQL, "DemoDB");
+            TestConnection shop = Connect();
+            var customers = new RowDescriptor("Customers", new IFieldDescriptor[] { new FieldDescriptor(typeof(string), "Name", 40), new FieldDescriptor(typeof(string), "Email", 40) },
+                new IRelationDescriptor[] { new PrimaryKeyDescriptor("Customers", new Dictionary<int, IFieldDescriptor> { { 0, new FieldDescriptor(typeof(int), "Id") } }, "Customers_PK") });
+            RowDescriptorMapper.Store(shop.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, customers);
+            RowMapper.RowWrite(shop.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, new Row(new IField[] { new Field(typeof(string), "Name", "Bo"), new Field(typeof(string), "Email", "bo@shop") },
+                new IRelation[] { new PrimaryKey("Customers", new IField[] { new Field(typeof(int), "Id", 1) }, "Customers_PK") }));
+
+            IConnectionsManager manager = Program.Catalog.GetService<IConnectionsManager>();
+            manager.AddConnection(shop);
+            manager.CurrentConnection = shop;
+            Program.Catalog.GetService<IEventHub>().RaiseEvent("ConnectionSucceedEvent", this, EventArgs.Empty);
+            manager.RemoveCurrentConnection();
+
+            IORMDatabase after = DatabaseMapper.RetrieveDatabase(Server, DBMSTypes.PostgreSQL, shop.Database);
+            IRowDescriptor table = Assert.Single(after.Tables);
+            Assert.Equal(new[] { "Email", "Name" }, table.FieldDescriptors.Select(f => f.FieldName).OrderBy(n => n));
+            Assert.Equal("bo@shop", Assert.Single(after.Rows)["Email"]);
         }
     }
 }

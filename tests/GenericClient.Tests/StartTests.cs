@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using DynORM.Enums;
 using GenericClient.Interfaces;
 using Xunit;
@@ -34,15 +35,31 @@ namespace GenericClient.Tests
 
     /// <summary>
     /// The connections manager serves one catalog in a process, as in the program: the tests that
-    /// use it share this catalog, one at a time.
+    /// use it share this catalog, one at a time, with the data modules loaded as App loads them.
     /// </summary>
     [CollectionDefinition("Program")]
     public class Program
     {
-        private static readonly Lazy<ServiceCatalog> catalog = new Lazy<ServiceCatalog>(() => StartTests.StartServices(
-            "GenericClient.Services.ConnectionsManagement.ConnectionsManager", "GenericClient.Services.MainWindow.MainWindowService"));
+        public static readonly AnsweringIO IO = new AnsweringIO();
+
+        private static readonly Lazy<ServiceCatalog> catalog = new Lazy<ServiceCatalog>(() =>
+        {
+            ServiceCatalog started = StartTests.StartServices(
+                "GenericClient.Services.ConnectionsManagement.ConnectionsManager", "GenericClient.Services.MainWindow.MainWindowService");
+            started.RegisterService<IIOService>(IO);
+            foreach (string name in new[] { "GenericClient.Modules.DatabaseDeSerialization", "GenericClient.Modules.DBInstaller",
+                "GenericClient.Modules.SaveCancelCommands", "GenericClient.Modules.MainWorkspace" })
+                foreach (Type type in Assembly.Load(name).GetTypes().Where(t => typeof(IModule).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract))
+                    ((IModule)Activator.CreateInstance(type)).OnStartup(started);
+            return started;
+        });
 
         public static ServiceCatalog Catalog { get { return catalog.Value; } }
+
+        public static void Click(IEnumerable<CommandViewModel> menu, string command)
+        {
+            menu.Single(c => c.GetType().Name == command + "CommandViewModel").CommandClickedCommand.Execute(null);
+        }
     }
 
     [Collection("Program")]

@@ -7,23 +7,23 @@ using DynORM.Mappers;
 using DynORM.ReferenceObjects;
 using DynORM.ValueObjects;
 using GenericClient.Interfaces;
-using GenericClient.Modules.MainWorkspace;
 using GenericClient.Modules.MainWorkspace.ViewModels;
 using Xunit;
 
 namespace GenericClient.Tests
 {
     /// <summary>
-    /// Answers the workspace's questions as a user at the dialogs would.
+    /// Answers the program's questions as a user at the dialogs would.
     /// </summary>
     public class AnsweringIO : IIOService
     {
         public string TableName { get; set; }
         public IPrimaryKey Key { get; set; }
+        public string FileName { get; set; }
         public List<string> Messages = new List<string>();
 
-        public string OpenFile() { return string.Empty; }
-        public string SaveFile() { return string.Empty; }
+        public string OpenFile() { return FileName; }
+        public string SaveFile() { return FileName; }
         public void ShowMessageBox(string content, string caption) { Messages.Add(content); }
         public string RequstRowDescriptorIdentity(string caption) { return TableName; }
         public IPrimaryKey RequestRowIdentity(string caption, IPrimaryKeyDescriptor pkDescriptor) { return Key; }
@@ -32,78 +32,125 @@ namespace GenericClient.Tests
     }
 
     /// <summary>
-    /// The Manage data menu's jobs, through the main workspace module and its documents.
+    /// The Manage data menu's jobs, through the main workspace module and its documents, each on a
+    /// database of its own that is the current connection's.
     /// </summary>
     [Collection("Program")]
-    public class WorkspaceTests
+    public class WorkspaceTests : IDisposable
     {
+        private readonly IMainWindowService window = Program.Catalog.GetService<IMainWindowService>();
+        private readonly IConnectionsManager manager = Program.Catalog.GetService<IConnectionsManager>();
+        private readonly TestConnection connection;
+
+        public WorkspaceTests()
+        {
+            string database = "gc_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            DatabaseMapper.CreateDatabase(DataJobTests.Server, DBMSTypes.PostgreSQL, new Database(database), true, false);
+            connection = new TestConnection(DBMSTypes.PostgreSQL, DataJobTests.Server, database);
+            manager.AddConnection(connection);
+            manager.CurrentConnection = connection;
+            Program.IO.Messages.Clear();
+        }
+
+        public void Dispose()
+        {
+            window.SelectedObject = null;
+            window.Workspaces.Clear();
+            manager.RemoveCurrentConnection();
+            DatabaseMapper.DropDatabase(DataJobTests.Server, DBMSTypes.PostgreSQL, connection.Database);
+        }
+
+        private void Click(string command)
+        {
+            Program.Click(window.ManageDataCommands, command);
+        }
+
+        private static IPrimaryKey Key(string table, int id)
+        {
+            return new PrimaryKey(table, new IField[] { new Field(typeof(int), "Id", id) });
+        }
+
         [Fact]
         public void Workspace_AddsEditsAndStoresATable_ThenAddsAndUpdatesARow()
         {
-            ServiceCatalog catalog = Program.Catalog;
-            var io = new AnsweringIO();
-            catalog.RegisterService<IIOService>(io);
-            IMainWindowService window = catalog.GetService<IMainWindowService>();
-            IConnectionsManager manager = catalog.GetService<IConnectionsManager>();
-            string database = "gc_" + Guid.NewGuid().ToString("N").Substring(0, 12);
-            DatabaseMapper.CreateDatabase(DataJobTests.Server, DBMSTypes.PostgreSQL, new Database(database), true, false);
-            var connection = new TestConnection(DBMSTypes.PostgreSQL, DataJobTests.Server, database);
-            manager.AddConnection(connection);
-            manager.CurrentConnection = connection;
-            var module = new MainWorkspaceModule();
-            module.OnStartup(catalog);
-            Action<string> click = name => window.ManageDataCommands.Single(c => c.GetType().Name == name + "CommandViewModel").CommandClickedCommand.Execute(null);
-            try
+            AnsweringIO io = Program.IO;
+            // An empty name is refused.
+            io.TableName = null;
+            Click("AddRowDesc");
+            Assert.DoesNotContain(window.Workspaces, d => d is RowDescriptorWorkspaceViewModel);
+
+            io.TableName = "Gadgets";
+            Click("AddRowDesc");
+            var table = (RowDescriptorWorkspaceViewModel)window.ActiveDocument;
+            Click("AddRelationDesc");
+            table.OnAddFieldDescInRelationDesc();
+            table.CurFieldDescInCurRelDesc.FieldName = "Id";
+            table.CurFieldDescInCurRelDesc.FieldType = typeof(int).ToString();
+            table.OnAddFieldDescriptor();
+            table.CurrentFieldDescriptor.FieldName = "Title";
+            table.OnAddFieldDescriptor();
+            table.CurrentFieldDescriptor.FieldName = "Weight";
+            table.CurrentFieldDescriptor.FieldType = typeof(double?).ToString();
+            Click("StoreRowDesc");
+
+            // The key is named by the library's convention.
+            IRowDescriptor stored = RowDescriptorMapper.Retrieve(connection.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, "Gadgets");
+            Assert.Equal("Gadgets_PK", stored.PrimaryKeyDescriptor.Name);
+            Assert.Equal(typeof(int), stored.PrimaryKeyDescriptor.FieldDescriptors[0].FieldType);
+            Assert.Equal(new[] { "Title:System.String", "Weight:" + typeof(double?) }, stored.FieldDescriptors.Select(f => f.FieldName + ":" + f.FieldType).OrderBy(n => n));
+
+            table.CurrentFieldDescriptor = table.FieldDescriptors.Single(f => f.FieldName == "Weight");
+            Click("RemoveFieldDesc");
+            Click("StoreRowDesc");
+            stored = RowDescriptorMapper.Retrieve(connection.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, "Gadgets");
+            Assert.Equal(new[] { "Title" }, stored.FieldDescriptors.Select(f => f.FieldName));
+
+            window.SelectedObject = connection.ObjManFacade.RetrieveDescriptor("Gadgets");
+            io.Key = Key("Gadgets", 1);
+            foreach (string title in new[] { "lamp", "desk" })
             {
-                // An empty name is refused.
-                click("AddRowDesc");
-                Assert.DoesNotContain(window.Workspaces, d => d is RowDescriptorWorkspaceViewModel);
-
-                io.TableName = "Gadgets";
-                click("AddRowDesc");
-                var table = (RowDescriptorWorkspaceViewModel)window.ActiveDocument;
-                click("AddRelationDesc");
-                table.CurrentRelationDescriptor.Name = "Gadgets_PK";
-                table.OnAddFieldDescInRelationDesc();
-                table.CurFieldDescInCurRelDesc.FieldName = "Id";
-                table.CurFieldDescInCurRelDesc.FieldType = typeof(int).ToString();
-                table.OnAddFieldDescriptor();
-                table.CurrentFieldDescriptor.FieldName = "Title";
-                table.OnAddFieldDescriptor();
-                table.CurrentFieldDescriptor.FieldName = "Weight";
-                table.CurrentFieldDescriptor.FieldType = typeof(double?).ToString();
-                click("StoreRowDesc");
-
-                IRowDescriptor stored = RowDescriptorMapper.Retrieve(connection.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, "Gadgets");
-                Assert.Equal(typeof(int), stored.PrimaryKeyDescriptor.FieldDescriptors[0].FieldType);
-                Assert.Equal(new[] { "Title:System.String", "Weight:" + typeof(double?) }, stored.FieldDescriptors.Select(f => f.FieldName + ":" + f.FieldType).OrderBy(n => n));
-
-                table.CurrentFieldDescriptor = table.FieldDescriptors.Single(f => f.FieldName == "Weight");
-                click("RemoveFieldDesc");
-                click("StoreRowDesc");
-                stored = RowDescriptorMapper.Retrieve(connection.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, "Gadgets");
-                Assert.Equal(new[] { "Title" }, stored.FieldDescriptors.Select(f => f.FieldName));
-
-                window.SelectedObject = connection.ObjManFacade.RetrieveDescriptor("Gadgets");
-                io.Key = new PrimaryKey("Gadgets", new IField[] { new Field(typeof(int), "Id", 1) });
-                foreach (string title in new[] { "lamp", "desk" })
-                {
-                    if (title == "lamp")
-                        click("AddRow");
-                    var row = (RowWorkspaceViewModel)window.ActiveDocument;
-                    row.Fields.Single(f => f.FieldName == "Title").FieldValue = title;
-                    click("UpdateRow");
-                    Assert.Equal(title, RowMapper.RowRead(connection.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, io.Key)["Title"]);
-                }
-                Assert.Empty(io.Messages);
+                if (title == "lamp")
+                    Click("AddRow");
+                var row = (RowWorkspaceViewModel)window.ActiveDocument;
+                row.Fields.Single(f => f.FieldName == "Title").FieldValue = title;
+                Click("UpdateRow");
+                Assert.Equal(title, RowMapper.RowRead(connection.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, io.Key)["Title"]);
             }
-            finally
-            {
-                module.OnClose();
-                window.Workspaces.Clear();
-                manager.RemoveCurrentConnection();
-                DatabaseMapper.DropDatabase(DataJobTests.Server, DBMSTypes.PostgreSQL, database);
-            }
+            Assert.Empty(io.Messages);
+        }
+
+        [Fact]
+        public void Selection_OpensTheTableOrRow_AndCancelClosesANewRowsWorkspace()
+        {
+            var items = new RowDescriptor("Items", new IFieldDescriptor[] { new FieldDescriptor(typeof(string), "Name", 40) },
+                new IRelationDescriptor[] { new PrimaryKeyDescriptor("Items", new Dictionary<int, IFieldDescriptor> { { 0, new FieldDescriptor(typeof(int), "Id") } }, "Items_PK") });
+            RowDescriptorMapper.Store(connection.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, items);
+            RowMapper.RowWrite(connection.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, new Row(new IField[] { new Field(typeof(string), "Name", "pen") }, new IRelation[] { Key("Items", 1) }));
+
+            window.SelectedObject = connection.ObjManFacade.RetrieveDescriptor("Items");
+            var table = Assert.IsType<RowDescriptorWorkspaceViewModel>(window.ActiveDocument);
+            table.OnAddFieldDescriptor();
+            table.CurrentFieldDescriptor.FieldName = "Color";
+            Click("StoreRowDesc");
+            Assert.Equal(new[] { "Color", "Name" }, RowDescriptorMapper.Retrieve(connection.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, "Items")
+                .FieldDescriptors.Select(f => f.FieldName).OrderBy(n => n));
+            // The same table selected again, as a refreshed tree selects it, keeps its workspace.
+            window.SelectedObject = connection.ObjManFacade.RetrieveDescriptor("Items");
+            Assert.Same(table, window.ActiveDocument);
+
+            window.SelectedObject = connection.ObjManFacade.Retrieve(Key("Items", 1));
+            var row = Assert.IsType<RowWorkspaceViewModel>(Assert.Single(window.Workspaces));
+            row.Fields.Single(f => f.FieldName == "Name").FieldValue = "ink";
+            Click("UpdateRow");
+            Assert.Equal("ink", RowMapper.RowRead(connection.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, Key("Items", 1))["Name"]);
+
+            window.SelectedObject = connection.ObjManFacade.RetrieveDescriptor("Items");
+            Program.IO.Key = Key("Items", 2);
+            Click("AddRow");
+            Program.Click(window.EditCommands, "Cancel");
+            Assert.Empty(window.Workspaces);
+            Assert.Null(RowMapper.RowRead(connection.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, Key("Items", 2)));
+            Assert.Empty(Program.IO.Messages);
         }
     }
 }

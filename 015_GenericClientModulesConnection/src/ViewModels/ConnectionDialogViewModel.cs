@@ -19,7 +19,7 @@ namespace GenericClient.Modules.Connection.ViewModels
 
         private bool isConnectionEstablished;
 
-        private string defaultToServerMSSQLConnectionString = "Data Source=.;Integrated Security=True";
+        private string defaultToServerMSSQLConnectionString = "Data Source=.;Integrated Security=True;TrustServerCertificate=True";
         private string defaultToServerPostgreSQLConnectionString = "Server=127.0.0.1;Port=5432;User Id=postgres;Password=postgres;";
 
         private string testConnectionRes = string.Empty;

@@ -32,15 +32,25 @@ namespace GenericClient.Modules.Connection.Views
         }
 
         /// <summary>
-        /// Logs in through the view model, then closes the dialog as accepted.
+        /// Logs in through the view model, then closes the dialog as accepted. A failed login keeps
+        /// the dialog open and shows the failure where a test's result shows.
         /// </summary>
         private void btnLogin_Click(object sender, RoutedEventArgs e)
         {
             ConnectionDialogViewModel vm = this.DataContext as ConnectionDialogViewModel;
 
+            // The server box writes its text when it loses focus (each change of server asks it
+            // for its databases), so Enter there moves the focus first.
+            ((Button)sender).Focus();
+
             if (vm != null)
             {
                 vm.LoginCommand.Execute(null);
+                if (!vm.IsConnectionEstablished)
+                {
+                    vm.TestConnectionRes = "Error";
+                    return;
+                }
             }
 
             this.DialogResult = true;

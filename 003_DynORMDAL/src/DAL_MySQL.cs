@@ -862,11 +862,13 @@ namespace DynORM.DAL
             using (MySqlConnection conn = new MySqlConnection(connectionString))
             {
                 conn.Open();
+                // MySQL names every primary key PRIMARY, and MariaDB refuses that name when it is
+                // given, as a key read back from either carries it: no name is given.
                 string addPrimaryKeyStatement = String.Format(
                                                     @"ALTER TABLE {0} ADD  
-                                                CONSTRAINT {2} PRIMARY KEY  
+                                                PRIMARY KEY  
                                             ({1})
-                                            ", Enquote(tableName), arguments, Enquote(pkd.Name));
+                                            ", Enquote(tableName), arguments);
 
                 MySqlCommand command = new MySqlCommand(addPrimaryKeyStatement, conn);
                 command.ExecuteNonQuery();

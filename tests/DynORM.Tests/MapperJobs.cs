@@ -159,7 +159,7 @@ namespace DynORM.Tests
         }
 
         [Fact]
-        public void Database_WithItsChildTableFirst_KeepsTheForeignKeyAndRows()
+        public void Database_WithItsChildTableFirst_KeepsTheForeignKeyAndRows_AndIsCopiedWhole()
         {
             var db = new Database("dynorm_db_" + Guid.NewGuid().ToString("N").Substring(0, 8));
             db.AddTable(Sample.Child());
@@ -170,7 +170,15 @@ namespace DynORM.Tests
             DatabaseMapper.CreateDatabase(ServerConnectionString, Engine, db);
             databases.Add(db.DBName);
 
-            string cs = DatabaseMapper.ChooseDAL(Engine).ChangeDBInConnectionString(ServerConnectionString, db.DBName);
+            // Then copied whole from what it reads back (MariaDB reads a primary key back as PRIMARY).
+            IORMDatabase back = DatabaseMapper.RetrieveDatabase(ServerConnectionString, Engine, db.DBName);
+            var copy = new Database(db.DBName + "_copy");
+            back.Tables.ToList().ForEach(copy.AddTable);
+            back.Rows.ToList().ForEach(copy.AddRow);
+            DatabaseMapper.CreateDatabase(ServerConnectionString, Engine, copy);
+            databases.Add(copy.DBName);
+
+            string cs = DatabaseMapper.ChooseDAL(Engine).ChangeDBInConnectionString(ServerConnectionString, copy.DBName);
             AssertSameStructure(Sample.Child(), RowDescriptorMapper.Retrieve(cs, Engine, "Child"));
             Sample.AssertSameRow(db.Rows.First(), RowMapper.RowsRead(cs, Engine, "Child").Single());
             Assert.Single(RowMapper.RowsRead(cs, Engine, "Parent"));

@@ -41,7 +41,7 @@ namespace GenericClient.Modules.MainWorkspace
                 this.mainWindowService.ManageDataCommands.Add(command);
 
             this.selectedObjectChanged = this.OnSelectedObjectChanged;
-            this.canceled = (sender, e) => this.CloseMainWorkspaces();
+            this.canceled = (sender, e) => MainWorkspaceViewModel.CloseAll(this.mainWindowService);
             this.eventHub.Subscribe("SelectedObjectChanged", this.selectedObjectChanged);
             this.eventHub.Subscribe("Canceled", this.canceled);
             }
@@ -72,18 +72,8 @@ namespace GenericClient.Modules.MainWorkspace
                 workspace = new RowDescriptorWorkspaceViewModel(this.serviceCatalog, rowDescriptor);
             else if (row != null && (openRow == null || !openRow.Relations.First(r => r.RelationType == RelationType.PrimaryKey).GetBLLObject().Equals(row.PrimaryKey)))
                 workspace = new RowWorkspaceViewModel(this.serviceCatalog, row);
-            if (workspace == null)
-                return;
-
-            this.CloseMainWorkspaces();
-            this.mainWindowService.Workspaces.Add(workspace);
-            this.mainWindowService.ActiveDocument = workspace;
-            }
-
-        private void CloseMainWorkspaces()
-            {
-            foreach (ViewModelBase viewModel in this.mainWindowService.Workspaces.Where(vm => vm.SharedGroupSign == "MainWorkspace").ToList())
-                this.mainWindowService.Workspaces.Remove(viewModel);
+            if (workspace != null)
+                MainWorkspaceViewModel.Show(this.mainWindowService, workspace);
             }
         }
     }

@@ -1188,7 +1188,7 @@ namespace DynORM.DAL
                                     }
                                     else
                                     {
-                                        fdPK.Add(i, new Field(fd, (decimal)dataReader[fd.FieldName]));
+                                        fdPK.Add(i, new Field(fd, Convert.ToDecimal(dataReader[fd.FieldName])));
                                     }
                                 }
                                 else
@@ -1226,8 +1226,8 @@ namespace DynORM.DAL
                                     }
                                     else
                                     {
-                                        fdPK.Add(i, new Field(fd, (decimal)dataReader[fd.FieldName]));
-                                        refFdPK.Add(i, new Field(fdRef, (decimal)dataReader[fd.FieldName]));
+                                        fdPK.Add(i, new Field(fd, Convert.ToDecimal(dataReader[fd.FieldName])));
+                                        refFdPK.Add(i, new Field(fdRef, Convert.ToDecimal(dataReader[fd.FieldName])));
                                     }
                                 }
                                 else
@@ -1260,7 +1260,7 @@ namespace DynORM.DAL
                             }
                             else
                             {
-                                fields.Add(new Field(item, (decimal)dataReader[item.FieldName]));
+                                fields.Add(new Field(item, Convert.ToDecimal(dataReader[item.FieldName])));
                             }
                         }
                         else if (item.FieldType == typeof(bool) || item.FieldType == Types.GetCLRNullableType(typeof(bool)))
@@ -1364,7 +1364,7 @@ namespace DynORM.DAL
                                     }
                                     else
                                     {
-                                        fdPK.Add(i, new Field(fd, (decimal)dataReader[fd.FieldName]));
+                                        fdPK.Add(i, new Field(fd, Convert.ToDecimal(dataReader[fd.FieldName])));
                                     }
                                 }
                                 else
@@ -1402,8 +1402,8 @@ namespace DynORM.DAL
                                     }
                                     else
                                     {
-                                        fdPK.Add(i, new Field(fd, (decimal)dataReader[fd.FieldName]));
-                                        refFdPK.Add(i, new Field(fdRef, (decimal)dataReader[fd.FieldName]));
+                                        fdPK.Add(i, new Field(fd, Convert.ToDecimal(dataReader[fd.FieldName])));
+                                        refFdPK.Add(i, new Field(fdRef, Convert.ToDecimal(dataReader[fd.FieldName])));
                                     }
                                 }
                                 else
@@ -1436,7 +1436,7 @@ namespace DynORM.DAL
                             }
                             else
                             {
-                                fields.Add(new Field(item, (decimal)dataReader[item.FieldName]));
+                                fields.Add(new Field(item, Convert.ToDecimal(dataReader[item.FieldName])));
                             }
                         }
                         else if (item.FieldType == typeof(bool) || item.FieldType == Types.GetCLRNullableType(typeof(bool)))
@@ -1618,7 +1618,7 @@ namespace DynORM.DAL
                                     }
                                     else
                                     {
-                                        fdPK.Add(i, new Field(fd, (decimal)dataReader[fd.FieldName]));
+                                        fdPK.Add(i, new Field(fd, Convert.ToDecimal(dataReader[fd.FieldName])));
                                     }
                                 }
                                 else
@@ -1656,8 +1656,8 @@ namespace DynORM.DAL
                                     }
                                     else
                                     {
-                                        fdPK.Add(i, new Field(fd, (decimal)dataReader[fd.FieldName]));
-                                        refFdPK.Add(i, new Field(fdRef, (decimal)dataReader[fd.FieldName]));
+                                        fdPK.Add(i, new Field(fd, Convert.ToDecimal(dataReader[fd.FieldName])));
+                                        refFdPK.Add(i, new Field(fdRef, Convert.ToDecimal(dataReader[fd.FieldName])));
                                     }
                                 }
                                 else
@@ -1690,7 +1690,7 @@ namespace DynORM.DAL
                             }
                             else
                             {
-                                fields.Add(new Field(item, (decimal)dataReader[item.FieldName]));
+                                fields.Add(new Field(item, Convert.ToDecimal(dataReader[item.FieldName])));
                             }
                         }
                         else if (item.FieldType == typeof(bool) || item.FieldType == Types.GetCLRNullableType(typeof(bool)))

@@ -41,7 +41,17 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
             // A null identity means the user cancelled, and nothing changes.
             IPrimaryKey rowIdentity = IOService.RequestRowIdentity("Input row identity", rowDescriptor.PrimaryKeyDescriptor);
             if (rowIdentity == null) return;
-            MainWorkspaceViewModel.Show(mainWindowService, GetMainWorkspace(rowIdentity, rowDescriptor));
+            // Existing documents in the "MainWorkspace" group are closed first, so only the new
+            // row workspace remains in that group. ToList avoids modifying Workspaces while it is
+            // being enumerated.
+            Func<ViewModelBase, int, bool> predicate = (vm, i) => { return vm.SharedGroupSign == "MainWorkspace"; };
+            IEnumerable<ViewModelBase> docs = mainWindowService.Workspaces.Where(predicate);
+            foreach (var doc in docs.ToList())
+                mainWindowService.Workspaces.Remove(doc);
+
+            ViewModelBase newDoc = GetMainWorkspace(rowIdentity, rowDescriptor);
+            mainWindowService.Workspaces.Add(newDoc);
+            mainWindowService.ActiveDocument = newDoc;
         }
 
         public override void OnCommandClicked()

@@ -49,7 +49,25 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
                 return;
                 }
 
-            MainWorkspaceViewModel.Show(this.mainWindowService, this.GetMainWorkspace(rowDescriptorIdentity));
+            // Every workspace tagged "MainWorkspace" is removed first, so at most one such
+            // workspace is open after this runs.
+            IEnumerable<ViewModelBase> grWorkspace = this.mainWindowService.Workspaces.Where((vm, i) =>
+                {
+                return vm.SharedGroupSign == "MainWorkspace";
+                });
+
+            // ToList snapshots the matches so removing from Workspaces does not alter the sequence
+            // being enumerated.
+            foreach (ViewModelBase viewModel in grWorkspace.ToList())
+                {
+                this.mainWindowService.Workspaces.Remove(viewModel);
+                }
+
+            ViewModelBase mainWorkspace = this.GetMainWorkspace(rowDescriptorIdentity);
+            this.mainWindowService.Workspaces.Add(mainWorkspace);
+            // Added before being made active so ActiveDocument always refers to an entry in
+            // Workspaces.
+            this.mainWindowService.ActiveDocument = mainWorkspace;
             }
         
         public override void OnCommandClicked()

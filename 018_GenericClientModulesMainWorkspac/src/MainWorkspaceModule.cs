@@ -20,6 +20,7 @@ namespace GenericClient.Modules.MainWorkspace
         private readonly List<CommandViewModel> commands = new List<CommandViewModel>();
         private EventHandler<SelectedObjectChangedEventArgs> selectedObjectChanged;
         private EventHandler canceled;
+        private object selectedObject;
 
         public string ModuleName { get; set; }
 
@@ -41,7 +42,7 @@ namespace GenericClient.Modules.MainWorkspace
                 this.mainWindowService.ManageDataCommands.Add(command);
 
             this.selectedObjectChanged = this.OnSelectedObjectChanged;
-            this.canceled = (sender, e) => MainWorkspaceViewModel.CloseAll(this.mainWindowService);
+            this.canceled = (sender, e) => this.CloseMainWorkspaces();
             this.eventHub.Subscribe("SelectedObjectChanged", this.selectedObjectChanged);
             this.eventHub.Subscribe("Canceled", this.canceled);
             }
@@ -56,24 +57,43 @@ namespace GenericClient.Modules.MainWorkspace
             }
 
         /// <summary>
-        /// A table or row opens in its workspace as the active document. Null is ignored, and so
-        /// is the table or key already open: a refreshed tree selects its node again.
+        /// A table or row opens in its workspace as the active document when the selection moves
+        /// to another table (by name) or row (by key). A refreshed tree selects its node again,
+        /// which keeps what is open; null is remembered and opens nothing.
         /// </summary>
         private void OnSelectedObjectChanged(object sender, SelectedObjectChangedEventArgs e)
             {
             IRowDescriptor rowDescriptor = e.SelectedObject as IRowDescriptor;
             IRow row = e.SelectedObject as IRow;
-            ViewModelBase open = this.mainWindowService.Workspaces.FirstOrDefault(vm => vm.SharedGroupSign == "MainWorkspace");
-            RowDescriptorWorkspaceViewModel openTable = open as RowDescriptorWorkspaceViewModel;
-            RowWorkspaceViewModel openRow = open as RowWorkspaceViewModel;
+            IRowDescriptor previousTable = this.selectedObject as IRowDescriptor;
+            IRow previousRow = this.selectedObject as IRow;
+            this.selectedObject = e.SelectedObject;
 
             ViewModelBase workspace = null;
-            if (rowDescriptor != null && (openTable == null || string.Compare(openTable.TableName, rowDescriptor.TableName, StringComparison.OrdinalIgnoreCase) != 0))
+            if (rowDescriptor != null && (previousTable == null || string.Compare(previousTable.TableName, rowDescriptor.TableName, StringComparison.OrdinalIgnoreCase) != 0))
                 workspace = new RowDescriptorWorkspaceViewModel(this.serviceCatalog, rowDescriptor);
-            else if (row != null && (openRow == null || !openRow.Relations.First(r => r.RelationType == RelationType.PrimaryKey).GetBLLObject().Equals(row.PrimaryKey)))
+            else if (row != null && (previousRow == null || !previousRow.PrimaryKey.Equals(row.PrimaryKey)))
                 workspace = new RowWorkspaceViewModel(this.serviceCatalog, row);
-            if (workspace != null)
-                MainWorkspaceViewModel.Show(this.mainWindowService, workspace);
+            if (workspace == null)
+                return;
+
+            this.CloseMainWorkspaces();
+            this.mainWindowService.Workspaces.Add(workspace);
+            this.mainWindowService.ActiveDocument = workspace;
+            }
+
+        /// <summary>
+        /// Removes the "MainWorkspace" group's documents; when one of them was the active document,
+        /// none is active after it.
+        /// </summary>
+        private void CloseMainWorkspaces()
+            {
+            foreach (ViewModelBase viewModel in this.mainWindowService.Workspaces.Where(vm => vm.SharedGroupSign == "MainWorkspace").ToList())
+                {
+                this.mainWindowService.Workspaces.Remove(viewModel);
+                if (this.mainWindowService.ActiveDocument == viewModel)
+                    this.mainWindowService.ActiveDocument = null;
+                }
             }
         }
     }

@@ -1,4 +1,3 @@
-using System.Linq;
 using DynORM.Interfaces;
 using GenericClient.Interfaces;
 
@@ -36,28 +35,6 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
         public MainWorkspaceViewModel()
             {
             this.SharedGroupSign = "MainWorkspace";
-            }
-
-        /// <summary>
-        /// Removes every workspace tagged "MainWorkspace". ToList snapshots the matches so removing
-        /// from Workspaces does not alter the sequence being enumerated.
-        /// </summary>
-        public static void CloseAll(IMainWindowService mainWindowService)
-            {
-            foreach (ViewModelBase viewModel in mainWindowService.Workspaces.Where(vm => vm.SharedGroupSign == "MainWorkspace").ToList())
-                mainWindowService.Workspaces.Remove(viewModel);
-            }
-
-        /// <summary>
-        /// Opens the workspace as the active document in place of the group's others, so at most
-        /// one is open. It is added before being made active so ActiveDocument always refers to an
-        /// entry in Workspaces.
-        /// </summary>
-        public static void Show(IMainWindowService mainWindowService, ViewModelBase workspace)
-            {
-            CloseAll(mainWindowService);
-            mainWindowService.Workspaces.Add(workspace);
-            mainWindowService.ActiveDocument = workspace;
             }
         }
     }

@@ -120,7 +120,7 @@ namespace GenericClient.Tests
         }
 
         [Fact]
-        public void Selection_OpensTheTableOrRow_AndCancelClosesANewRowsWorkspace()
+        public void Selection_OpensAnotherTableOrRow_KeepsTheOpenOneOnARefresh_AndCancelClosesANewRowsWorkspace()
         {
             var items = new RowDescriptor("Items", new IFieldDescriptor[] { new FieldDescriptor(typeof(string), "Name", 40) },
                 new IRelationDescriptor[] { new PrimaryKeyDescriptor("Items", new Dictionary<int, IFieldDescriptor> { { 0, new FieldDescriptor(typeof(int), "Id") } }, "Items_PK") });
@@ -147,9 +147,24 @@ namespace GenericClient.Tests
             window.SelectedObject = connection.ObjManFacade.RetrieveDescriptor("Items");
             Program.IO.Key = Key("Items", 2);
             Click("AddRow");
+            row = (RowWorkspaceViewModel)window.ActiveDocument;
+            foreach (string name in new[] { "cap", "nib" })
+            {
+                row.Fields.Single(f => f.FieldName == "Name").FieldValue = name;
+                Click("UpdateRow");
+                Assert.Equal(name, RowMapper.RowRead(connection.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, Key("Items", 2))["Name"]);
+                // The refreshed tree selects the same table again: the new row stays open.
+                window.SelectedObject = connection.ObjManFacade.RetrieveDescriptor("Items");
+                Assert.Same(row, window.ActiveDocument);
+            }
+
+            Program.IO.Key = Key("Items", 3);
+            Click("AddRow");
             Program.Click(window.EditCommands, "Cancel");
             Assert.Empty(window.Workspaces);
-            Assert.Null(RowMapper.RowRead(connection.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, Key("Items", 2)));
+            Assert.Null(window.ActiveDocument);
+            Assert.False(window.ManageDataCommands.Single(c => c.GetType().Name == "UpdateRowCommandViewModel").IsCommandEnabled());
+            Assert.Null(RowMapper.RowRead(connection.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, Key("Items", 3)));
             Assert.Empty(Program.IO.Messages);
         }
     }

@@ -747,14 +747,19 @@ namespace DynORM.DAL
             SqlCommand cmd = null;
             SqlDataReader reader = null;
 
-            conn.Open();
+            try
+            {
+                conn.Open();
 
-            cmd = new SqlCommand(String.Format("DROP TABLE {0}", Enquote(tableName)), conn);
-            cmd.ExecuteNonQuery();
-
-            if (reader != null) reader.Dispose();
-            if (cmd != null) cmd.Dispose();
-            if (conn != null) conn.Dispose();
+                cmd = new SqlCommand(String.Format("DROP TABLE {0}", Enquote(tableName)), conn);
+                cmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                if (reader != null) reader.Dispose();
+                if (cmd != null) cmd.Dispose();
+                if (conn != null) conn.Dispose();
+            }
         }
 
         /// <summary>
@@ -908,7 +913,7 @@ namespace DynORM.DAL
                         where += string.Format("{0}", ((Decimal)f.FieldValue).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
                     if (f.FieldType == typeof(String) || f.FieldType == typeof(Boolean) || f.FieldType == Types.GetCLRNullableType(typeof(Boolean)) ||
                         f.FieldType == typeof(DateTime) || f.FieldType == Types.GetCLRNullableType(typeof(DateTime)) || f.FieldType == typeof(Guid) || f.FieldType == Types.GetCLRNullableType(typeof(Guid)))
-                        where += string.Format("'{0}'", EscapeLiteral(((object)f.FieldValue).ToString()));
+                        where += string.Format("'{0}'", EscapeLiteral(LiteralText(f.FieldValue)));
                 }
                 else where += "NULL";
             }
@@ -974,7 +979,7 @@ namespace DynORM.DAL
                         valuesString += string.Format("{0},", ((Decimal)field.FieldValue).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
                     if (field.FieldType == typeof(String) || field.FieldType == typeof(Boolean) || field.FieldType == Types.GetCLRNullableType(typeof(Boolean)) ||
                         field.FieldType == typeof(DateTime) || field.FieldType == Types.GetCLRNullableType(typeof(DateTime)) || field.FieldType == typeof(Guid) || field.FieldType == Types.GetCLRNullableType(typeof(Guid)))
-                        valuesString += string.Format("'{0}',", EscapeLiteral(((object)field.FieldValue).ToString()));
+                        valuesString += string.Format("'{0}',", EscapeLiteral(LiteralText(field.FieldValue)));
                 }
                 else
                 {
@@ -1009,7 +1014,7 @@ namespace DynORM.DAL
                             valuesString += string.Format("{0},", ((Decimal)field.FieldValue).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
                         if (field.FieldType == typeof(String) || field.FieldType == typeof(Boolean) || field.FieldType == Types.GetCLRNullableType(typeof(Boolean)) ||
                             field.FieldType == typeof(DateTime) || field.FieldType == Types.GetCLRNullableType(typeof(DateTime)) || field.FieldType == typeof(Guid) || field.FieldType == Types.GetCLRNullableType(typeof(Guid)))
-                            valuesString += string.Format("'{0}',", EscapeLiteral(((object)field.FieldValue).ToString()));
+                            valuesString += string.Format("'{0}',", EscapeLiteral(LiteralText(field.FieldValue)));
                     }
                     else
                     {
@@ -1064,7 +1069,7 @@ namespace DynORM.DAL
                         relationalFieldsString += string.Format("{0}", ((Decimal)field.FieldValue).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
                     if (field.FieldType == typeof(String) || field.FieldType == typeof(Boolean) || field.FieldType == Types.GetCLRNullableType(typeof(Boolean)) ||
                         field.FieldType == typeof(DateTime) || field.FieldType == Types.GetCLRNullableType(typeof(DateTime)) || field.FieldType == typeof(Guid) || field.FieldType == Types.GetCLRNullableType(typeof(Guid)))
-                        relationalFieldsString += string.Format("'{0}'", EscapeLiteral(((object)field.FieldValue).ToString()));
+                        relationalFieldsString += string.Format("'{0}'", EscapeLiteral(LiteralText(field.FieldValue)));
                 }
                 else
                     relationalFieldsString += "NULL";
@@ -1098,7 +1103,7 @@ namespace DynORM.DAL
                             fieldsString += string.Format(" = {0}", ((Decimal)field.FieldValue).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
                         if (field.FieldType == typeof(String) || field.FieldType == typeof(Boolean) || field.FieldType == Types.GetCLRNullableType(typeof(Boolean)) ||
                             field.FieldType == typeof(DateTime) || field.FieldType == Types.GetCLRNullableType(typeof(DateTime)) || field.FieldType == typeof(Guid) || field.FieldType == Types.GetCLRNullableType(typeof(Guid)))
-                            fieldsString += string.Format(" = '{0}'", EscapeLiteral(((object)field.FieldValue).ToString()));
+                            fieldsString += string.Format(" = '{0}'", EscapeLiteral(LiteralText(field.FieldValue)));
                     }
                     else fieldsString += " = NULL";
                 }
@@ -1122,7 +1127,7 @@ namespace DynORM.DAL
                         fieldsString += string.Format(" = {0}", ((Decimal)field.FieldValue).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
                     if (field.FieldType == typeof(String) || field.FieldType == typeof(Boolean) || field.FieldType == Types.GetCLRNullableType(typeof(Boolean)) ||
                         field.FieldType == typeof(DateTime) || field.FieldType == Types.GetCLRNullableType(typeof(DateTime)) || field.FieldType == typeof(Guid) || field.FieldType == Types.GetCLRNullableType(typeof(Guid)))
-                        fieldsString += string.Format(" = '{0}'", EscapeLiteral(((object)field.FieldValue).ToString()));
+                        fieldsString += string.Format(" = '{0}'", EscapeLiteral(LiteralText(field.FieldValue)));
                 }
                 else fieldsString += " = NULL";
             }
@@ -1175,7 +1180,7 @@ namespace DynORM.DAL
                         where += string.Format("{0}", ((Decimal)f.FieldValue).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
                     if (f.FieldType == typeof(String) || f.FieldType == typeof(Boolean) || f.FieldType == Types.GetCLRNullableType(typeof(Boolean)) ||
                         f.FieldType == typeof(DateTime) || f.FieldType == Types.GetCLRNullableType(typeof(DateTime)) || f.FieldType == typeof(Guid) || f.FieldType == Types.GetCLRNullableType(typeof(Guid)))
-                        where += string.Format("'{0}'", EscapeLiteral(((object)f.FieldValue).ToString()));
+                        where += string.Format("'{0}'", EscapeLiteral(LiteralText(f.FieldValue)));
                 }
                 else
                     where += "NULL";
@@ -1469,7 +1474,7 @@ namespace DynORM.DAL
                     where += string.Format("{0}", ((Decimal)value).ToString(CultureInfo.CreateSpecificCulture("en-GB")));
                 if (type == typeof(String) || type == typeof(Boolean) || type == Types.GetCLRNullableType(typeof(Boolean)) ||
                     type == typeof(DateTime) || type == Types.GetCLRNullableType(typeof(DateTime)) || type == typeof(Guid) || type == Types.GetCLRNullableType(typeof(Guid)))
-                    where += string.Format("'{0}'", EscapeLiteral(((object)value).ToString()));
+                    where += string.Format("'{0}'", EscapeLiteral(LiteralText(value)));
             }
             else where += "NULL";
             return where;
@@ -1502,6 +1507,16 @@ namespace DynORM.DAL
         private static string EscapeLiteral(string str)
         {
             return str == null ? null : str.Replace("'", "''");
+        }
+
+        /// <summary>
+        /// The text of a value for a '...' literal. A date is written in ISO 8601 with its
+        /// milliseconds, which SQL Server reads alike whatever the machine's culture or the
+        /// session's date format.
+        /// </summary>
+        private static string LiteralText(object value)
+        {
+            return value is DateTime ? ((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) : value.ToString();
         }
 
         /// <summary>

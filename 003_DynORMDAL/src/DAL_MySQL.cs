@@ -745,18 +745,23 @@ namespace DynORM.DAL
                 MySqlConnection conn = new MySqlConnection(connectionString);
                 MySqlCommand cmd = null;
                 MySqlDataReader dataRow = null;
-                conn.Open();
-                cmd = new MySqlCommand(string.Format("DROP TABLE {0}", Enquote(tableName)), conn);
-                cmd.ExecuteNonQuery();
+                try
+                {
+                    conn.Open();
+                    cmd = new MySqlCommand(string.Format("DROP TABLE {0}", Enquote(tableName)), conn);
+                    cmd.ExecuteNonQuery();
+                }
+                finally
+                {
+                    if (dataRow != null)
+                        dataRow.Dispose();
 
-                if (dataRow != null)
-                    dataRow.Dispose();
+                    if (cmd != null)
+                        cmd.Dispose();
 
-                if (cmd != null)
-                    cmd.Dispose();
-
-                if (conn != null)
-                    conn.Dispose();
+                    if (conn != null)
+                        conn.Dispose();
+                }
             }
         }
 
@@ -1454,17 +1459,15 @@ namespace DynORM.DAL
                     }
                 }
             }
-            // This assumes at least one relation added columns before it. Otherwise the list
-            // starts with ", " and the SELECT is invalid.
             foreach (var fd in rd.FieldDescriptors)
             {
                 if (fd.FieldType == typeof(Guid) || fd.FieldType == Types.GetCLRNullableType(typeof(Guid)))
                 {
-                    columnList = columnList + ", " + string.Format("hex({0}) AS {0}", Enquote(fd.FieldName));
+                    columnList = columnList == string.Empty ? string.Format("hex({0}) AS {0}", Enquote(fd.FieldName)) : columnList + ", " + string.Format("hex({0}) AS {0}", Enquote(fd.FieldName));
                 }
                 else
                 {
-                    columnList = columnList + ", " + Enquote(fd.FieldName);
+                    columnList = columnList == string.Empty ? Enquote(fd.FieldName) : columnList + ", " + Enquote(fd.FieldName);
                 }
             }
 
@@ -1614,11 +1617,11 @@ namespace DynORM.DAL
             {
                 if (fd.FieldType == typeof(Guid) || fd.FieldType == Types.GetCLRNullableType(typeof(Guid)))
                 {
-                    columnList = columnList + ", " + string.Format("hex({0}) AS {0}", Enquote(fd.FieldName));
+                    columnList = columnList == string.Empty ? string.Format("hex({0}) AS {0}", Enquote(fd.FieldName)) : columnList + ", " + string.Format("hex({0}) AS {0}", Enquote(fd.FieldName));
                 }
                 else
                 {
-                    columnList = columnList + ", " + Enquote(fd.FieldName);
+                    columnList = columnList == string.Empty ? Enquote(fd.FieldName) : columnList + ", " + Enquote(fd.FieldName);
                 }
             }
 
@@ -1761,11 +1764,11 @@ namespace DynORM.DAL
             {
                 if (fd.FieldType == typeof(Guid) || fd.FieldType == Types.GetCLRNullableType(typeof(Guid)))
                 {
-                    columnList = columnList + ", " + string.Format("hex({0}) AS {0}", Enquote(fd.FieldName));
+                    columnList = columnList == string.Empty ? string.Format("hex({0}) AS {0}", Enquote(fd.FieldName)) : columnList + ", " + string.Format("hex({0}) AS {0}", Enquote(fd.FieldName));
                 }
                 else
                 {
-                    columnList = columnList + ", " + Enquote(fd.FieldName);
+                    columnList = columnList == string.Empty ? Enquote(fd.FieldName) : columnList + ", " + Enquote(fd.FieldName);
                 }
             }
 

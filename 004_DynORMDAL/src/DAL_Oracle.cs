@@ -80,20 +80,27 @@ namespace DynORM.DAL
                 using (OracleConnection sqlc = new OracleConnection(connSys))
                 {
                     sqlc.Open();
-                    OracleCommand cmd = new OracleCommand(string.Format(@"CREATE USER {0}
-                                                                                  IDENTIFIED BY {1}
-                                                                                  DEFAULT TABLESPACE USERS QUOTA UNLIMITED ON USERS
-                                                                                  TEMPORARY TABLESPACE TEMP", loginName, password), sqlc);
+                    // DDL takes no bind variables: the name and password are bound into a block
+                    // that quotes them with DBMS_ASSERT (the name in capitals, as Oracle keeps an
+                    // unquoted name) before it runs each statement.
+                    OracleCommand cmd = new OracleCommand(@"BEGIN EXECUTE IMMEDIATE 'CREATE USER ' || DBMS_ASSERT.ENQUOTE_NAME(:loginName)
+                                                                                  || ' IDENTIFIED BY ' || DBMS_ASSERT.ENQUOTE_NAME(:password, FALSE)
+                                                                                  || ' DEFAULT TABLESPACE USERS QUOTA UNLIMITED ON USERS
+                                                                                  TEMPORARY TABLESPACE TEMP'; END;", sqlc);
+                    cmd.BindByName = true;
+                    cmd.Parameters.Add("loginName", loginName);
+                    cmd.Parameters.Add("password", password);
                     cmd.ExecuteNonQuery();
-                    cmd.CommandText = string.Format("GRANT CREATE SESSION TO {0}", loginName);
+                    cmd.Parameters.RemoveAt(1);
+                    cmd.CommandText = "BEGIN EXECUTE IMMEDIATE 'GRANT CREATE SESSION TO ' || DBMS_ASSERT.ENQUOTE_NAME(:loginName); END;";
                     cmd.ExecuteNonQuery();
-                    cmd.CommandText = string.Format("GRANT CREATE TABLE TO {0}", loginName);
+                    cmd.CommandText = "BEGIN EXECUTE IMMEDIATE 'GRANT CREATE TABLE TO ' || DBMS_ASSERT.ENQUOTE_NAME(:loginName); END;";
                     cmd.ExecuteNonQuery();
-                    cmd.CommandText = string.Format("GRANT ALTER ANY TABLE TO {0}", loginName);
+                    cmd.CommandText = "BEGIN EXECUTE IMMEDIATE 'GRANT ALTER ANY TABLE TO ' || DBMS_ASSERT.ENQUOTE_NAME(:loginName); END;";
                     cmd.ExecuteNonQuery();
-                    cmd.CommandText = string.Format("GRANT DELETE ANY TABLE TO {0}", loginName);
+                    cmd.CommandText = "BEGIN EXECUTE IMMEDIATE 'GRANT DELETE ANY TABLE TO ' || DBMS_ASSERT.ENQUOTE_NAME(:loginName); END;";
                     cmd.ExecuteNonQuery();
-                    cmd.CommandText = string.Format("GRANT DROP ANY TABLE TO {0}", loginName);
+                    cmd.CommandText = "BEGIN EXECUTE IMMEDIATE 'GRANT DROP ANY TABLE TO ' || DBMS_ASSERT.ENQUOTE_NAME(:loginName); END;";
                     cmd.ExecuteNonQuery();
                 }
             }
@@ -115,7 +122,9 @@ namespace DynORM.DAL
             using (OracleConnection sqlc = new OracleConnection(connSys))
             {
                 sqlc.Open();
-                OracleCommand cmd = new OracleCommand(string.Format("DROP USER {0} CASCADE", loginName), sqlc);
+                OracleCommand cmd = new OracleCommand("BEGIN EXECUTE IMMEDIATE 'DROP USER ' || DBMS_ASSERT.ENQUOTE_NAME(:loginName) || ' CASCADE'; END;", sqlc);
+                cmd.BindByName = true;
+                cmd.Parameters.Add("loginName", loginName);
                 // Oracle refuses to drop a user that is connected, so this process's pooled
                 // sessions are closed first.
                 OracleConnection.ClearAllPools();
@@ -637,15 +646,21 @@ namespace DynORM.DAL
             OracleConnection connection = new OracleConnection(connectionString);
             OracleCommand command = null;
             OracleDataReader reader = null;
-            connection.Open();
-            command = new OracleCommand(String.Format(@"DROP TABLE {0}", Enquote(tableName)), connection);
-            command.ExecuteNonQuery();
-            if (reader != null)
-                reader.Dispose();
-            if (command != null)
-                command.Dispose();
-            if (connection != null)
-                connection.Dispose();
+            try
+            {
+                connection.Open();
+                command = new OracleCommand(String.Format(@"DROP TABLE {0}", Enquote(tableName)), connection);
+                command.ExecuteNonQuery();
+            }
+            finally
+            {
+                if (reader != null)
+                    reader.Dispose();
+                if (command != null)
+                    command.Dispose();
+                if (connection != null)
+                    connection.Dispose();
+            }
         }
         public void AddForeignKeyConstraint(string connectionString, IForeignKeyDescriptor rd)
         {

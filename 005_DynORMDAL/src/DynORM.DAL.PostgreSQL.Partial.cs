@@ -712,16 +712,21 @@ namespace DynORM.DAL
             NpgsqlConnection con = new NpgsqlConnection(connectionString);
             NpgsqlCommand myCommand = null;
             NpgsqlDataReader dr = null;
-            con.Open();
+            try
+            {
+                con.Open();
 
-            myCommand = new NpgsqlCommand(string.Format("DROP TABLE {0}", Enquote(tableName)), con);
-            // Without CASCADE, PostgreSQL refuses to drop a table that other tables' foreign keys
-            // reference.
-            myCommand.ExecuteNonQuery();
-
-            if (dr != null) dr.Dispose();
-            if (myCommand != null) myCommand.Dispose();
-            if (con != null) con.Dispose();
+                myCommand = new NpgsqlCommand(string.Format("DROP TABLE {0}", Enquote(tableName)), con);
+                // Without CASCADE, PostgreSQL refuses to drop a table that other tables' foreign keys
+                // reference.
+                myCommand.ExecuteNonQuery();
+            }
+            finally
+            {
+                if (dr != null) dr.Dispose();
+                if (myCommand != null) myCommand.Dispose();
+                if (con != null) con.Dispose();
+            }
         }
 
         public void AddForeignKeyConstraint(string connectionString, IForeignKeyDescriptor rd)
@@ -867,11 +872,11 @@ namespace DynORM.DAL
                     if (fSt.FieldType == typeof(decimal) || fSt.FieldType == Types.GetCLRNullableType(typeof(decimal)))
                         strWhere += string.Format("{0}", ((decimal)fSt.FieldValue).ToString(System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")));
                     // Strings, booleans, dates and Guids are written as quoted literals of their
-                    // ToString() text, with quotes escaped.
+                    // text (LiteralText), with quotes escaped.
                     if (fSt.FieldType == typeof (string) || fSt.FieldType == typeof (bool) || fSt.FieldType == Types.GetCLRNullableType(typeof (bool)) ||
                         fSt.FieldType == typeof (DateTime) || fSt.FieldType == Types.GetCLRNullableType(typeof (DateTime)) ||
                         fSt.FieldType == typeof (Guid) || fSt.FieldType == Types.GetCLRNullableType(typeof (Guid)))
-                        strWhere += string.Format("'{0}'", EscapeLiteral(fSt.FieldValue.ToString()));
+                        strWhere += string.Format("'{0}'", EscapeLiteral(LiteralText(fSt.FieldValue)));
 
                 }
                 else
@@ -943,7 +948,7 @@ namespace DynORM.DAL
                         if (fSt.FieldType == typeof (string) || fSt.FieldType == typeof (bool) || fSt.FieldType == Types.GetCLRNullableType(typeof (bool)) ||
                             fSt.FieldType == typeof (DateTime) || fSt.FieldType == Types.GetCLRNullableType(typeof (DateTime)) ||
                             fSt.FieldType == typeof (Guid) || fSt.FieldType == Types.GetCLRNullableType(typeof (Guid)))
-                            strValues += string.Format("'{0}',", EscapeLiteral(fSt.FieldValue.ToString()));
+                            strValues += string.Format("'{0}',", EscapeLiteral(LiteralText(fSt.FieldValue)));
 
                     }
                     else
@@ -981,7 +986,7 @@ namespace DynORM.DAL
                             if (fSt.FieldType == typeof(string) || fSt.FieldType == typeof(bool) || fSt.FieldType == Types.GetCLRNullableType(typeof(bool)) ||
                                 fSt.FieldType == typeof(DateTime) || fSt.FieldType == Types.GetCLRNullableType(typeof(DateTime)) ||
                                 fSt.FieldType == typeof(Guid) || fSt.FieldType == Types.GetCLRNullableType(typeof(Guid)))
-                                strValues += string.Format("'{0}',", EscapeLiteral(fSt.FieldValue.ToString()));
+                                strValues += string.Format("'{0}',", EscapeLiteral(LiteralText(fSt.FieldValue)));
 
                         }
                         else
@@ -1034,7 +1039,7 @@ namespace DynORM.DAL
                     if (fSt.FieldType == typeof (string) || fSt.FieldType == typeof (bool) || fSt.FieldType == Types.GetCLRNullableType(typeof (bool)) ||
                         fSt.FieldType == typeof (DateTime) || fSt.FieldType == Types.GetCLRNullableType(typeof (DateTime)) ||
                         fSt.FieldType == typeof (Guid) || fSt.FieldType == Types.GetCLRNullableType(typeof (Guid)))
-                        strWhere += string.Format("'{0}'", EscapeLiteral(fSt.FieldValue.ToString()));
+                        strWhere += string.Format("'{0}'", EscapeLiteral(LiteralText(fSt.FieldValue)));
 
                 }
                 else
@@ -1070,7 +1075,7 @@ namespace DynORM.DAL
                         if (fSt.FieldType == typeof(string) || fSt.FieldType == typeof(bool) || fSt.FieldType == Types.GetCLRNullableType(typeof(bool)) ||
                             fSt.FieldType == typeof(DateTime) || fSt.FieldType == Types.GetCLRNullableType(typeof(DateTime)) ||
                             fSt.FieldType == typeof(Guid) || fSt.FieldType == Types.GetCLRNullableType(typeof(Guid)))
-                            strSet += string.Format(" = '{0}'", EscapeLiteral(fSt.FieldValue.ToString()));
+                            strSet += string.Format(" = '{0}'", EscapeLiteral(LiteralText(fSt.FieldValue)));
 
                     }
                     else
@@ -1094,7 +1099,7 @@ namespace DynORM.DAL
                     if (fSt.FieldType == typeof (string) || fSt.FieldType == typeof (bool) || fSt.FieldType == Types.GetCLRNullableType(typeof (bool)) ||
                         fSt.FieldType == typeof (DateTime) || fSt.FieldType == Types.GetCLRNullableType(typeof (DateTime)) ||
                         fSt.FieldType == typeof (Guid) || fSt.FieldType == Types.GetCLRNullableType(typeof (Guid)))
-                        strSet += string.Format(" = '{0}'", EscapeLiteral(fSt.FieldValue.ToString()));
+                        strSet += string.Format(" = '{0}'", EscapeLiteral(LiteralText(fSt.FieldValue)));
 
                 }
                 else
@@ -1153,7 +1158,7 @@ namespace DynORM.DAL
                     if (fSt.FieldType == typeof (string) || fSt.FieldType == typeof (bool) || fSt.FieldType == Types.GetCLRNullableType(typeof (bool)) ||
                         fSt.FieldType == typeof (DateTime) || fSt.FieldType == Types.GetCLRNullableType(typeof (DateTime)) ||
                         fSt.FieldType == typeof (Guid) || fSt.FieldType == Types.GetCLRNullableType(typeof (Guid)))
-                        strWhere += string.Format("'{0}'", EscapeLiteral(fSt.FieldValue.ToString()));
+                        strWhere += string.Format("'{0}'", EscapeLiteral(LiteralText(fSt.FieldValue)));
 
                 }
                 else
@@ -1174,7 +1179,7 @@ namespace DynORM.DAL
 
             foreach (var fieldDescriptor in rowDescriptor.FieldDescriptors)
             {
-                relFieldCollection = relFieldCollection + ", " + Enquote(fieldDescriptor.FieldName);
+                relFieldCollection = relFieldCollection == string.Empty ? Enquote(fieldDescriptor.FieldName) : relFieldCollection + ", " + Enquote(fieldDescriptor.FieldName);
             }
 
             using (NpgsqlConnection conn = new NpgsqlConnection(connectionString))
@@ -1259,7 +1264,7 @@ namespace DynORM.DAL
 
             foreach (var fieldDescriptor in rowDescriptor.FieldDescriptors)
             {
-                strFields = strFields + ", " + Enquote(fieldDescriptor.FieldName);
+                strFields = strFields == string.Empty ? Enquote(fieldDescriptor.FieldName) : strFields + ", " + Enquote(fieldDescriptor.FieldName);
             }
 
             using (NpgsqlConnection conn = new NpgsqlConnection(connectionString))
@@ -1339,7 +1344,7 @@ namespace DynORM.DAL
 
             foreach (var fieldDescriptor in rowDescriptor.FieldDescriptors)
             {
-                strFields = strFields + ", " + Enquote(fieldDescriptor.FieldName);
+                strFields = strFields == string.Empty ? Enquote(fieldDescriptor.FieldName) : strFields + ", " + Enquote(fieldDescriptor.FieldName);
             }
 
 
@@ -1486,7 +1491,7 @@ namespace DynORM.DAL
                     cType == Types.GetCLRNullableType(typeof (bool)) ||
                     cType == typeof (DateTime) || cType == Types.GetCLRNullableType(typeof (DateTime)) ||
                     cType == typeof (Guid) || cType == Types.GetCLRNullableType(typeof (Guid)))
-                    strWhere += string.Format("'{0}'", EscapeLiteral(value.ToString()));
+                    strWhere += string.Format("'{0}'", EscapeLiteral(LiteralText(value)));
 
             }
             else
@@ -1516,6 +1521,13 @@ namespace DynORM.DAL
             // Doubles single quotes so the value can sit inside a '...' literal, e.g. O'Neil
             // becomes O''Neil. A null input is returned as null.
             return str == null ? str : str.Replace("'", "''");
+        }
+
+        private static string LiteralText(object value)
+        {
+            // A date is written in ISO form with its fractions of a second, which PostgreSQL
+            // reads alike whatever the machine's culture or the session's DateStyle.
+            return value is DateTime ? ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.ffffff", System.Globalization.CultureInfo.InvariantCulture) : value.ToString();
         }
 
         public IEnumerable<IRowDescriptor> GetAllTablesStructure(string connectionString)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
@@ -128,6 +129,13 @@ namespace DynORM.Tests
             RowMapper.RowDelete(cs, Engine, RowMapper.RowRead(cs, Engine, first.PrimaryKey));
             RowMapper.RowDelete(cs, Engine, Sample.ChildRow(2, null, "", 0m).PrimaryKey);
             Assert.Equal(new object[] { 3 }, ids(new IORMComparison[0]));
+
+            // A date written where the machine's culture puts the day first reads back the same.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { RowMapper.RowWrite(cs, Engine, Sample.ChildRow(4, "5", "Day", 1m)); }
+            finally { CultureInfo.CurrentCulture = culture; }
+            Sample.AssertSameRow(Sample.ChildRow(4, "5", "Day", 1m), RowMapper.RowRead(cs, Engine, Sample.ChildRow(4, "5", "", 0m).PrimaryKey));
         }
 
         [Fact]

@@ -301,8 +301,15 @@ namespace DynORM.ReferenceObjects
                         // add the relation back
                         AddRelation(regenerated_relation_descriptor);
 
+                        // every field of the old relation now points at the regenerated one, so a
+                        // later rename in the same relation starts from this one
+                        IRelationDescriptor old_relation_descriptor = all_fields[i].Value;
+                        for (int j = 0; j < all_fields.Count; j++)
+                            if (all_fields[j].Value == old_relation_descriptor)
+                                all_fields[j] = new KeyValuePair<IFieldDescriptor, IRelationDescriptor>(all_fields[j].Key, regenerated_relation_descriptor);
+
                         // just in-place change the field
-                        all_fields[i] = new KeyValuePair<IFieldDescriptor, IRelationDescriptor>(new_field_desc, all_fields[i].Value);
+                        all_fields[i] = new KeyValuePair<IFieldDescriptor, IRelationDescriptor>(new_field_desc, regenerated_relation_descriptor);
                     }
                     else 
                     {
@@ -503,9 +510,13 @@ namespace DynORM.ReferenceObjects
         public void WriteXml(XmlWriter writer)
         {
             writer.WriteAttributeString(RowDescriptorTableNameAttr, TableName);
-            writer.WriteStartElement("PrimaryKeyDescriptor");
-            ((DynORM.ValueObjects.PrimaryKeyDescriptor)relationDescriptors.First(rd => rd.RelationType == RelationType.PrimaryKey)).WriteXml(writer);
-            writer.WriteEndElement();
+            // The key's element is left out when there is none, as the reader doesn't require it.
+            if (PrimaryKeyDescriptor != null)
+            {
+                writer.WriteStartElement("PrimaryKeyDescriptor");
+                ((DynORM.ValueObjects.PrimaryKeyDescriptor)relationDescriptors.First(rd => rd.RelationType == RelationType.PrimaryKey)).WriteXml(writer);
+                writer.WriteEndElement();
+            }
 
             // The wrapper is left out when there are no foreign keys. The reader accepts that,
             // since it does not require the wrapper.

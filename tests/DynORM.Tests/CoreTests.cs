@@ -78,6 +78,26 @@ namespace DynORM.Tests
             Assert.True((ForeignKeyDescriptor)rd.ForeignKeyDescriptors.Single() == (ForeignKeyDescriptor)back.ForeignKeyDescriptors.Single());
             Assert.Equal(rd.FieldDescriptors.Cast<FieldDescriptor>(), back.FieldDescriptors.Cast<FieldDescriptor>());
             Assert.Equal(new object[] { 10, 2 }, back.FieldDescriptors.Single(f => f.FieldName == "Price").Attributes);
+
+            // One without a primary key is written too, and reads back without one.
+            rd.RemoveRelation(rd.PrimaryKeyDescriptor);
+            Assert.Null(RowDescriptor.CreateFromXml(ReaderOn(Write("RowDescriptor", rd.WriteXml))).PrimaryKeyDescriptor);
+        }
+
+        [Fact]
+        public void FieldNameUniqueness_RenamesEachClashingFieldOfARelationOnce()
+        {
+            // The primary and the foreign key share both their field names.
+            var pk = new PrimaryKeyDescriptor("T", Sample.Keyed(new FieldDescriptor(typeof(int), "A"), new FieldDescriptor(typeof(int), "B")), "T_PK");
+            var fk = new ForeignKeyDescriptor("T", Sample.Keyed(new FieldDescriptor(typeof(int), "A"), new FieldDescriptor(typeof(int), "B")), "P",
+                Sample.Keyed(new FieldDescriptor(typeof(int), "X"), new FieldDescriptor(typeof(int), "Y")), "FK_T_P");
+            var rd = new RowDescriptor("T", new IFieldDescriptor[0], new IRelationDescriptor[] { pk, fk });
+
+            rd.InforceFieldNameUniqness();
+
+            Assert.Equal(2, rd.RelationDescriptors.Count());
+            Assert.Equal(new[] { "A_1", "B_1" }, rd.PrimaryKeyDescriptor.FieldDescriptors.Values.Select(f => f.FieldName));
+            Assert.Equal(new[] { "A", "B" }, rd.ForeignKeyDescriptors.Single().FieldDescriptors.Values.Select(f => f.FieldName));
         }
 
         [Fact]

@@ -324,21 +324,15 @@ namespace GenericClient.ObjectManagement
             var readerSettings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
             var database = (Database)srIn.Deserialize(XmlReader.Create(inXml, readerSettings));
 
+            // A missing database reads as null; any other failure to read it reaches the caller.
             var isDbExist = false;
-            try
-            {
-                IORMDatabase tempDb = DatabaseMapper.RetrieveDatabase(this.connection.ConnectionStringToServer, this.connection.DBMSType, this.connection.Database);
+            IORMDatabase tempDb = DatabaseMapper.RetrieveDatabase(this.connection.ConnectionStringToServer, this.connection.DBMSType, this.connection.Database);
 
-                if (tempDb != null)
-                {
-                    isDbExist = true;
-                }
-                else
-                {
-                    isDbExist = false;
-                }
+            if (tempDb != null)
+            {
+                isDbExist = true;
             }
-            catch
+            else
             {
                 isDbExist = false;
             }

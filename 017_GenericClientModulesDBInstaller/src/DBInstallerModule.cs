@@ -57,8 +57,7 @@ namespace GenericClient.Modules.DBInstaller
                 	facade.DeserializeDatabase(fileStream);
 		}
 
-                // Only Commit errors are caught; after a reported failure execution continues and
-                // DBInstalledEvent is still raised.
+                // Only Commit errors are caught; a reported failure raises no DBInstalledEvent.
                 try
                 {
                     facade.Commit();
@@ -74,6 +73,7 @@ namespace GenericClient.Modules.DBInstaller
                     }
 
                     ioService.ShowMessageBox(meassage, "Error");
+                    return;
                 }
             }
 

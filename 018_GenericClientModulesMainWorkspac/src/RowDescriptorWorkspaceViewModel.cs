@@ -257,10 +257,10 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
         public void OnAddFieldDescriptor()
         {
             FieldDescriptorViewModel newFieldDesc = new FieldDescriptorViewModel();
-            // The new field is added before uniqueness is enforced so that its default name is
-            // checked against the existing names.
+            // Only the new field is renamed when its default name is taken, by a table field or a
+            // relation's: the existing fields, stored under their names, keep them.
+            newFieldDesc.FieldName = GenerateUniqueName(newFieldDesc.FieldName, FieldDescriptors.Concat(RelationDescriptors.SelectMany(rd => rd.FieldDescriptors)).Select(fd => fd.FieldName)) ?? newFieldDesc.FieldName;
             fieldDescriptors.Add(newFieldDesc);
-            InforceFieldNameUniqness();
             CurrentFieldDescriptor = newFieldDesc;
         }
 
@@ -293,8 +293,10 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
             newRelDesc.Name = relationDescriptors.Any(rd => rd.RelationType == DynORM.Interfaces.RelationType.PrimaryKey)
                 ? string.Format("{0}_FK_{1}", tableName, relationDescriptors.Count(rd => rd.RelationType == DynORM.Interfaces.RelationType.ForeignKey) + 1)
                 : tableName + "_PK";
+            // Only the new relation is renamed when that name is taken: the existing ones keep
+            // the names they are stored under.
+            newRelDesc.Name = GenerateUniqueName(newRelDesc.Name, relationDescriptors.Select(rd => rd.Name)) ?? newRelDesc.Name;
             relationDescriptors.Add(newRelDesc);
-            InforceRelationNameUniqness();
             CurrentRelationDescriptor = newRelDesc;
         }
 

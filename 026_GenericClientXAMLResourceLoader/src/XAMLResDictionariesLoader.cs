@@ -21,8 +21,10 @@ namespace GenericClient.XAMLResourceLoader
             foreach(string resourceName in resourceNames)
             {
                 ManifestResourceInfo resourceInfo = assembly.GetManifestResourceInfo(resourceName);
-                // Resources held in another assembly have no stream here, so they are skipped.
-                if( resourceInfo.ResourceLocation != ResourceLocation.ContainedInAnotherAssembly )
+                // Resources held in another assembly have no stream here, and a plain embedded file
+                // is no .resources container for a ResourceReader, so both are skipped.
+                if( resourceInfo.ResourceLocation != ResourceLocation.ContainedInAnotherAssembly
+                    && resourceName.EndsWith( ".resources", System.StringComparison.Ordinal ) )
                 {
                     Stream stream = assembly.GetManifestResourceStream(resourceName);
                     using(ResourceReader reader = new ResourceReader( stream ))

@@ -117,6 +117,25 @@ namespace GenericClient.Tests
                 Assert.Equal(title, RowMapper.RowRead(connection.ConnectionStringToDataBase, DBMSTypes.PostgreSQL, io.Key)["Title"]);
             }
             Assert.Empty(io.Messages);
+
+            // A field or relation added under a taken name is the one renamed: the fields before
+            // it, one that a key shares with a table field, and the relations keep their names.
+            table.OnAddFieldDescriptor();
+            table.OnAddFieldDescriptor();
+            Assert.Equal("Field_1", table.CurrentFieldDescriptor.FieldName);
+            table.OnAddRelationDescriptor();
+            table.CurrentRelationDescriptor.RelationType = RelationType.ForeignKey;
+            table.OnAddFieldDescInRelationDesc();
+            table.CurFieldDescInCurRelDesc.FieldName = "Title";
+            table.OnAddFieldDescriptor();
+            Assert.Equal(new[] { "Field", "Field_1", "Field_2", "Title" }, table.FieldDescriptors.Select(f => f.FieldName).OrderBy(n => n));
+            table.OnAddRelationDescriptor();
+            table.CurrentRelationDescriptor.RelationType = RelationType.ForeignKey;
+            table.CurrentRelationDescriptor = table.RelationDescriptors.Single(r => r.Name == "Gadgets_FK_1");
+            table.OnRemoveRelationDescriptor();
+            table.OnAddRelationDescriptor();
+            Assert.Equal("Gadgets_FK_2_1", table.CurrentRelationDescriptor.Name);
+            Assert.Equal(new[] { "Gadgets_FK_2", "Gadgets_FK_2_1", "Gadgets_PK" }, table.RelationDescriptors.Select(r => r.Name).OrderBy(n => n));
         }
 
         [Fact]

@@ -119,6 +119,13 @@ namespace GenericClient.Modules.Connection.ViewModels
                 }
 
                 this.OnPropertyChanged("DBMSType");
+                // The fields show the new type's defaults, which the login uses.
+                this.OnPropertyChanged("ServerName");
+                this.OnPropertyChanged("IntegratedAuthMode");
+                this.OnPropertyChanged("UserName");
+                this.OnPropertyChanged("UserToken");
+                this.OnPropertyChanged("Database");
+                this.OnPropertyChanged("ConnectionString");
                 // Makes bindings re-enumerate servers and databases for the new DBMS.
                 this.OnPropertyChanged("AvailableServers");
                 this.OnPropertyChanged("AvailableDatabases");
@@ -209,6 +216,9 @@ namespace GenericClient.Modules.Connection.ViewModels
             {
                 connectionVM.ConnectionStringToServer = value;
                 OnPropertyChanged("ConnectionString");
+                // The server and the database are read from the new string.
+                OnPropertyChanged("ServerName");
+                OnPropertyChanged("Database");
             }
         }
 

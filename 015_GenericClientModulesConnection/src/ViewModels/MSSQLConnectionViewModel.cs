@@ -142,13 +142,16 @@ namespace GenericClient.Modules.Connection.ViewModels
             List<string> databases = new List<string>();
             string cnnStr = ConnectionStringToServer;
 
-            SqlConnection sqlConnection = new SqlConnection(cnnStr);
-            sqlConnection.Open();
+            DataTable availableDatabases;
+            using (SqlConnection sqlConnection = new SqlConnection(cnnStr))
+            {
+                sqlConnection.Open();
 
-            // The "Databases" schema collection returns one row per database, with the name in
-            // database_name.
-            var availableDatabases = sqlConnection.GetSchema("Databases");
-            sqlConnection.Close();
+                // The "Databases" schema collection returns one row per database, with the name in
+                // database_name.
+                availableDatabases = sqlConnection.GetSchema("Databases");
+                sqlConnection.Close();
+            }
 
             foreach (DataRow row in availableDatabases.Rows)
             {

@@ -17,8 +17,8 @@ namespace GenericClient.Modules.Connection.Views
         }
 
         /// <summary>
-        /// PasswordBox.Password cannot be data-bound, so the initial user and password are copied
-        /// into the controls by hand.
+        /// PasswordBox.Password cannot be data-bound, so the user and password are copied into the
+        /// controls by hand, at first and when the DBMS type changes.
         /// </summary>
         private void ConnectionView_Loaded(object sender, RoutedEventArgs e)
         {
@@ -28,6 +28,15 @@ namespace GenericClient.Modules.Connection.Views
             {
                 this.tbUser.Text = vm.UserName;
                 this.pbPassword.Password = vm.UserToken;
+                // Another DBMS type brings its own default user and password.
+                vm.PropertyChanged += (s, args) =>
+                {
+                    if (args.PropertyName == "DBMSType")
+                    {
+                        this.tbUser.Text = vm.UserName;
+                        this.pbPassword.Password = vm.UserToken;
+                    }
+                };
             }
         }
 

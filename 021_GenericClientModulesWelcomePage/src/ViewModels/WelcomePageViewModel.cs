@@ -20,14 +20,16 @@ namespace GenericClient.Modules.WelcomePage.ViewModels
     {
       this.serviceCatalog = serviceCatalog;
       mainWindowService = this.serviceCatalog.GetService<IMainWindowService>();
+      // Hooked once, before any add, so every quick-start command gets its RequestClose
+      // subscription.
+      quickStartCommands.CollectionChanged += OnQuickStartCommandsChanged;
     }
 
     public ObservableCollection<CommandViewModel> QuickStartCommands
     {
       get
       {
-        // Filled lazily on first read; the handler is hooked after the two adds, so those initial
-        // commands get no RequestClose subscription here.
+        // Filled lazily on first read, and again on a read that finds it empty.
         if (quickStartCommands.Count == 0)
         {
           if (mainWindowService.DatabaseCommands.Count >= 1) 
@@ -39,10 +41,6 @@ namespace GenericClient.Modules.WelcomePage.ViewModels
           {
             quickStartCommands.Add(mainWindowService.HelpCommands[0]);
           }
-
-          // An empty list is refilled and hooked again on each read, so the handler can be
-          // attached more than once.
-          quickStartCommands.CollectionChanged += OnQuickStartCommandsChanged;
         }
 
         return quickStartCommands;

@@ -84,7 +84,9 @@ namespace GenericClient.Services.IO.ViewModels {
      // Nullable types are matched too, so an optional key field accepts the same input as a
      // required one.
      if(fieldType == typeof(Guid) || fieldType == Types.GetCLRNullableType(typeof(Guid))) {
-      fieldValue = new Guid(tmpValue);
+      Guid t = Guid.Empty;
+      if(!Guid.TryParse(tmpValue, out t)) return;
+      fieldValue = t;
      }
      if(fieldType == typeof(double) || fieldType == Types.GetCLRNullableType(typeof(double))) {
       double t = 0;

@@ -80,9 +80,9 @@ namespace DynORM.BLLMapper
 
                 this.instanciatedObjects.Add(ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(bllObj), bllObj);
 
-                foreach (var children in EntityRelation.GetChildren(bllObj))
+                foreach (var child in EntityRelation.GetChildren(bllObj))
                 {
-                    ReadingDeepInner(bllObj, children);
+                    ReadingDeepInner(bllObj, child);
                 }
             }
             else
@@ -122,11 +122,11 @@ namespace DynORM.BLLMapper
                                     this.dbmsType);
 
             object objDummy;
-            foreach (var children in EntityRelation.GetChildrenExtended(bllObj))
+            foreach (var child in EntityRelation.GetChildrenExtended(bllObj))
             {
-                if (!this.storedEntities.TryGetValue(ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(children.Item2), out objDummy))
+                if (!this.storedEntities.TryGetValue(ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(child.Item2), out objDummy))
                 {
-                    WritingDeepInner(children.Item2, updateStructure);
+                    WritingDeepInner(child.Item2, updateStructure);
                 }
             }
         }
@@ -157,14 +157,14 @@ namespace DynORM.BLLMapper
                 )
                 return;
 
-            var childs = EntityRelation.GetChildsFromObjExcludeManyToManyExtended(bllObj);
+            var children = EntityRelation.GetChildsFromObjExcludeManyToManyExtended(bllObj);
             object objDummy;
 
-            foreach (var children in childs)
+            foreach (var child in children)
             {
-                if (!deletedObjects.TryGetValue(ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(children.Item2), out objDummy))
+                if (!deletedObjects.TryGetValue(ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(child.Item2), out objDummy))
                 {
-                    DeletingCascadeInner(children.Item2);
+                    DeletingCascadeInner(child.Item2);
                 }
             }
 
@@ -208,14 +208,14 @@ namespace DynORM.BLLMapper
                 )
                 return;
 
-            var childs = EntityRelation.GetChildrenExtended(bllObj);
+            var children = EntityRelation.GetChildrenExtended(bllObj);
             object objDummy;
 
-            foreach (var children in childs)
+            foreach (var child in children)
             {
-                if (!deletedObjects.TryGetValue(ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(children.Item2), out objDummy)) 
+                if (!deletedObjects.TryGetValue(ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(child.Item2), out objDummy)) 
                 {
-                    DeletingDeepInner(children.Item2);
+                    DeletingDeepInner(child.Item2);
                 }
             }
 
@@ -351,16 +351,16 @@ namespace DynORM.BLLMapper
 
                 // The first child seen with a given key becomes the shared instance. Later
                 // children with the same key are replaced by it in their parent.
-                foreach (var children in EntityRelation.GetChildrenExtended(rootBLLObj))
+                foreach (var child in EntityRelation.GetChildrenExtended(rootBLLObj))
                 {
                     if (instanciatedObjects.TryGetValue(
-                        ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(children.Item2), out objDummy))
+                        ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(child.Item2), out objDummy))
                     {
-                        ObjectAndRowAux.SubstituteChildInObj(rootBLLObj, objDummy, children.Item2);
+                        ObjectAndRowAux.SubstituteChildInObj(rootBLLObj, objDummy, child.Item2);
                     }
                     else
                     {
-                        instanciatedObjects.Add(ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(children.Item2), children.Item2);
+                        instanciatedObjects.Add(ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(child.Item2), child.Item2);
                     }
                 }
 
@@ -400,16 +400,16 @@ namespace DynORM.BLLMapper
                                  this.connectionString,
                                  this.dbmsType);
 
-                foreach (var children in EntityRelation.GetChildrenExtended(rootBLLObj))
+                foreach (var child in EntityRelation.GetChildrenExtended(rootBLLObj))
                 {
                     if (instanciatedObjects.TryGetValue(
-                        ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(children.Item2), out objDummy))
+                        ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(child.Item2), out objDummy))
                     {
-                        ObjectAndRowAux.SubstituteChildInObj(rootBLLObj, objDummy, children.Item2);
+                        ObjectAndRowAux.SubstituteChildInObj(rootBLLObj, objDummy, child.Item2);
                     }
                     else
                     {
-                        instanciatedObjects.Add(ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(children.Item2), children.Item2);
+                        instanciatedObjects.Add(ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(child.Item2), child.Item2);
                     }
                 }
 
@@ -643,7 +643,7 @@ namespace DynORM.BLLMapper
 
             bool hasPrimaryConstructorDefined = false;
 
-            //0. Check constructors marked with PrimaryConstructorAttribute
+            // Check constructors marked with PrimaryConstructorAttribute
             foreach (var constructor in bllObjType.GetConstructors())
             {
                 // Counting 1 means the attribute is applied once to this constructor. Finding it
@@ -661,7 +661,7 @@ namespace DynORM.BLLMapper
             }
             else
             {
-                //1. Handling no parameters constructor
+                // Handling no parameters constructor
                 toReturn = (T)Activator.CreateInstance(bllObjType);
 
                 var primaryKeyMemberInfoCollection =
@@ -771,16 +771,16 @@ namespace DynORM.BLLMapper
                                  this.connectionString,
                                  this.dbmsType);
 
-                foreach (var children in EntityRelation.GetChildrenExtended(rootBLLObj))
+                foreach (var child in EntityRelation.GetChildrenExtended(rootBLLObj))
                 {
                     if (instanciatedObjects.TryGetValue(
-                        ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(children.Item2), out objDummy))
+                        ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(child.Item2), out objDummy))
                     {
-                        ObjectAndRowAux.SubstituteChildInObj(rootBLLObj, objDummy, children.Item2);
+                        ObjectAndRowAux.SubstituteChildInObj(rootBLLObj, objDummy, child.Item2);
                     }
                     else 
                     {
-                        instanciatedObjects.Add(ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(children.Item2), children.Item2);
+                        instanciatedObjects.Add(ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(child.Item2), child.Item2);
                     }
                 }
 
@@ -815,16 +815,16 @@ namespace DynORM.BLLMapper
                                  this.connectionString,
                                  this.dbmsType);
 
-                foreach (var children in EntityRelation.GetChildrenExtended(rootBLLObj))
+                foreach (var child in EntityRelation.GetChildrenExtended(rootBLLObj))
                 {
                     if (instanciatedObjects.TryGetValue(
-                        ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(children.Item2), out objDummy))
+                        ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(child.Item2), out objDummy))
                     {
-                        ObjectAndRowAux.SubstituteChildInObj(rootBLLObj, objDummy, children.Item2);
+                        ObjectAndRowAux.SubstituteChildInObj(rootBLLObj, objDummy, child.Item2);
                     }
                     else
                     {
-                        instanciatedObjects.Add(ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(children.Item2), children.Item2);
+                        instanciatedObjects.Add(ObjectAndRowAux.GetInstance(dbmsType).GetPrimaryKeyFromObj(child.Item2), child.Item2);
                     }
                 }
 
@@ -996,8 +996,8 @@ namespace DynORM.BLLMapper
         }
 
         /// <summary>
-        /// Returns true the first time a type name is seen and records it. Later calls with the
-        /// same name return false.
+        /// Sets updateStructure to true the first time a type name is seen and records it. Later
+        /// calls with the same name set it to false.
         /// </summary>
         private static void DetermineNecessityStructureCheck(HashSet<string> checkedTypes, string fullType, out bool updateStructure)
         {
@@ -1096,7 +1096,7 @@ namespace DynORM.BLLMapper
 
             bool hasPrimaryConstructorDefined = false;
 
-            //0. Check constructors marked with PrimaryConstructorAttribute
+            // Check constructors marked with PrimaryConstructorAttribute
             foreach (var constructor in bllObjType.GetConstructors())
             {
                 if (constructor.GetCustomAttributes(typeof(PrimaryConstructorAttribute), true).Count() == 1)
@@ -1113,7 +1113,7 @@ namespace DynORM.BLLMapper
             else 
             {
 
-                //1. Handling no parameters constructor
+                // Handling no parameters constructor
                 toReturn = Activator.CreateInstance(bllObjType);
 
                 var primaryKeyMemberInfoCollection =

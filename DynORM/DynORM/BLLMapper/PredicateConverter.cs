@@ -10,9 +10,9 @@ namespace DynORM.BLLMapper
     /// <summary>
     /// Any operator other than Equal or NotEqual silently maps to Equal.
     /// </summary>
-    public static DynORM.Interfaces.ORMComparisonOperator BLLToORMComparisonOperator(DynORM.Interfaces.BLLComparisonOperator bll_comparison_op)
+    public static DynORM.Interfaces.ORMComparisonOperator BLLToORMComparisonOperator(DynORM.Interfaces.BLLComparisonOperator bllComparisonOperator)
     {
-      switch (bll_comparison_op)
+      switch (bllComparisonOperator)
       {
         case DynORM.Interfaces.BLLComparisonOperator.Equal: return DynORM.Interfaces.ORMComparisonOperator.Equal;
         case DynORM.Interfaces.BLLComparisonOperator.NotEqual: return DynORM.Interfaces.ORMComparisonOperator.NotEqual;
@@ -24,9 +24,9 @@ namespace DynORM.BLLMapper
     /// FieldAttribute takes precedence over PrimaryKeyAttribute when a member carries both. An
     /// empty or null FieldName falls back to the member name.
     /// </summary>
-    public static DynORM.Interfaces.IORMComparison BLLToORMComparison(DynORM.Interfaces.BLLComparison bll_comparison)
+    public static DynORM.Interfaces.IORMComparison BLLToORMComparison(DynORM.Interfaces.BLLComparison bllComparison)
     {
-      MemberInfo member = bll_comparison.Member;
+      MemberInfo member = bllComparison.Member;
 
       string fieldName;
 
@@ -48,7 +48,7 @@ namespace DynORM.BLLMapper
           "Comparison should be described on a class member attributed with PrimaryKey or Field custom attribute.");
 
       return new DynORM.Interfaces.Comparison(
-        fieldName, BLLToORMComparisonOperator(bll_comparison.Condition), bll_comparison.Value);
+        fieldName, BLLToORMComparisonOperator(bllComparison.Condition), bllComparison.Value);
     }
   }
 }

@@ -28,7 +28,7 @@ namespace DynORM.BLLMapper.Helpers
             // Only SQL Server and PostgreSQL are accepted. Any other value throws before an
             // instance exists.
             if (dbmsType == DBMSTypes.MSSQL || dbmsType == DBMSTypes.PostgreSQL)
-                (this.dbmsType) = dbmsType;
+                this.dbmsType = dbmsType;
             else throw new Exception("DBMS type is not supported.");
         }
         /// <summary>
@@ -262,12 +262,12 @@ namespace DynORM.BLLMapper.Helpers
                     // Each entry in bllObjIDs is picked by the key ordinal, not by loop position.
                     // The IDs must therefore be passed in ordinal order, with ordinals 0..n-1. An
                     // ordinal at or beyond the array length throws IndexOutOfRangeException.
-                    fields.Add((int)kv.Key, new Field(pfi.FieldType, fieldName, bllObjIDs[kv.Key]));
+                    fields.Add(kv.Key, new Field(pfi.FieldType, fieldName, bllObjIDs[kv.Key]));
                 }
                 if (kv.Value is PropertyInfo)
                 {
                     PropertyInfo ppi = kv.Value as PropertyInfo;
-                    fields.Add((int)kv.Key, new Field(ppi.PropertyType, fieldName, bllObjIDs[kv.Key]));
+                    fields.Add(kv.Key, new Field(ppi.PropertyType, fieldName, bllObjIDs[kv.Key]));
                 }
             }
             pk = new PrimaryKey(tableName, fields, pkname);
@@ -899,8 +899,8 @@ namespace DynORM.BLLMapper.Helpers
         {
             IForeignKey foreignKey = null;
 
-            String cordbTable = TypeAndRowDescriptorAux.GetBLLObjTypeTableName(child.GetType());
-            String parordbTable = TypeAndRowDescriptorAux.GetBLLObjTypeTableName(parent.GetType());
+            String childTable = TypeAndRowDescriptorAux.GetBLLObjTypeTableName(child.GetType());
+            String parentTable = TypeAndRowDescriptorAux.GetBLLObjTypeTableName(parent.GetType());
 
             IDictionary<int, IField> fields = new Dictionary<int, IField>();
             IDictionary<int, IFieldDescriptor> pkfd = TypeAndRowDescriptorAux.GetInstance(this.dbmsType).GetBLLObjTypePrimaryKeyFieldDescriptors(parent.GetType());
@@ -914,14 +914,14 @@ namespace DynORM.BLLMapper.Helpers
                 // can later be cleared to null. Associative and inherited links keep the key's own
                 // type.
                 if (attr.RelationQuantity == RelationQuantity.OneToOne || attr.RelationQuantity == RelationQuantity.ManyToOne)
-                    fields.Add(kv.Key, new Field(TypeAndRowDescriptorAux.GetCLRNullableType(kv.Value.FieldType), String.Format("{0}_{1}_{2}_{3}_{4}", cordbTable, parordbTable, ForeignKeyDescriptor.PredefinedFieldNameForForeignIDs, attr.Ord, kv.Key), pkfields[kv.Key].FieldValue));
+                    fields.Add(kv.Key, new Field(TypeAndRowDescriptorAux.GetCLRNullableType(kv.Value.FieldType), String.Format("{0}_{1}_{2}_{3}_{4}", childTable, parentTable, ForeignKeyDescriptor.PredefinedFieldNameForForeignIDs, attr.Ord, kv.Key), pkfields[kv.Key].FieldValue));
                 else if (attr.RelationQuantity == RelationQuantity.Associative || attr.RelationQuantity == RelationQuantity.Inherited)
-                    fields.Add(kv.Key, new Field(kv.Value.FieldType, String.Format("{0}_{1}_{2}_{3}_{4}", cordbTable, parordbTable, ForeignKeyDescriptor.PredefinedFieldNameForForeignIDs, attr.Ord, kv.Key), pkfields[kv.Key].FieldValue));
+                    fields.Add(kv.Key, new Field(kv.Value.FieldType, String.Format("{0}_{1}_{2}_{3}_{4}", childTable, parentTable, ForeignKeyDescriptor.PredefinedFieldNameForForeignIDs, attr.Ord, kv.Key), pkfields[kv.Key].FieldValue));
             }
             // The constraint name is child_parent_FK_ord, the same form
             // RetrieveForeignKeysFromDBWithResetOne searches for.
-            String fkname = String.Format("{0}_{1}_FK_{2}", cordbTable, parordbTable, attr.Ord);
-            foreignKey = new ForeignKey(cordbTable, fields, parordbTable, pkfields, fkname);
+            String fkname = String.Format("{0}_{1}_FK_{2}", childTable, parentTable, attr.Ord);
+            foreignKey = new ForeignKey(childTable, fields, parentTable, pkfields, fkname);
 
             return foreignKey;
         }
@@ -965,14 +965,14 @@ namespace DynORM.BLLMapper.Helpers
         {
             List<IForeignKey> fks = new List<IForeignKey>();
 
-            IPrimaryKey parorPK = GetPrimaryKeyFromObj(parent);
-            String cordbTable = TypeAndRowDescriptorAux.GetBLLObjTypeTableName(child.GetType());
-            String parordbTable = TypeAndRowDescriptorAux.GetBLLObjTypeTableName(parent.GetType());
+            IPrimaryKey parentPK = GetPrimaryKeyFromObj(parent);
+            String childTable = TypeAndRowDescriptorAux.GetBLLObjTypeTableName(child.GetType());
+            String parentTable = TypeAndRowDescriptorAux.GetBLLObjTypeTableName(parent.GetType());
 
-            String fkname = String.Format("{0}_{1}_FK_{2}", cordbTable, parordbTable, ord);
-            IPrimaryKey cheorPK = GetPrimaryKeyFromObj(child);
+            String fkname = String.Format("{0}_{1}_FK_{2}", childTable, parentTable, ord);
+            IPrimaryKey childPK = GetPrimaryKeyFromObj(child);
 
-            IRow childRow = RowMapper.RowRead(connectionString, this.dbmsType, cheorPK);
+            IRow childRow = RowMapper.RowRead(connectionString, this.dbmsType, childPK);
             ForeignKeyDeclarationAttribute attr = child.GetType().GetCustomAttributes(typeof(ForeignKeyDeclarationAttribute), true).Select(o => (ForeignKeyDeclarationAttribute)o).Where(fkda1 => (fkda1.ForeignType == parent.GetType() && fkda1.Ord == ord && fkda1.RelationQuantity != RelationQuantity.ManyToMany)).First();
             if (childRow != null)
             {
@@ -981,9 +981,9 @@ namespace DynORM.BLLMapper.Helpers
                     // All four conditions must hold: same child table, same parent table, same
                     // parent key values, and the constraint name for this ordinal. This stops a
                     // second relation to the same parent type from being cleared.
-                    if (String.Compare(fk.TableName, cordbTable, StringComparison.InvariantCultureIgnoreCase) == 0 &&
-                        String.Compare(fk.RelatedTableName, parordbTable, StringComparison.InvariantCultureIgnoreCase) == 0 &&
-                        this.ForeignEquality(fk, parorPK) &&
+                    if (String.Compare(fk.TableName, childTable, StringComparison.InvariantCultureIgnoreCase) == 0 &&
+                        String.Compare(fk.RelatedTableName, parentTable, StringComparison.InvariantCultureIgnoreCase) == 0 &&
+                        this.ForeignEquality(fk, parentPK) &&
                         String.Compare(fk.Name, fkname, StringComparison.InvariantCultureIgnoreCase) == 0)
                     {
                         Dictionary<int, IField> fields = new Dictionary<int, IField>();
@@ -1081,7 +1081,7 @@ namespace DynORM.BLLMapper.Helpers
                 // constructor exists.
                 Object[] cargs = new Object[row.PrimaryKey.Fields.Count];
                 for (int i = 0; i < row.PrimaryKey.Fields.Count; i++)
-                    cargs[i] = (row.PrimaryKey.Fields[i].FieldValue);
+                    cargs[i] = row.PrimaryKey.Fields[i].FieldValue;
                 newBLLObj = Activator.CreateInstance(bllObjType, cargs);
             }
             else

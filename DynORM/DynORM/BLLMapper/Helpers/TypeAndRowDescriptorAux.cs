@@ -281,10 +281,10 @@ namespace DynORM.BLLMapper.Helpers
                 if (!IsResolvebleToDBMSType(fi.FieldType))
                     throw new Exception("Types memeber attributed with PrimaryKeyAttribute have type that is unresolveble to dbms type.");
 
-                if (fi.FieldType == typeof(string) && fa.Attributes != null && ((object[])fa.Attributes).Count() == 1)
-                    result.Add(new FieldDescriptor(fi.FieldType, fieldName, ((object[])fa.Attributes)[0]));
-                else if (fi.FieldType == typeof(decimal) && fa.Attributes != null && ((object[])fa.Attributes).Count() == 2)
-                    result.Add(new FieldDescriptor(fi.FieldType, fieldName, ((object[])fa.Attributes)[0], ((object[])fa.Attributes)[1]));
+                if (fi.FieldType == typeof(string) && fa.Attributes != null && fa.Attributes.Count() == 1)
+                    result.Add(new FieldDescriptor(fi.FieldType, fieldName, fa.Attributes[0]));
+                else if (fi.FieldType == typeof(decimal) && fa.Attributes != null && fa.Attributes.Count() == 2)
+                    result.Add(new FieldDescriptor(fi.FieldType, fieldName, fa.Attributes[0], fa.Attributes[1]));
                 else
                     result.Add(new FieldDescriptor(fi.FieldType, fieldName));
             }
@@ -304,10 +304,10 @@ namespace DynORM.BLLMapper.Helpers
                     if (!IsResolvebleToDBMSType(pi.PropertyType))
                         throw new Exception("Types memeber attributed with PrimaryKeyAttribute have type that is unresolveble to dbms type.");
 
-                    if (pi.PropertyType == typeof(string) && fa.Attributes != null && ((object[])fa.Attributes).Count() == 1)
-                        result.Add(new FieldDescriptor(pi.PropertyType, fieldName, ((object[])fa.Attributes)[0]));
-                    else if (pi.PropertyType == typeof(decimal) && fa.Attributes != null && ((object[])fa.Attributes).Count() == 2)
-                        result.Add(new FieldDescriptor(pi.PropertyType, fieldName, ((object[])fa.Attributes)[0], ((object[])fa.Attributes)[1]));
+                    if (pi.PropertyType == typeof(string) && fa.Attributes != null && fa.Attributes.Count() == 1)
+                        result.Add(new FieldDescriptor(pi.PropertyType, fieldName, fa.Attributes[0]));
+                    else if (pi.PropertyType == typeof(decimal) && fa.Attributes != null && fa.Attributes.Count() == 2)
+                        result.Add(new FieldDescriptor(pi.PropertyType, fieldName, fa.Attributes[0], fa.Attributes[1]));
                     else
                         result.Add(new FieldDescriptor(pi.PropertyType, fieldName));
                 }
@@ -317,8 +317,8 @@ namespace DynORM.BLLMapper.Helpers
         }
 
         /// <summary>
-        /// Builds one foreign key for each ForeignKeyDeclarationAttribute, except those marked
-        /// ZeroOrN. Those are skipped here, so this type gets no key columns for them.
+        /// Builds one foreign key for each ForeignKeyDeclarationAttribute, except many-to-many ones.
+        /// Those are skipped here, so this type gets no key columns for them.
         /// </summary>
         public IEnumerable<IForeignKeyDescriptor> GetBLLObjTypeForeignKeyDescriptors(Type bllObjType)
         {
@@ -333,7 +333,7 @@ namespace DynORM.BLLMapper.Helpers
                 string
                     originTableName = GetBLLObjTypeTableName(bllObjType),
                     foreignTableName = GetBLLObjTypeTableName(fkda.ForeignType),
-                    pkName = string.Format("{0}_{1}_FK_{2}", originTableName, foreignTableName, fkda.Ord);
+                    fkName = string.Format("{0}_{1}_FK_{2}", originTableName, foreignTableName, fkda.Ord);
                 // The foreign type's primary key columns decide how many origin columns are
                 // created and what types they have. Origin and foreign columns are paired by the
                 // same Ord key.
@@ -355,7 +355,7 @@ namespace DynORM.BLLMapper.Helpers
                             ));
                 }
 
-                result.Add(new ForeignKeyDescriptor(originTableName, originFieldNames, foreignTableName, foreignFieldNames, pkName));
+                result.Add(new ForeignKeyDescriptor(originTableName, originFieldNames, foreignTableName, foreignFieldNames, fkName));
             }
 
             return result;

@@ -24,11 +24,9 @@ namespace DynORM.ER.Mappers
         public static object Read(Type bllObjType, string connectionString, DBMSTypes dbmsType,
                                   params object[] bllObjIDs)
         {
-            object ret = null;
-
             // Only the keys are passed here, so the new object holds its PKs; a composed PK is
             // given as several values, in the order the factory expects.
-            ret = ObjectAndRowAux.GetInstance(dbmsType).CreateBLLObj(bllObjType, connectionString, bllObjIDs);
+            object ret = ObjectAndRowAux.GetInstance(dbmsType).CreateBLLObj(bllObjType, connectionString, bllObjIDs);
             // The object is marked as ghost straight after creation, so callers know its non-PK
             // fields still have to be loaded. A null result or an object that is not a
             // BLLSuperType passes through unchanged.

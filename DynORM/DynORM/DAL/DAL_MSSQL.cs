@@ -629,8 +629,8 @@ namespace DynORM.DAL
             // The SQL type is looked up by the name of the underlying type, so int and
             // int? both map to the same SQL type. Nullability is written separately as
             // NULL or NOT NULL.
-            var doNotingWithGuidPlease = Nullable.GetUnderlyingType(fieldDesc.FieldType) == null ? fieldDesc.FieldType.Name : Nullable.GetUnderlyingType(fieldDesc.FieldType).Name;
-            var fieldType = Types.GetInstance(Enums.DBMSTypes.MSSQL).CLRTypeName2DBTypeName(doNotingWithGuidPlease);
+            var clrTypeName = Nullable.GetUnderlyingType(fieldDesc.FieldType) == null ? fieldDesc.FieldType.Name : Nullable.GetUnderlyingType(fieldDesc.FieldType).Name;
+            var fieldType = Types.GetInstance(Enums.DBMSTypes.MSSQL).CLRTypeName2DBTypeName(clrTypeName);
 
             //проверки атрибутов для полей string и decimal
             if (fieldType == "nvarchar")

@@ -309,7 +309,7 @@ namespace DynORM.DAL
         private void CreateTable(string connectionString, string tableName, IFieldDescriptor fieldDescriptor)
         {
             string colName = fieldDescriptor.FieldName;
-            string cpeName = Types.GetInstance(DBMSTypes.PostgreSQL).CLRType2DBTypeName(fieldDescriptor.FieldType);
+            string pgType = Types.GetInstance(DBMSTypes.PostgreSQL).CLRType2DBTypeName(fieldDescriptor.FieldType);
 
 
             if (!CheckTable(connectionString, tableName))
@@ -321,7 +321,7 @@ namespace DynORM.DAL
                     string cmdSt = string.Format(@"CREATE TABLE public.{0}(
 	                                                            {1} {2} NOT NULL
                                                             )",
-                                               Enquote(tableName), Enquote(colName), cpeName);
+                                               Enquote(tableName), Enquote(colName), pgType);
                     NpgsqlCommand myCommand = new NpgsqlCommand(cmdSt, con);
 
                     myCommand.ExecuteNonQuery();

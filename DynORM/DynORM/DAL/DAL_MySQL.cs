@@ -642,9 +642,9 @@ namespace DynORM.DAL
             {
                 // Attributes is cast to object[] without a null check. A descriptor whose
                 // Attributes is null throws here for varchar or numeric columns.
-                if (((object[])fieldDesc.Attributes).Count() == 1)
+                if (fieldDesc.Attributes.Count() == 1)
                 {
-                    DBType += string.Format("({0})", ((object[])fieldDesc.Attributes)[0]);
+                    DBType += string.Format("({0})", fieldDesc.Attributes[0]);
                 }
                 else
                 {
@@ -653,9 +653,9 @@ namespace DynORM.DAL
             }
             if (DBType == "numeric")
             {
-                if (((object[])fieldDesc.Attributes).Count() == 2)
+                if (fieldDesc.Attributes.Count() == 2)
                 {
-                    DBType += string.Format("({0}, {1})", ((object[])fieldDesc.Attributes)[0], ((object[])fieldDesc.Attributes)[1]);
+                    DBType += string.Format("({0}, {1})", fieldDesc.Attributes[0], fieldDesc.Attributes[1]);
                 }
                 else
                 {

@@ -568,9 +568,9 @@ namespace DynORM.DAL
             string dataType = Types.GetInstance(DBMSTypes.Oracle).CLRTypeName2DBTypeName(clrTypeName);
             if (dataType == "NVARCHAR2")
             {
-                if (((object[])fieldDesc.Attributes).Count() == 1)
+                if (fieldDesc.Attributes.Count() == 1)
                 {
-                    dataType += string.Format("({0})", ((object[])fieldDesc.Attributes)[0]);
+                    dataType += string.Format("({0})", fieldDesc.Attributes[0]);
                 }
                 else
                 {
@@ -579,9 +579,9 @@ namespace DynORM.DAL
             }
             if (dataType == "NUMBER")
             {
-                if (((object[])fieldDesc.Attributes).Count() == 2)
+                if (fieldDesc.Attributes.Count() == 2)
                 {
-                    dataType += string.Format("({0}, {1})", ((object[])fieldDesc.Attributes)[0], ((object[])fieldDesc.Attributes)[1]);
+                    dataType += string.Format("({0}, {1})", fieldDesc.Attributes[0], fieldDesc.Attributes[1]);
                 }
                 else
                 {

@@ -628,8 +628,8 @@ namespace DynORM.DAL
                     {
                         // A single attribute is taken as the length, e.g. varchar(50). Anything
                         // else gives varchar(128).
-                        if (((object[])fieldDesc.Attributes).Count() == 1)
-                            colType += string.Format("({0})", ((object[])fieldDesc.Attributes)[0]);
+                        if (fieldDesc.Attributes.Count() == 1)
+                            colType += string.Format("({0})", fieldDesc.Attributes[0]);
                         else
                             colType += string.Format("({0})", DEFAULT_CHARACTER_MAXIMUM_LENGTH);
                     }
@@ -637,10 +637,10 @@ namespace DynORM.DAL
                     {
                         // Two attributes are taken as precision and scale, e.g. numeric(10, 2).
                         // Otherwise numeric(15, 3) is used.
-                        if (((object[])fieldDesc.Attributes).Count() == 2)
-                            colType += string.Format("({0}, {1})", ((object[])fieldDesc.Attributes)[0], ((object[])fieldDesc.Attributes)[1]);
+                        if (fieldDesc.Attributes.Count() == 2)
+                            colType += string.Format("({0}, {1})", fieldDesc.Attributes[0], fieldDesc.Attributes[1]);
                         else
-                            colType += string.Format("({0}, {1})", DEFAULT_NUMERIC_PRECISION, 3);
+                            colType += string.Format("({0}, {1})", DEFAULT_NUMERIC_PRECISION, DEFAULT_NUMERIC_SCALE);
 
                     }
 

@@ -21,22 +21,22 @@ namespace DynORM.Mappers
         /// </summary>
         public static IDAL ChooseDAL(DBMSTypes rdbmsKind)
         {
-            IDAL DAL = null;
+            IDAL dal = null;
 
             if (rdbmsKind == DBMSTypes.MSSQL)
-                DAL = new DAL_MSSQL();
+                dal = new DAL_MSSQL();
 
             else if (rdbmsKind == DBMSTypes.PostgreSQL)
-                DAL = new DAL_PostgreSQL();
+                dal = new DAL_PostgreSQL();
             else if (rdbmsKind == DBMSTypes.MySQL)
-                DAL = new DAL_MySQL();
+                dal = new DAL_MySQL();
             else if (rdbmsKind == DBMSTypes.Oracle)
-                DAL = new DAL_Oracle();
+                dal = new DAL_Oracle();
 
             else
                 throw new Exception("RDBMS type is not supported.");
 
-            return DAL;
+            return dal;
         }
 
         private static string ChangeDBInConnectionString(string connectionString, DBMSTypes rdbmsKind, string databaseName, params string[] auxData)
@@ -94,23 +94,23 @@ namespace DynORM.Mappers
         /// </summary>
         public static IORMDatabase RetrieveDatabase(string connectionString, DBMSTypes rdbmsType, string dbName, params string[] auxData)
         {
-            IDAL DAL = ChooseDAL(rdbmsType);
+            IDAL dal = ChooseDAL(rdbmsType);
 
             string cnstr = ChangeDBInConnectionString(connectionString, rdbmsType, dbName, auxData);
 
             // Returns null when the named database cannot be reached, rather than an empty
             // description.
-            if (!DAL.TryConnect(cnstr))
+            if (!dal.TryConnect(cnstr))
                 return null;
 
             var db = new ReferenceObjects.Database(dbName);
 
             // Structures are added before any row so each row finds its table already registered.
-            foreach (var table in DAL.GetAllTablesStructure(cnstr))
+            foreach (var table in dal.GetAllTablesStructure(cnstr))
                 db.AddTable(table);
 
-            foreach (string tableName in DAL.GetAllTablesName(cnstr))
-                foreach (var row in DAL.SelectRows(cnstr, tableName))
+            foreach (string tableName in dal.GetAllTablesName(cnstr))
+                foreach (var row in dal.SelectRows(cnstr, tableName))
                     db.AddRow(row);
 
             return db;
@@ -121,8 +121,8 @@ namespace DynORM.Mappers
         /// </summary>
         public static void DropDatabase(string connectionString, DBMSTypes rdbmsType, string dbName, params string[] auxData)
         {
-            IDAL DAL = ChooseDAL(rdbmsType);
-            DAL.DropDB(connectionString, dbName, auxData);
+            IDAL dal = ChooseDAL(rdbmsType);
+            dal.DropDB(connectionString, dbName, auxData);
         }
 
         /// <summary>
@@ -131,8 +131,8 @@ namespace DynORM.Mappers
         /// </summary>
         private static void CreateDB(string connectionString, DBMSTypes rdbmsType, string dbName, params string[] auxData)
         {
-            IDAL DAL = ChooseDAL(rdbmsType);
-            DAL.CreateDB(connectionString, dbName, auxData);
+            IDAL dal = ChooseDAL(rdbmsType);
+            dal.CreateDB(connectionString, dbName, auxData);
         }
 
         private static void CreateTables(string connectionString, DBMSTypes rdbmsType, IEnumerable<IRowDescriptor> tables)

@@ -81,7 +81,6 @@ namespace DynORM.Mappers
         /// </summary>
         public static IRowDescriptor Retrieve(string connectionString, DBMSTypes rdbmsKind, string tableName)
         {
-            // DAL-namespace
             IDAL dal = ChooseDAL(rdbmsKind);
 
             IRowDescriptor rowDesc = dal.SelectTableStructure(connectionString, tableName);
@@ -104,7 +103,6 @@ namespace DynORM.Mappers
         /// </summary>
         public static IEnumerable<IRowDescriptor> Retrieve(string connectionString, DBMSTypes rdbmsKind)
         {
-            // DAL-namespace
             IDAL dal = ChooseDAL(rdbmsKind);
 
             IEnumerable<IRowDescriptor> rowDescEnumerable = dal.GetAllTablesStructure(connectionString);
@@ -123,7 +121,6 @@ namespace DynORM.Mappers
 
         public static void Drop(string connectionString, DBMSTypes rdbmsKind, string tableName)
         {
-            // DAL-namespace
             IDAL dal = ChooseDAL(rdbmsKind);
 
             dal.DropTable(connectionString, tableName);

@@ -27,14 +27,14 @@ namespace DynORM.ReferenceObjects
             // The descriptor is cast to the concrete ValueObjects.FieldDescriptor, so any other
             // IFieldDescriptor implementation throws InvalidCastException here. The replacement
             // keeps that descriptor and changes only the value.
-            var fk = new ValueObjects.Field((ValueObjects.FieldDescriptor)kvFieldInRelation.Value.GetDescriptor(), newFieldValue);
+            var newField = new ValueObjects.Field((ValueObjects.FieldDescriptor)kvFieldInRelation.Value.GetDescriptor(), newFieldValue);
 
             // Build new fields dictionary
             var newFields = new Dictionary<int, DynORM.Interfaces.IField>();
 
             // The replaced field keeps its original key, so its position in the key is the same in
             // the new relation.
-            newFields.Add(kvFieldInRelation.Key, fk);
+            newFields.Add(kvFieldInRelation.Key, newField);
 
             // Every field whose descriptor equals oldFieldDescriptor is excluded, not only the one
             // First found. If two fields matched, only one survives, and it carries the new value.
@@ -68,12 +68,12 @@ namespace DynORM.ReferenceObjects
         /// <param name="newFieldDescriptor"></param>
         public static DynORM.Interfaces.IPrimaryKeyDescriptor ChangeFieldDescInRelationDesc(DynORM.Interfaces.IPrimaryKeyDescriptor oldRelationDescriptor, DynORM.Interfaces.IFieldDescriptor oldFieldDescriptor, DynORM.Interfaces.IFieldDescriptor newFieldDescriptor)
         {
-            // Find id od replaced field
+            // Find id of replaced field
             var idkv = oldRelationDescriptor.FieldDescriptors.First(fdkv => fdkv.Value.Equals(oldFieldDescriptor));
 
             // The id is read before the dictionary is rebuilt so the new descriptor can take the
             // same slot as the one it replaces.
-            int idtr = idkv.Key;
+            int idToReplace = idkv.Key;
 
             // Build new fields dictionary
             var newFieldsDescs = new Dictionary<int, DynORM.Interfaces.IFieldDescriptor>();
@@ -85,7 +85,7 @@ namespace DynORM.ReferenceObjects
 
             // The replacement is added after the other fields here, while the foreign key overload
             // adds it first. Both keep the same integer keys.
-            newFieldsDescs.Add(idtr, newFieldDescriptor);
+            newFieldsDescs.Add(idToReplace, newFieldDescriptor);
 
             // Build new relation
             DynORM.ValueObjects.PrimaryKeyDescriptor newRelationDescriptorInstance =
@@ -102,19 +102,19 @@ namespace DynORM.ReferenceObjects
         /// <param name="newFieldDescriptor"></param>
         public static DynORM.Interfaces.IForeignKeyDescriptor ChangeFieldDescInRelationDesc(DynORM.Interfaces.IForeignKeyDescriptor oldRelationDescriptor, DynORM.Interfaces.IFieldDescriptor oldFieldDescriptor, DynORM.Interfaces.IFieldDescriptor newFieldDescriptor)
         {
-            // Find id od replaced field
+            // Find id of replaced field
             var idkv = oldRelationDescriptor.FieldDescriptors.First(fdkv => fdkv.Value.Equals(oldFieldDescriptor));
 
             // The replaced descriptor's key is reused, so it still pairs with the related field
             // under the same key in RelatedFieldDescriptors.
-            int idtr = idkv.Key;
+            int idToReplace = idkv.Key;
 
             // Build new fields dictionary
             var newFieldsDescs = new Dictionary<int, DynORM.Interfaces.IFieldDescriptor>();
 
             // Only the local side changes. RelatedFieldDescriptors is passed on as it is, so the
             // new descriptor should still match the related field it pairs with.
-            newFieldsDescs.Add(idtr, newFieldDescriptor);
+            newFieldsDescs.Add(idToReplace, newFieldDescriptor);
 
             foreach (var fd in oldRelationDescriptor.FieldDescriptors.Where(fdkv => !fdkv.Value.Equals(oldFieldDescriptor)))
                 newFieldsDescs.Add(fd.Key, fd.Value);
@@ -137,11 +137,11 @@ namespace DynORM.ReferenceObjects
         /// <param name="newFieldName"></param>
         public static DynORM.Interfaces.IPrimaryKeyDescriptor ChangeFieldDescInRelationDesc(DynORM.Interfaces.IPrimaryKeyDescriptor oldRelationDescriptor, DynORM.Interfaces.IFieldDescriptor oldFieldDescriptor, string newFieldName)
         {
-            // Find id od replaced field
+            // Find id of replaced field
             var idkv = oldRelationDescriptor.FieldDescriptors.First(kv => kv.Value.Equals(oldFieldDescriptor));
 
             // The key is taken from the matched entry so the renamed field keeps its position.
-            int idtr = idkv.Key;
+            int idToReplace = idkv.Key;
             // Only the name changes. The field type is taken from the existing descriptor.
             DynORM.Interfaces.IFieldDescriptor newFieldDescriptor = new DynORM.ValueObjects.FieldDescriptor(idkv.Value.FieldType, newFieldName);
 
@@ -150,7 +150,7 @@ namespace DynORM.ReferenceObjects
 
             // For example, renaming key 1 of {0: A, 1: B} gives {1: B renamed, 0: A}. The keys are
             // the same and only the name under key 1 differs.
-            newFieldsDescs.Add(idtr, newFieldDescriptor);
+            newFieldsDescs.Add(idToReplace, newFieldDescriptor);
 
             foreach (var fd in oldRelationDescriptor.FieldDescriptors.Where(kv => !kv.Value.Equals(oldFieldDescriptor)))
                 newFieldsDescs.Add(fd.Key, fd.Value);
@@ -173,12 +173,12 @@ namespace DynORM.ReferenceObjects
         public static DynORM.Interfaces.IForeignKeyDescriptor ChangeFieldDescInRelationDesc(DynORM.Interfaces.IForeignKeyDescriptor oldRelationDescriptor,
             DynORM.Interfaces.IFieldDescriptor oldFieldDescriptor, string newFieldName)
         {
-            // Find id od replaced field
+            // Find id of replaced field
             var idkv = oldRelationDescriptor.FieldDescriptors.First(kv => kv.Value.Equals(oldFieldDescriptor));
 
             // The key is kept so the renamed local field still lines up with the related field
             // under the same key.
-            int idtr = idkv.Key;
+            int idToReplace = idkv.Key;
             // The field type is preserved and the rename affects only the local field. The related
             // field descriptors keep their names.
             DynORM.Interfaces.IFieldDescriptor newFieldDescriptor = new DynORM.ValueObjects.FieldDescriptor(idkv.Value.FieldType, newFieldName);
@@ -186,7 +186,7 @@ namespace DynORM.ReferenceObjects
             // Build new fields dictionary
             var newFieldsDescs = new Dictionary<int, DynORM.Interfaces.IFieldDescriptor>();
 
-            newFieldsDescs.Add(idtr, newFieldDescriptor);
+            newFieldsDescs.Add(idToReplace, newFieldDescriptor);
 
             foreach (var fd in oldRelationDescriptor.FieldDescriptors.Where(kv => !kv.Value.Equals(oldFieldDescriptor)))
                 newFieldsDescs.Add(fd.Key, fd.Value);
@@ -194,7 +194,7 @@ namespace DynORM.ReferenceObjects
             // Build new relation
             DynORM.ValueObjects.ForeignKeyDescriptor newRelationDescriptorInstance =
                 new DynORM.ValueObjects.ForeignKeyDescriptor(oldRelationDescriptor.TableName, newFieldsDescs,
-                    (oldRelationDescriptor as IForeignKeyDescriptor).RelatedTableName, (oldRelationDescriptor as IForeignKeyDescriptor).RelatedFieldDescriptors, oldRelationDescriptor.Name);
+                    oldRelationDescriptor.RelatedTableName, oldRelationDescriptor.RelatedFieldDescriptors, oldRelationDescriptor.Name);
 
             // The related table and related fields are passed through unchanged.
             return newRelationDescriptorInstance;
@@ -333,21 +333,20 @@ namespace DynORM.ReferenceObjects
             // If the local side already holds this key, Add throws ArgumentException.
             newFieldsDescs.Add(newfieldId, newFieldDescriptor);
 
-            // Despite its name, this is a fresh dictionary that will hold the new related
-            // descriptors.
-            var oldRelatedFieldsDescs = new Dictionary<int, DynORM.Interfaces.IFieldDescriptor>();
+            // A fresh dictionary that will hold the new related descriptors.
+            var newRelatedFieldsDescs = new Dictionary<int, DynORM.Interfaces.IFieldDescriptor>();
             // The related descriptors are copied, so the old descriptor's RelatedFieldDescriptors
             // stays unchanged.
             foreach (var fdkv in oldRelationDescriptor.RelatedFieldDescriptors)
-                oldRelatedFieldsDescs.Add(fdkv.Key, fdkv.Value);
+                newRelatedFieldsDescs.Add(fdkv.Key, fdkv.Value);
             // The key comes from the local count, not the related count. The related side throws
             // ArgumentException if it already has that key.
-            oldRelatedFieldsDescs.Add(newfieldId, newRelatedFieldDescriptor);
+            newRelatedFieldsDescs.Add(newfieldId, newRelatedFieldDescriptor);
 
             // Build new relation
             DynORM.ValueObjects.ForeignKeyDescriptor newRelationDescriptorInstance =
                 new DynORM.ValueObjects.ForeignKeyDescriptor(oldRelationDescriptor.TableName, newFieldsDescs,
-                    oldRelationDescriptor.RelatedTableName, oldRelatedFieldsDescs, oldRelationDescriptor.Name);
+                    oldRelationDescriptor.RelatedTableName, newRelatedFieldsDescs, oldRelationDescriptor.Name);
 
             // The returned descriptor holds the two new dictionaries together with the old table
             // name, related table name and relation name.

@@ -39,10 +39,8 @@ namespace DynORM.ReferenceObjects
 			// is too short throws IndexOutOfRangeException partway through construction.
 			int currentIndex = 0;
 			foreach ( IRelationDescriptor rd in
-						from rd in
-							from rd in rowDescriptor.RelationDescriptors
-							orderby rd.Name
-							select rd
+						from rd in rowDescriptor.RelationDescriptors
+						orderby rd.Name
 						select rd )
 			{
 				if ( rd.RelationType == RelationType.ForeignKey )
@@ -90,17 +88,17 @@ namespace DynORM.ReferenceObjects
 				if ( d.RelationType == RelationType.ForeignKey )
 				{
 					// Container to store values of FKD.
-					List<object> types = new List<object>();
-					List<object> values = new List<object>();
+					List<object> localValues = new List<object>();
+					List<object> relatedValues = new List<object>();
 
 					foreach ( KeyValuePair<int, IFieldDescriptor> fd in d.FieldDescriptors )
 					{	// For each field.
-						types.Add( Types.GetDefaultValue( fd.Value.FieldType ) );
-						values.Add( Types.GetDefaultValue( fd.Value.FieldType ) );
+						localValues.Add( Types.GetDefaultValue( fd.Value.FieldType ) );
+						relatedValues.Add( Types.GetDefaultValue( fd.Value.FieldType ) );
 					}
 
 					// Two entries per field, as the first constructor passes them.
-					this.foreignKeys.Add( new ForeignKey( ( ForeignKeyDescriptor )d, types.Concat<object>( values ) ) );
+					this.foreignKeys.Add( new ForeignKey( ( ForeignKeyDescriptor )d, localValues.Concat<object>( relatedValues ) ) );
 				}
 
 			// Add fields with default values.

@@ -120,10 +120,9 @@ namespace DynORM.ReferenceObjects
             IFieldDescriptor res = null;
             foreach (IRelationDescriptor rel in RelationDescriptors)
             {
-                IDictionary<int, IFieldDescriptor> idic = rel.FieldDescriptors;
                 // On no match, FirstOrDefault yields a default pair whose Value is null, which
                 // lets the loop go on to the next relation.
-                res = idic.Where(kv => string.Compare(kv.Value.FieldName, fieldName, StringComparison.OrdinalIgnoreCase) == 0).FirstOrDefault().Value;
+                res = rel.FieldDescriptors.Where(kv => string.Compare(kv.Value.FieldName, fieldName, StringComparison.OrdinalIgnoreCase) == 0).FirstOrDefault().Value;
                 if (res != null)
                     return res;
             }
@@ -154,13 +153,12 @@ namespace DynORM.ReferenceObjects
 
             foreach (IRelationDescriptor rd in relationDescriptors)
             {
-                IRelationDescriptor datRD = rd;
                 // A failing child is checked a second time so its result can be wrapped as the
                 // inner result.
-                if (datRD.CheckStructureIntegrity(false) != res)
+                if (rd.CheckStructureIntegrity(false) != res)
                 {
                     return new CheckIntegrityResult(false, "A RelationDescriptor contained in the RowDescriptor failed to pass its integrity check. See inner CheckIntegrityResult.",
-                        datRD.CheckStructureIntegrity(false));
+                        rd.CheckStructureIntegrity(false));
                 }
             }
 
@@ -171,9 +169,8 @@ namespace DynORM.ReferenceObjects
 
             foreach (IRelationDescriptor rd in relationDescriptors)
             {
-                IRelationDescriptor datRD = rd;
                 // Every relation must name this row's table, ignoring case.
-                if (string.Compare(TableName, datRD.TableName, StringComparison.OrdinalIgnoreCase) != 0)
+                if (string.Compare(TableName, rd.TableName, StringComparison.OrdinalIgnoreCase) != 0)
                 {
                     return new CheckIntegrityResult(false, "Given relations have values of TableName property which are not corresponding to each other.");
                 }

@@ -168,14 +168,12 @@ namespace DynORM.ReferenceObjects
                         }
                         else if (string.Compare(reader.Name, "RowDescriptor", System.StringComparison.OrdinalIgnoreCase) == 0)
                         {
-                            // The cast requires CreateFromXml to return a RowDescriptor; a
-                            // non-null result of another type throws InvalidCastException.
-                            RowDescriptor tmp = (RowDescriptor)RowDescriptor.CreateFromXml(reader);
+                            RowDescriptor tmp = RowDescriptor.CreateFromXml(reader);
                             tables.Add(tmp);
                         }
                         else if (string.Compare(reader.Name, "Row", System.StringComparison.OrdinalIgnoreCase) == 0)
                         {
-                            Row tmp = (Row)Row.CreateFromXml(reader);
+                            Row tmp = Row.CreateFromXml(reader);
                             rows.Add(tmp);
                         }
                         break;

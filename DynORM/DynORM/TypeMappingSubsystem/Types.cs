@@ -60,14 +60,14 @@ namespace DynORM.TypeMappingSubsystem
                 // Reverse-only entries: column types that may be read from an existing schema but
                 // are never chosen when creating a column. Adding one to typeMappings could change
                 // which column type a CLR type produces, because lookups take the first match.
-                TypeMapping user_types = new TypeMapping("String", "varbinary");
-                reverseTypeMappings.Add(user_types);
+                TypeMapping varbinary = new TypeMapping("String", "varbinary");
+                reverseTypeMappings.Add(varbinary);
 
-                TypeMapping user_types_ = new TypeMapping("String", "xml");
-                reverseTypeMappings.Add(user_types_);
+                TypeMapping xml = new TypeMapping("String", "xml");
+                reverseTypeMappings.Add(xml);
 
-                TypeMapping user_types__ = new TypeMapping("String", "varchar");
-                reverseTypeMappings.Add(user_types__);
+                TypeMapping varchar = new TypeMapping("String", "varchar");
+                reverseTypeMappings.Add(varchar);
 
                 TypeMapping datetime = new TypeMapping("DateTime", "DateTime");
                 typeMappings.Add(datetime);
@@ -78,9 +78,9 @@ namespace DynORM.TypeMappingSubsystem
                 typeMappings.Add(uniqueidentifier);
                 reverseTypeMappings.Add(uniqueidentifier);
 
-                TypeMapping intr = new TypeMapping("Int32", "int");
-                typeMappings.Add(intr);
-                reverseTypeMappings.Add(intr);
+                TypeMapping int32 = new TypeMapping("Int32", "int");
+                typeMappings.Add(int32);
+                reverseTypeMappings.Add(int32);
 
                 TypeMapping int16 = new TypeMapping("Int16", "smallint");
                 typeMappings.Add(int16);
@@ -116,23 +116,23 @@ namespace DynORM.TypeMappingSubsystem
                 // Long names such as "character varying" are the spelled-out forms of int4,
                 // varchar and similar; they live only in the reverse list, so forward lookups keep
                 // returning the short forms added below.
-                TypeMapping user_types = new TypeMapping("String", "character varying");
-                reverseTypeMappings.Add(user_types);
+                TypeMapping characterVarying = new TypeMapping("String", "character varying");
+                reverseTypeMappings.Add(characterVarying);
 
-                TypeMapping user_types_1 = new TypeMapping("Int32", "integer");
-                reverseTypeMappings.Add(user_types_1);
+                TypeMapping integer = new TypeMapping("Int32", "integer");
+                reverseTypeMappings.Add(integer);
 
-                TypeMapping user_types_2 = new TypeMapping("Double", "double precision");
-                reverseTypeMappings.Add(user_types_2);
+                TypeMapping doublePrecision = new TypeMapping("Double", "double precision");
+                reverseTypeMappings.Add(doublePrecision);
 
-                TypeMapping user_types_3 = new TypeMapping("Single", "real");
-                reverseTypeMappings.Add(user_types_3);
+                TypeMapping real = new TypeMapping("Single", "real");
+                reverseTypeMappings.Add(real);
 
-                TypeMapping user_types_4 = new TypeMapping("Int16", "smallint");
-                reverseTypeMappings.Add(user_types_4);
+                TypeMapping smallint = new TypeMapping("Int16", "smallint");
+                reverseTypeMappings.Add(smallint);
 
-                TypeMapping user_types_5 = new TypeMapping("Int64", "bigint");
-                reverseTypeMappings.Add(user_types_5);
+                TypeMapping bigint = new TypeMapping("Int64", "bigint");
+                reverseTypeMappings.Add(bigint);
 
                 TypeMapping date = new TypeMapping("DateTime", "date");
                 typeMappings.Add(date);
@@ -183,20 +183,20 @@ namespace DynORM.TypeMappingSubsystem
                 TypeMapping binary = new TypeMapping("Guid", "binary");
                 reverseTypeMappings.Add(binary);
 
-                TypeMapping user_types = new TypeMapping("String", "char");
-                reverseTypeMappings.Add(user_types);
+                TypeMapping char_ = new TypeMapping("String", "char");
+                reverseTypeMappings.Add(char_);
 
-                TypeMapping user_types_1 = new TypeMapping("Boolean", "tinyint");
-                reverseTypeMappings.Add(user_types_1);
+                TypeMapping tinyint = new TypeMapping("Boolean", "tinyint");
+                reverseTypeMappings.Add(tinyint);
 
-                TypeMapping user_types_2 = new TypeMapping("Int32", "mediumint");
-                reverseTypeMappings.Add(user_types_2);
+                TypeMapping mediumint = new TypeMapping("Int32", "mediumint");
+                reverseTypeMappings.Add(mediumint);
 
-                TypeMapping user_types_3 = new TypeMapping("String", "enum");
-                reverseTypeMappings.Add(user_types_3);
+                TypeMapping enum_ = new TypeMapping("String", "enum");
+                reverseTypeMappings.Add(enum_);
 
-                TypeMapping user_types_4 = new TypeMapping("Decimal", "decimal");
-                reverseTypeMappings.Add(user_types_4);
+                TypeMapping decimal_ = new TypeMapping("Decimal", "decimal");
+                reverseTypeMappings.Add(decimal_);
 
 
                 TypeMapping date = new TypeMapping("DateTime", "date");
@@ -207,9 +207,9 @@ namespace DynORM.TypeMappingSubsystem
                 typeMappings.Add(guid);
                 reverseTypeMappings.Add(guid);
 
-                TypeMapping intr = new TypeMapping("Int32", "int");
-                typeMappings.Add(intr);
-                reverseTypeMappings.Add(intr);
+                TypeMapping int32 = new TypeMapping("Int32", "int");
+                typeMappings.Add(int32);
+                reverseTypeMappings.Add(int32);
 
                 TypeMapping int16 = new TypeMapping("Int16", "smallint");
                 typeMappings.Add(int16);

@@ -4,11 +4,10 @@ namespace GenericClient.Interfaces
 {
     public class ModuleInfo : IModuleInfo
     {
-        public ModuleInfo(string assemblyName, string moduleName, string version, IEnumerable<string> relativeURLstoView)
+        public ModuleInfo(string assemblyName, string moduleTypeFullName, string version, IEnumerable<string> relativeURLstoView)
         {
             AssemblyName = assemblyName;
-            // The moduleName argument is stored as the full type name of the module.
-            ModuleTypeFullName = moduleName;
+            ModuleTypeFullName = moduleTypeFullName;
             Version = version;
             RelativeURLstoView = relativeURLstoView;
         }
@@ -18,10 +17,10 @@ namespace GenericClient.Interfaces
         /// Uses an empty list rather than null so callers can enumerate view URLs without a null
         /// check.
         /// </summary>
-        public ModuleInfo(string assemblyName, string moduleName, string version)
+        public ModuleInfo(string assemblyName, string moduleTypeFullName, string version)
         {
             AssemblyName = assemblyName;
-            ModuleTypeFullName = moduleName;
+            ModuleTypeFullName = moduleTypeFullName;
             Version = version;
             RelativeURLstoView = new List<string>();
         }

@@ -195,14 +195,14 @@ namespace GenericClient.ObjectManagement
                 var fkFields = new List<IField>();
                 var fkRefFields = new List<IField>();
 
-                foreach (var rd in fk.FieldDescriptors.Values)
+                foreach (var fd in fk.FieldDescriptors.Values)
                 {
-                    fkFields.Add(new Field(rd, null));
+                    fkFields.Add(new Field(fd, null));
                 }
 
-                foreach (var rd in fk.RelatedFieldDescriptors.Values)
+                foreach (var fd in fk.RelatedFieldDescriptors.Values)
                 {
-                    fkRefFields.Add(new Field(rd, null));
+                    fkRefFields.Add(new Field(fd, null));
                 }
 
                 foreignKeys.Add(new ForeignKey(fk.TableName, fkFields, fk.RelatedTableName, fkRefFields));

@@ -46,10 +46,10 @@ namespace GenericClient.Modules.Connection
 
                 if (showDialog == true && showDialog.HasValue)
                 {
-                    var trueCase = vmConDialog.IsConnectionEstablished;
+                    var isConnectionEstablished = vmConDialog.IsConnectionEstablished;
                     connection = vmConDialog.Connection;
 
-                    return trueCase;
+                    return isConnectionEstablished;
                 }
                 else
                 {

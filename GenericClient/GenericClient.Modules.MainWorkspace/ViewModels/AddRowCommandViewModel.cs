@@ -30,16 +30,16 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
         private ViewModelBase GetMainWorkspace(IPrimaryKey pk, IRowDescriptor rowDescriptor)
         {
             IConnection connection = connectionManager.CurrentConnection;
-            IObjManFacade ObjMan = connection.ObjManFacade;
-            IRow foundRow = ObjMan.Create(pk, rowDescriptor);
-            return new RowWorkspaceViewModel(serviceCatalog, foundRow);
+            IObjManFacade objMan = connection.ObjManFacade;
+            IRow newRow = objMan.Create(pk, rowDescriptor);
+            return new RowWorkspaceViewModel(serviceCatalog, newRow);
         }
 
         private void InstallMainWorkspace(IRowDescriptor rowDescriptor)
         {
-            IIOService IOService = serviceCatalog.GetService<IIOService>();
+            IIOService ioService = serviceCatalog.GetService<IIOService>();
             // A null identity means the user cancelled, and nothing changes.
-            IPrimaryKey rowIdentity = IOService.RequestRowIdentity("Input row identity", rowDescriptor.PrimaryKeyDescriptor);
+            IPrimaryKey rowIdentity = ioService.RequestRowIdentity("Input row identity", rowDescriptor.PrimaryKeyDescriptor);
             if (rowIdentity == null) return;
             // Existing documents in the "MainWorkspace" group are closed first, so only the new
             // row workspace remains in that group. ToList avoids modifying Workspaces while it is

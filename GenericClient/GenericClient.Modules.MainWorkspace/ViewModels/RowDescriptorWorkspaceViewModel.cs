@@ -116,12 +116,12 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
         {
             get
             {
-                ObservableCollection<string> TableList = new ObservableCollection<string>();
-                IEnumerable<IRowDescriptor> Tables = Connection.ObjManFacade.RetrieveDescriptors();
-                foreach (IRowDescriptor Table in Tables)
-                    TableList.Add(Table.TableName);
+                ObservableCollection<string> tableList = new ObservableCollection<string>();
+                IEnumerable<IRowDescriptor> tables = Connection.ObjManFacade.RetrieveDescriptors();
+                foreach (IRowDescriptor table in tables)
+                    tableList.Add(table.TableName);
 
-                return TableList;
+                return tableList;
             }
         }
 
@@ -214,25 +214,25 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
         /// </summary>
         public void InforceFieldNameUniqness()
         {
-            List<FieldDescriptorViewModel> list = new List<FieldDescriptorViewModel>();
+            List<FieldDescriptorViewModel> allFields = new List<FieldDescriptorViewModel>();
             foreach (FieldDescriptorViewModel fd in FieldDescriptors)
-                list.Add(fd);
+                allFields.Add(fd);
             foreach (RelationDescriptorViewModel rd in RelationDescriptors)
                 foreach (FieldDescriptorViewModel fd in rd.FieldDescriptors)
-                    list.Add(fd);
+                    allFields.Add(fd);
 
             // Each entry is checked against all the others except itself. Because the list holds
             // the same view models, a rename made here is seen by later iterations. Of two equal
             // names, the earlier entry gets the suffix.
-            for (int i = 0; i < list.Count; ++i)
+            for (int i = 0; i < allFields.Count; ++i)
             {
-                List<FieldDescriptorViewModel> list2 = new List<FieldDescriptorViewModel>();
-                list2.AddRange(list);
-                list2.RemoveAt(i);
+                List<FieldDescriptorViewModel> otherFields = new List<FieldDescriptorViewModel>();
+                otherFields.AddRange(allFields);
+                otherFields.RemoveAt(i);
 
-                string str = GenerateUniqueName(list[i].FieldName, list2.Select(p => p.FieldName));
-                if (str != null)
-                    list[i].FieldName = str;
+                string newName = GenerateUniqueName(allFields[i].FieldName, otherFields.Select(p => p.FieldName));
+                if (newName != null)
+                    allFields[i].FieldName = newName;
             }
         }
 
@@ -244,13 +244,13 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
         {
             for (int i = 0; i < relationDescriptors.Count; ++i)
             {
-                List<RelationDescriptorViewModel> list2 = new List<RelationDescriptorViewModel>();
-                list2.AddRange(relationDescriptors);
-                list2.RemoveAt(i);
+                List<RelationDescriptorViewModel> otherRelations = new List<RelationDescriptorViewModel>();
+                otherRelations.AddRange(relationDescriptors);
+                otherRelations.RemoveAt(i);
 
-                string str = GenerateUniqueName(relationDescriptors[i].Name, list2.Select(rd => rd.Name));
-                if (str != null)
-                    relationDescriptors[i].Name = str;
+                string newName = GenerateUniqueName(relationDescriptors[i].Name, otherRelations.Select(rd => rd.Name));
+                if (newName != null)
+                    relationDescriptors[i].Name = newName;
             }
         }
 
@@ -327,21 +327,21 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
         {
             foreach (FieldDescriptor field in oldRowDescriptor.FieldDescriptors.ToList())
             {
-                bool needToRemove = false;
+                bool isKept = false;
                 foreach (FieldDescriptorViewModel viewModelRef in FieldDescriptors.ToList())
                 {
                     if (((FieldDescriptor)viewModelRef.GetBLLObject()) == field)
                     {
-                        needToRemove = true;
+                        isKept = true;
                         break;
                     }
                 }
-                if (!needToRemove)
+                if (!isKept)
                     oldRowDescriptor.RemoveField(field);
             }
             foreach (IRelationDescriptor relation in oldRowDescriptor.RelationDescriptors.ToList())
             {
-                bool needToRemove = false;
+                bool isKept = false;
                 foreach (RelationDescriptorViewModel viewModelRef in RelationDescriptors.ToList())
                 {
                     // A relation matches only against one of the same relation type, so each cast
@@ -349,11 +349,11 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
                     if (viewModelRef.RelationType == DynORM.Interfaces.RelationType.PrimaryKey && relation.RelationType == DynORM.Interfaces.RelationType.PrimaryKey && ((PrimaryKeyDescriptor)viewModelRef.GetBLLObject()) == ((PrimaryKeyDescriptor)relation) ||
                         viewModelRef.RelationType == DynORM.Interfaces.RelationType.ForeignKey && relation.RelationType == DynORM.Interfaces.RelationType.ForeignKey && ((ForeignKeyDescriptor)viewModelRef.GetBLLObject()) == ((ForeignKeyDescriptor)relation))
                     {
-                        needToRemove = true;
+                        isKept = true;
                         break;
                     }
                 }
-                if (!needToRemove)
+                if (!isKept)
                     oldRowDescriptor.RemoveRelation(relation);
             }
         }
@@ -366,31 +366,31 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
         {
             foreach (FieldDescriptorViewModel viewModelRef in FieldDescriptors)
             {
-                bool needToAdd = false;
+                bool isStored = false;
                 foreach (FieldDescriptor field in oldRowDescriptor.FieldDescriptors)
                 {
                     if (((FieldDescriptor)viewModelRef.GetBLLObject()) == field)
                     {
-                        needToAdd = true;
+                        isStored = true;
                         break;
                     }
                 }
-                if (!needToAdd)
+                if (!isStored)
                     oldRowDescriptor.AddField(viewModelRef.GetBLLObject());
             }
             foreach (RelationDescriptorViewModel viewModelRef in RelationDescriptors)
             {
-                bool needToAdd = false;
+                bool isStored = false;
                 foreach (IRelationDescriptor relation in oldRowDescriptor.RelationDescriptors)
                 {
                     if (viewModelRef.RelationType == DynORM.Interfaces.RelationType.PrimaryKey && relation.RelationType == DynORM.Interfaces.RelationType.PrimaryKey && ((PrimaryKeyDescriptor)viewModelRef.GetBLLObject()) == ((PrimaryKeyDescriptor)relation) ||
                         viewModelRef.RelationType == DynORM.Interfaces.RelationType.ForeignKey && relation.RelationType == DynORM.Interfaces.RelationType.ForeignKey && ((ForeignKeyDescriptor)viewModelRef.GetBLLObject()) == ((ForeignKeyDescriptor)relation))
                     {
-                        needToAdd = true;
+                        isStored = true;
                         break;
                     }
                 }
-                if (!needToAdd)
+                if (!isStored)
                     oldRowDescriptor.AddRelation(viewModelRef.GetBLLObject());
             }
         }

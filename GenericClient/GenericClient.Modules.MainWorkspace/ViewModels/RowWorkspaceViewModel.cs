@@ -124,7 +124,7 @@ namespace GenericClient.Modules.MainWorkspace.ViewModels
                     // descriptor; values come from freshly built relation objects.
                     if (((ForeignKey)relationViewModel.GetBLLObject()) == (ForeignKey)oldForeignKey)
                         {
-                        foreach (IField oldForeignField in ((IRelation)oldForeignKey).Fields.Values.ToList())
+                        foreach (IField oldForeignField in oldForeignKey.Fields.Values.ToList())
                             {
                             foreach (IField viewModelField in relationViewModel.GetBLLObject().Fields.Values.ToList())
                                 {

@@ -21,11 +21,11 @@ namespace GenericClient.Modules.Navigation.ViewModels
         {
             // The parent relation holds the row's key fields; the title lists their values, e.g.
             // key 5 and 7 gives "Orders 5; 7; ".
-            var parentur = row.Relations.FirstOrDefault(r => r.RelationType == RelationType.PrimaryKey);
+            var primaryKey = row.Relations.FirstOrDefault(r => r.RelationType == RelationType.PrimaryKey);
 
             var name = string.Empty;
             // Throws if the row has no parent relation, since FirstOrDefault then returns null.
-            foreach (var field in parentur.Fields.Values)
+            foreach (var field in primaryKey.Fields.Values)
                 name += System.Convert.ToString(field.FieldValue) + "; ";
 
             Title = row.TableName + " " + name;

@@ -51,12 +51,12 @@ namespace GenericClient.Modules.WelcomePage.ViewModels
     {
       if (e.NewItems != null && e.NewItems.Count != 0)
       {
-        foreach (CommandViewModel CommandViewModel in e.NewItems) CommandViewModel.RequestClose += OnQuickStartCommandRequestClose;
+        foreach (CommandViewModel command in e.NewItems) command.RequestClose += OnQuickStartCommandRequestClose;
       }
 
       if (e.OldItems != null && e.OldItems.Count != 0)
       {
-        foreach (CommandViewModel CommandViewModel in e.OldItems) CommandViewModel.RequestClose -= OnQuickStartCommandRequestClose;
+        foreach (CommandViewModel command in e.OldItems) command.RequestClose -= OnQuickStartCommandRequestClose;
       }
     }
 

@@ -34,8 +34,7 @@ namespace GenericClient.Services.IO {
   private IOService(IServiceCatalog serviceCatalog) {
    // Only the first instance becomes Current and keeps the catalog. Later instances are left
    // without a catalog.
-   bool tmp = object.ReferenceEquals(instance, null);
-   if(tmp) {
+   if(object.ReferenceEquals(instance, null)) {
     this.serviceCatalog = serviceCatalog;
     instance = this;
    }
@@ -51,7 +50,7 @@ namespace GenericClient.Services.IO {
    string resultStr = string.Empty;
 
    OpenFileDialog openFileDialog = new OpenFileDialog();
-   if(openFileDialog.ShowDialog() == true && true == true) resultStr = openFileDialog.FileName;
+   if(openFileDialog.ShowDialog() == true) resultStr = openFileDialog.FileName;
 
    return resultStr;
   }
@@ -61,7 +60,7 @@ namespace GenericClient.Services.IO {
    string result = string.Empty;
    SaveFileDialog saveFileDialog = new SaveFileDialog();
 
-   if(saveFileDialog.ShowDialog() == true && true == true) {
+   if(saveFileDialog.ShowDialog() == true) {
     result = saveFileDialog.FileName;
    }
 
@@ -99,7 +98,7 @@ namespace GenericClient.Services.IO {
    view.DataContext = viewModel;
    // The table name is returned only when the user confirms the dialog. Cancel gives an empty
    // string.
-   if(view.ShowDialog() == true && true == true) {
+   if(view.ShowDialog() == true) {
     string result = viewModel.TableName;
     viewModel.Dispose();
     return result;
@@ -113,14 +112,14 @@ namespace GenericClient.Services.IO {
   /// <param name="pkDescriptor"></param>
   /// <returns></returns>
   public IPrimaryKey RequestRowIdentity(string caption, IPrimaryKeyDescriptor pkDescriptor) {
-   RowIDView GetUserNameAndPasswordView = new RowIDView();
-   RowIDViewModel GetUserNameAndPasswordView_VM = new RowIDViewModel(caption, pkDescriptor);
-   GetUserNameAndPasswordView.DataContext = GetUserNameAndPasswordView_VM;
+   RowIDView view = new RowIDView();
+   RowIDViewModel viewModel = new RowIDViewModel(caption, pkDescriptor);
+   view.DataContext = viewModel;
    // Only a confirmed dialog yields a key, built from the values entered. Cancel returns null, so
    // callers must check for it.
-   if(GetUserNameAndPasswordView.ShowDialog() == true && true == true) {
-    IPrimaryKey result = GetUserNameAndPasswordView_VM.PrimaryKey;
-    GetUserNameAndPasswordView_VM.Dispose();
+   if(view.ShowDialog() == true) {
+    IPrimaryKey result = viewModel.PrimaryKey;
+    viewModel.Dispose();
     return result;
    }
    return null;

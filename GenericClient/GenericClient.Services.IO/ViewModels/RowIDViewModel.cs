@@ -18,9 +18,9 @@ namespace GenericClient.Services.IO.ViewModels {
   public RowIDViewModel(string caption, IPrimaryKeyDescriptor pkDescriptor) {
    Title = caption;
    // The key descriptor is read through its relation view to get the table name and fields.
-   tableName = ((IRelationDescriptor)pkDescriptor).TableName;
+   tableName = pkDescriptor.TableName;
 
-   foreach(IFieldDescriptor fd in ((IRelationDescriptor)pkDescriptor).FieldDescriptors.Values) {
+   foreach(IFieldDescriptor fd in pkDescriptor.FieldDescriptors.Values) {
     fields.Add(new FieldViewModel(fd));
    }
   }

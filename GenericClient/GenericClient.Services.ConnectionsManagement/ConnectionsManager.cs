@@ -140,7 +140,7 @@ namespace GenericClient.Services.ConnectionsManagement
             }
         }
 
-        private void PublishCurrentConnectionChangedEvent()
+        private void RequireEventHub()
         {
             var eventHub = serviceCatalog.GetService<IEventHub>();
             if (eventHub == null)
@@ -161,7 +161,7 @@ namespace GenericClient.Services.ConnectionsManagement
         /// </summary>
         public void OnDependencySatisfied()
         {
-            PublishCurrentConnectionChangedEvent();
+            RequireEventHub();
         }
 
         #endregion

@@ -607,8 +607,8 @@ namespace DynORM.DAL
                         // numeric keeps two attributes, precision then scale, the order AddColumn
                         // writes them in. INFORMATION_SCHEMA returns NUMERIC_PRECISION as tinyint,
                         // hence the cast to byte, and NUMERIC_SCALE as int.
-                        var atr = new object[] { selectReader["NUMERIC_PRECISION"] is DBNull ? (int)DEFAULT_NUMERIC_PRECISION : (byte)selectReader["NUMERIC_PRECISION"],
-                                                 selectReader["NUMERIC_SCALE"] is DBNull ? (int)DEFAULT_NUMERIC_SCALE : (int)selectReader["NUMERIC_SCALE"] };
+                        var atr = new object[] { selectReader["NUMERIC_PRECISION"] is DBNull ? DEFAULT_NUMERIC_PRECISION : (byte)selectReader["NUMERIC_PRECISION"],
+                                                 selectReader["NUMERIC_SCALE"] is DBNull ? DEFAULT_NUMERIC_SCALE : (int)selectReader["NUMERIC_SCALE"] };
                         list_fd.Add(new FieldDescriptor(Types.GetInstance(Enums.DBMSTypes.MSSQL).DBTypeName2CLRType(fieldType, fieldNullable), fieldName, atr));
                     }
 

@@ -614,7 +614,7 @@ namespace DynORM.DAL
                         // The catalog reports NUMERIC_PRECISION and NUMERIC_SCALE as unsigned
                         // 64-bit values; they are converted to int.
                         var attrs = new object[] { dr["NUMERIC_PRECISION"] is DBNull ? DEFAULT_NUMERIC_PRECISION : Convert.ToInt32(dr["NUMERIC_PRECISION"]),
-                                                    dr["NUMERIC_SCALE"] is DBNull ? (int)DEFAULT_NUMERIC_SCALE : Convert.ToInt32(dr["NUMERIC_SCALE"])};
+                                                    dr["NUMERIC_SCALE"] is DBNull ? DEFAULT_NUMERIC_SCALE : Convert.ToInt32(dr["NUMERIC_SCALE"])};
                         fds.Add(new FieldDescriptor(Types.GetInstance(DBMSTypes.MySQL)
                             .DBTypeName2CLRType(columnDataType, isNullable), columnName, attrs));
                     }
